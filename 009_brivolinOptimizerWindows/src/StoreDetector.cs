@@ -1,0 +1,3 @@
+using System.Net.NetworkInformation;
+
+namespace brivolin.Optimizer.Windows;
