@@ -10,5 +10,7 @@ public enum OptimizationProfileKind
     Balanced,
     Competitive,
     MaximumPerformance,
-    Custom
+    Custom,
+    Advanced,
+    Restore
 }

@@ -49,7 +49,7 @@ public sealed class CleanRamOptimization : OptimizationBase
         {
             return Task.FromResult(OptimizationResult.Fail(Id,
                 result.Message,
-                error: result.ErrorCode,
+                errorCode: result.ErrorCode,
                 currentState: result.Before.Ok ? $"{result.Before.UsedText} used / {result.Before.AvailableText} available" : null));
         }
 

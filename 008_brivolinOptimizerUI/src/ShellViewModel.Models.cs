@@ -78,7 +78,7 @@ public sealed partial class OptimizerRow : ObservableObject
     /// </summary>
     public string Impact => Optimization.RiskLevel switch
     {
-        RiskLevel.Medium => "Medium impact",
+        RiskLevel.Moderate => "Medium impact",
         RiskLevel.High => "High impact",
         _ => "Low impact"
     };
