@@ -113,6 +113,10 @@ public partial class App
                     ServerCertificateCustomValidationCallback = static (msg, _, _, errors) =>
                         (msg.RequestUri?.IsLoopback ?? false) || errors == System.Net.Security.SslPolicyErrors.None,
                 });
+                // The typed client above is transient; one shared instance lets the session expiry and
+                // offline state of the auth and billing calls reach the shell.
+                services.AddSingleton(sp => ActivatorUtilities.CreateInstance<BrivolinApiClient>(sp,
+                    sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(BrivolinApiClient))));
 
                 services.AddSingleton<Application.AuthService>();
                 services.AddSingleton<Application.BillingClient>();

@@ -115,6 +115,13 @@ public sealed class AuthService
     public Task<ApiResult<MeResponse>> MeAsync(CancellationToken ct)
         => _api.SendAsync<MeResponse>(HttpMethod.Get, "api/users/me", null, ct);
 
+    /// <summary>Profile, linked providers, sessions and server-assigned free tweaks of the signed-in user.</summary>
+    public Task<ApiResult<AccountSnapshotDto>> AccountSnapshotAsync(CancellationToken ct)
+        => _api.SendAsync<AccountSnapshotDto>(HttpMethod.Get, "api/account", null, ct);
+
+    public Task<ApiResult<object>> ChangePasswordAsync(ChangePasswordRequest request, CancellationToken ct)
+        => _api.SendAsync<object>(HttpMethod.Post, "api/account/password", request, ct);
+
     public Task<ApiResult<object>> ChangeAdminPasswordAsync(
         string currentPassword, string newPassword, string confirmNewPassword, CancellationToken ct)
         => _api.SendAsync<object>(HttpMethod.Post, "api/admin/security/password",

@@ -39,3 +39,8 @@ public sealed record VerifyIssueResponse(
     [property: JsonPropertyName("delivered")] bool Delivered,
     [property: JsonPropertyName("retryAfter")] int RetryAfter,
     [property: JsonPropertyName("message")] string Message);
+
+/// <summary>
+/// Reply of api/auth/refresh; only the tokens and their expiry are copied into the session.
+/// </summary>
+public sealed record RefreshResponse(string AccessToken, string RefreshToken, DateTimeOffset AccessExpires);

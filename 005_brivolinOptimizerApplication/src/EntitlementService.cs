@@ -32,3 +32,25 @@ public sealed class EntitlementService : IEntitlementService
         return true;
     }
 }
+
+public interface IEntitlementService
+{
+    bool IsPro(AuthTokens? tokens);
+    bool IsAdmin(AuthTokens? tokens);
+    CrosshairAccess Access(AuthTokens? tokens);
+    bool CanUsePremiumCrosshair(AuthTokens? tokens);
+    bool CanUse(IOptimization optimizer, AuthTokens? tokens, FeatureFlags flags);
+}
+
+public enum CrosshairAccess
+{
+    Free,
+    Premium,
+    Admin
+}
+
+/// <summary>Switches the server hands out; everything is off until the server turns it on.</summary>
+public sealed class FeatureFlags
+{
+    public bool ExperimentalOptimizersEnabled { get; set; }
+}

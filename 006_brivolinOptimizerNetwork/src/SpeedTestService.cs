@@ -49,32 +49,21 @@ public sealed class SpeedTestService
             var hasSpeed = autoMbps.HasValue;
             return new SpeedTestResult
             {
-                Success = hasSpeed,
-                FailureReason = hasSpeed ? null : reason,
-                StatusMessage = hasSpeed
-                    ? "Some checks failed, but usable speed was measured."
-                    : "Unable to reach the test server.",
-                LatencyMs = idle,
-                BufferbloatDownMs = loaded.HasValue && idle.HasValue ? Math.Max(0, loaded.Value - idle.Value) : null,
-                PacketsPerSecondRx = ppsRx,
-                PacketsPerSecondTx = ppsTx,
+                Succeeded = hasSpeed,
+                Error = hasSpeed ? string.Empty : reason,
+                PingMs = idle,
                 DownloadMbps = hasSpeed ? autoMbps : null,
                 UploadMbps = null,
-                DownloadBytes = dl,
-                UploadBytes = ul,
-                ElapsedMs = sw?.ElapsedMilliseconds ?? 0,
-                TestServer = srv?.Name ?? "Not available",
+                BytesUsed = dl + ul,
+                DurationSeconds = (sw?.ElapsedMilliseconds ?? 0) / 1000.0,
+                ServerName = srv?.Name ?? "Not available",
                 ServerLocation = srv?.Location ?? "Not available",
-                ServerAddress = null,
                 PublicIp = null,
                 WifiSsid = wifi,
-                WifiRssi = null,
-                WifiSignalPercent = null,
                 AdapterName = adapter,
                 AdapterType = "Not available",
-                LinkSpeedMbps = linkSpeed,
-                AutoSpeedMbps = autoMbps,
-                FailurePhase = phase,
+                LinkSpeed = SpeedTestMath.FormatMbps(linkSpeed),
+                Phase = phase,
             };
         }
 
@@ -118,9 +107,8 @@ public sealed class SpeedTestService
         var ulA = server.UploadUrl is null
             ? (null, 0L, "No upload server")
             : await TransferAsync(server, false, progress, cancellationToken).ConfigureAwait(false);
-        // The IP lookup always uses the public trace endpoint. IpUrl only decides whether the
-        // lookup runs at all.
-        var ip = server.IpUrl is null ? null : await TryPublicIpAsync(cancellationToken).ConfigureAwait(false);
+        // The IP lookup asks the chosen server's own IpUrl; a server without one skips it.
+        var ip = server.IpUrl is null ? null : await TryPublicIpAsync(server.IpUrl, cancellationToken).ConfigureAwait(false);
         // A cancellation swallowed inside the helpers still stops the run here, before any result
         // is built.
         cancellationToken.ThrowIfCancellationRequested();
@@ -145,38 +133,28 @@ public sealed class SpeedTestService
 
         return new SpeedTestResult
         {
-            Success = hasSpeed,
-            FailureReason = hasSpeed ? null : (ping.has ? "No download bytes measured." : "No HTTPS path to speed.cloudflare.com."),
-            LatencyMs = ping.avg,
+            Succeeded = hasSpeed,
+            Error = hasSpeed ? string.Empty : (ping.has ? "No download bytes measured." : "No HTTPS path to speed.cloudflare.com."),
+            PingMs = ping.avg,
+            PingMinMs = ping.min,
+            PingMaxMs = ping.max,
             JitterMs = ping.jitter,
-            PacketLoss = ping.loss,
-            SpeedMethod = "HTTPS download (Cloudflare)",
-            SpeedLimitation = "Public HTTPS cap.",
+            PacketLossPercent = ping.loss,
+            PacketLossAvailable = ping.loss.HasValue,
             DownloadMbps = dlA.Mbps,
             UploadMbps = ulA.Mbps,
-            ExpectedCapMbps = wifi.PhyMbps,
-            DownloadBytes = dlA.Bytes,
-            UploadBytes = ulA.Bytes,
-            ElapsedMs = sw.ElapsedMilliseconds,
-            TestServer = server.Name,
+            BytesUsed = dlA.Bytes + ulA.Bytes,
+            DurationSeconds = sw.ElapsedMilliseconds / 1000.0,
+            ServerName = server.Name,
             ServerLocation = server.Location,
-            ServerAddress = null,
             PublicIp = ip,
             WifiSsid = wifiText,
-            WifiRssi = wifi.Rssi,
-            WifiSignalPercent = wifi.SignalPercent,
+            WifiSignal = wifi.SignalPercent is { } signal ? $"{signal} %" : "Not available",
             AdapterName = adapter.Name,
             AdapterType = adapter.Type,
-            LinkSpeedMbps = wifi.PhyMbps ?? (double.TryParse(adapter.Speed, out var S) ? S : (double?)null),
-            DownloadErrorMessage = dlA.Error,
-            UploadErrorMessage = ulA.Error,
-            AutoSpeedMbps = hasSpeed ? show : null,
-            StatusMessage = hasSpeed
-                ? $"~{show.Value.ToString("0.0")} Mbps"
-                : ping.has
-                    ? "No link speed — HTTPS path blocked."
-                    : "Not connected to the test server.",
-            FailurePhase = hasSpeed ? null : "Download",
+            // SnapshotAdapter already formats the wired speed as "N Mbps".
+            LinkSpeed = wifi.PhyMbps is { } phy ? SpeedTestMath.FormatMbps(phy) : adapter.Speed,
+            Phase = hasSpeed ? "Complete" : "Download",
         };
     }
 
@@ -412,13 +390,13 @@ public sealed class SpeedTestService
         }
     }
 
-    private async Task<string?> TryPublicIpAsync(CancellationToken ct)
+    private async Task<string?> TryPublicIpAsync(Uri ipUrl, CancellationToken ct)
     {
         try
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
             linked.CancelAfter(TimeSpan.FromSeconds(3));
-            var text = await _http.GetStringAsync("https://1.1.1.1/cdn-cgi/trace", linked.Token).ConfigureAwait(false);
+            var text = await _http.GetStringAsync(ipUrl, linked.Token).ConfigureAwait(false);
             foreach (var line in text.Split('\n'))
             {
                 // The trace body holds key=value lines, and the address follows "ip=".

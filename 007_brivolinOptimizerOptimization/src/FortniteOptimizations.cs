@@ -14,6 +14,13 @@ public sealed class CleanRamOptimization : OptimizationBase
 {
     private readonly RamCacheService _ram;
 
+    public CleanRamOptimization(RamCacheService ram)
+        : base("mem-clean-ram-cache", "Clean RAM Cache", "Memory", "Refreshes available system memory without closing applications.", RiskLevel.Low,
+            profiles: new[] { OptimizationProfileKind.Safe, OptimizationProfileKind.Balanced, OptimizationProfileKind.Competitive })
+    {
+        _ram = ram;
+    }
+
     /// <summary>
     /// Reports as unsupported when the memory snapshot cannot be read, so Apply is not offered on
     /// an unknown state.
@@ -90,6 +97,12 @@ public sealed class DetectionOnlyOptimization : OptimizationBase
 {
     private readonly Func<CancellationToken, Task<OptimizationDetectionResult>> _detect;
 
+    public DetectionOnlyOptimization(string id, string name, string category, string description, Func<CancellationToken, Task<OptimizationDetectionResult>> detect, RiskLevel risk = RiskLevel.Info, params OptimizationProfileKind[] profiles)
+        : base(id, name, category, description, risk, profiles: profiles)
+    {
+        _detect = detect;
+    }
+
     public override Task<OptimizationDetectionResult> DetectAsync(CancellationToken cancellationToken) => _detect(cancellationToken);
     public override async Task<OptimizationResult> ApplyAsync(CancellationToken cancellationToken)
     {
@@ -123,6 +136,14 @@ public sealed class FolderCleanupOptimization : OptimizationBase
     private readonly BackupService _backups;
     private readonly Func<IEnumerable<string>> _folders;
     private readonly string _pattern;
+
+    public FolderCleanupOptimization(BackupService backups, string id, string name, string category, string description, Func<IEnumerable<string>> folders, string pattern, RiskLevel risk = RiskLevel.Low, params OptimizationProfileKind[] profiles)
+        : base(id, name, category, description, risk, profiles: profiles)
+    {
+        _backups = backups;
+        _folders = folders;
+        _pattern = pattern;
+    }
 
     public override Task<OptimizationDetectionResult> DetectAsync(CancellationToken cancellationToken)
     {
@@ -210,6 +231,13 @@ public sealed class FolderCleanupOptimization : OptimizationBase
 public sealed class FortniteIniOptimization : OptimizationBase
 {
     private readonly BackupService _backups;
+
+    public FortniteIniOptimization(BackupService backups)
+        : base("fn-fullscreen-mode", "Fortnite fullscreen mode", "Gaming", "Sets FullscreenMode=0 (exclusive fullscreen) in Fortnite's GameUserSettings.ini after a backup of the file.", RiskLevel.Low,
+            supportsRestore: true, premium: true, profiles: new[] { OptimizationProfileKind.Competitive })
+    {
+        _backups = backups;
+    }
 
     public override Task<OptimizationDetectionResult> DetectAsync(CancellationToken cancellationToken)
     {
@@ -350,6 +378,12 @@ public sealed class FortniteIniOptimization : OptimizationBase
 // -----------------------------------------------------------------------------
 public sealed class FortnitePresenceOptimization : OptimizationBase
 {
+    public FortnitePresenceOptimization()
+        : base("fn-presence", "Fortnite installation", "Gaming", "Detects the Epic Games Launcher and the Fortnite client. Changes nothing.", RiskLevel.Info,
+            profiles: new[] { OptimizationProfileKind.Safe, OptimizationProfileKind.Balanced, OptimizationProfileKind.Competitive })
+    {
+    }
+
     public override Task<OptimizationDetectionResult> DetectAsync(CancellationToken cancellationToken)
     {
         var install = FortniteDetector.Detect();

@@ -82,7 +82,7 @@ public sealed class PowerSettingOptimization : OptimizationBase
     private readonly int _desired;
 
     public PowerSettingOptimization(BackupService backups, PowerPlanService power, string id, string name, string category, string description, string subgroup, string setting, int desired, RiskLevel risk = RiskLevel.Moderate, bool premium = false, params OptimizationProfileKind[] profiles)
-        : base(id, name, category, description, risk, supportsRestore: true, premium: premium, profiles: profiles)
+        : base(id, name, category, description, risk, requiresAdmin: true, supportsRestore: true, premium: premium, profiles: profiles)
     {
         _backups = backups;
         _power = power;

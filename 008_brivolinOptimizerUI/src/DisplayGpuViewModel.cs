@@ -1214,3 +1214,17 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
             d.BeginInvoke(action, DispatcherPriority.Background);
     }
 }
+
+/// <summary>One NVIDIA setting with a pick per option the driver reports.</summary>
+public sealed class NvidiaSettingRow
+{
+    public NvidiaDrsSetting Setting { get; init; } = new();
+    public IReadOnlyList<NvidiaOptionPick> Picks { get; init; } = Array.Empty<NvidiaOptionPick>();
+}
+
+/// <summary>The command parameter of ApplyNvidiaPick: a setting and the option chosen for it.</summary>
+public sealed class NvidiaOptionPick
+{
+    public NvidiaDrsSetting Setting { get; init; } = new();
+    public NvidiaDrsOption Option { get; init; } = new();
+}

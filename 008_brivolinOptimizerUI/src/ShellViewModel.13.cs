@@ -9,9 +9,6 @@ namespace brivolin.Optimizer.UI;
 public sealed partial class ShellViewModel : ObservableObject
 {
     [ObservableProperty]
-    private string donationStatus = "Connecting to your local engine…";
-
-    [ObservableProperty]
     private bool donationBusy;
 
     [ObservableProperty]
@@ -19,16 +16,6 @@ public sealed partial class ShellViewModel : ObservableObject
 
     [ObservableProperty]
     private BitmapImage? wallpaperPreview;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(WallpaperCanRestore))]
-    private string wallpaperFileName = "No image uploaded";
-
-    [ObservableProperty]
-    private string wallpaperStatus = "Mount an image or video to recover battery.";
-
-    [ObservableProperty]
-    private string wallpaperFit = "fill";
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(WallpaperCanRestore))]
@@ -40,12 +27,6 @@ public sealed partial class ShellViewModel : ObservableObject
 
     [ObservableProperty]
     private bool wallpaperMultiMonitor = OperatingSystem.IsWindows();
-
-    [ObservableProperty]
-    private IReadOnlyList<WallpaperMonitorChoice> wallpaperMonitors = Array.Empty<WallpaperMonitorChoice>();
-
-    [ObservableProperty]
-    private bool wallpaperApplyAll = true;
 
     /// <summary>
     /// The connection error is only shown when offline and the sign-in shell is hidden;

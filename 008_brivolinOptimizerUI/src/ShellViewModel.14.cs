@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using brivolin.Optimizer.Admin;
 using brivolin.Optimizer.Application;
-using brivolin.Optimizer.Background;
 using brivolin.Optimizer.Core;
 using brivolin.Optimizer.Hardware;
 using brivolin.Optimizer.Network;
@@ -14,55 +12,72 @@ namespace brivolin.Optimizer.UI;
 public sealed partial class ShellViewModel : ObservableObject
 {
     [RelayCommand]
-    private void CancelAdminLogin() => ShowLoginAuxiliaryPanel = false;
+    private void CancelAdminLogin() => ShowAdminLogin = false;
 
     [RelayCommand]
     private async Task AdminLoginAsync()
     {
-        LoginError = string.Empty;
-        var hwid = SystemHardwareProbe.GetStableHardwareId();
-        // Each attempt sends a new 32-hex-character identifier (the GUID "N" format has no dashes)
-        // along with the stable hardware id.
-        var req = new AdminLoginRequest(LoginUsernameOrEmail, LoginPassword, Guid.NewGuid().ToString("N"), hwid);
-        var result = await AdminClient.LoginAsync(req);
-        if (!result.Success)
+        AdminStatus = string.Empty;
+        _tokens.SetPersist(AdminRememberSession);
+        AdminLoginBusy = true;
+        var result = await _auth.AdminLoginAsync(AdminUser, AdminPassword, CancellationToken.None);
+        AdminLoginBusy = false;
+        // The workspace opens only for a session whose role the server reports as admin.
+        if (!result.Succeeded || !_entitlements.IsAdmin(_tokens.Load()))
         {
             // When the server gives no error text, a generic sign-in failure message is shown.
-            LoginError = result.Error ?? "لا يمكن تسجيل الدخول.";
+            AdminStatus = string.IsNullOrWhiteSpace(result.Message) ? "لا يمكن تسجيل الدخول." : result.Message;
             return;
         }
 
         // Sign-in always lands on the dashboard and records an audit entry.
-        IsLoggedIn = true;
-        ActiveView = AdminSection.Dashboard;
-        OpenAuditTrail("تسجيل دخول أدمن");
+        AdminUnlocked = true;
+        AdminSection = SafetyCopy.AdminSectionOverview;
+        Audit("تسجيل دخول أدمن", AdminUser, "INFO");
+        await LoadAdminSectionDataAsync();
     }
 
     [RelayCommand]
     private async Task LoadAdminDashboardAsync()
     {
+        if (!AdminUnlocked) return;
+        var ct = CancellationToken.None;
         // تحميل الإعدادات متوازياً مع الباقي.
         var settingsTask = LoadAdminSettingsAsync();
 
-        // If the server returns null, an all-zero analytics record with empty breakdowns is used
+        // If the server returns null, an all-zero overview record is used
         // instead, so the dashboard bindings always have a value to show.
-        Analytics = await AdminClient.GetAnalyticsAsync() ?? new AdminAnalyticsDto(0, 0, 0, 0, 0, 0, 0, 0, 0, new Dictionary<string, int>(), new Dictionary<string, int>(), DateTimeOffset.UtcNow);
-        SafetyHub = await AdminClient.GetSafetyHubAsync() ?? new SafetyHubDto(0, 0);
-        AdminSettings = await AdminClient.GetSettingsAsync();
-        KillSwitches = await AdminClient.GetKillSwitchesAsync();
-        SafetyIncidents = await AdminClient.GetSafetyIncidentsAsync();
+        AdminMetrics = (await _billing.AdminOverviewAsync(ct)).Value ?? new AdminOverviewDto();
+        // The safety tiles read the nearest data the server has: the status checks, the feature
+        // flags as switches and the error-level log entries as incidents.
+        AdminHealth = (await _billing.AdminStatusAsync(ct)).Value?.Checks ?? [];
+        AdminFlags = (await _billing.AdminFlagsAsync(ct)).Value ?? [];
+        SafetyIncidents = (await _billing.AdminLogsAsync(null, "Error", "Newest", ct)).Value?.Items ?? [];
         RebuildMonitorFilter();
         await settingsTask;
     }
 
     [RelayCommand]
-    private Task OpenAdminSection(string? section) => OpenAdminSection(Enum.TryParse<AdminSection>(section, out var s) ? s : AdminSection.Dashboard);
+    private async Task OpenAdminSection(string? section)
+    {
+        // Unknown sections fall back to the overview. Leaving Settings with unsaved edits opens the
+        // guard, which remembers where to go.
+        var target = section is not null && (AdminNavItems.Contains(section) || SettingWorkspaceTabs.Contains(section) || section == "FreePool") ? section : SafetyCopy.AdminSectionOverview;
+        if (AdminSettingsDirty && target != AdminSection)
+        {
+            _pendingAdminSection = target;
+            AdminLeavePrompt = true;
+            return;
+        }
+        AdminSection = target;
+        await LoadAdminSectionDataAsync();
+    }
 
     [RelayCommand]
     private Task SearchAdminUsersAsync()
     {
         // A new search always restarts from the first page.
-        CurrentPage = 1;
+        AdminUserPage = 1;
         return RefreshAdminUsersAsync();
     }
 
@@ -73,28 +88,28 @@ public sealed partial class ShellViewModel : ObservableObject
     private void OpenAdminLog(AdminLogRow row) => OpenLogDetail(row);
 
     [RelayCommand]
-    private void CloseAdminDrawer() => ActiveDrawer = AdminDrawerType.None;
+    private void CloseAdminDrawer() => SetAdminDrawer("None");
 
     [RelayCommand]
-    private void ToggleCommandPalette() => CommandPaletteVisible = !CommandPaletteVisible;
+    private void ToggleCommandPalette() => CommandPaletteOpen = !CommandPaletteOpen;
 
     [RelayCommand]
-    private void CloseCommandPalette() => CommandPaletteVisible = false;
+    private void CloseCommandPalette() => CommandPaletteOpen = false;
     [RelayCommand]
     private async Task RunCommandHitAsync(AdminSearchHit? hit)
     {
-        CommandPaletteVisible = false;
+        CommandPaletteOpen = false;
         switch (hit?.Kind)
         {
-            // A user hit is acted on only when its target parses as an integer id. Hits of any
+            // A user hit is acted on only when its target parses as a Guid id. Hits of any
             // other kind are ignored after the palette closes.
-            case "user" when int.TryParse(hit.Target, out var id):
+            case "user" when Guid.TryParse(hit.Target, out var id):
                 await LoadAdminUserDetailAsync(id);
                 break;
             case "page":
                 // Unknown page targets fall back to the dashboard.
-                ActiveView = hit.Target switch { "Users" => AdminSection.Users, "CommercialInsights" => AdminSection.CommercialInsights, _ => AdminSection.Dashboard };
-                await RefreshAdminViewAsync();
+                AdminSection = hit.Target switch { "Users" => "Users", _ => SafetyCopy.AdminSectionOverview };
+                await LoadAdminSectionDataAsync();
                 break;
         }
     }
@@ -102,82 +117,82 @@ public sealed partial class ShellViewModel : ObservableObject
     [RelayCommand]
     private async Task QuickCreateOffer()
     {
-        CommandPaletteVisible = false;
-        ActiveView = AdminSection.Plans;
-        ActiveDrawer = AdminDrawerType.Promotion;
-        await RefreshAdminViewAsync();
+        CommandPaletteOpen = false;
+        AdminSection = "Plans";
+        SetAdminDrawer("offer");
+        await LoadAdminSectionDataAsync();
     }
 
     [RelayCommand]
     private async Task QuickCreatePlan()
     {
-        CommandPaletteVisible = false;
-        ActiveView = AdminSection.Plans;
-        ActiveDrawer = AdminDrawerType.Plan;
-        await RefreshAdminViewAsync();
+        CommandPaletteOpen = false;
+        AdminSection = "Plans";
+        SetAdminDrawer("plan");
+        await LoadAdminSectionDataAsync();
     }
 
     [RelayCommand]
     private async Task QuickCreateTweak()
     {
-        CommandPaletteVisible = false;
-        ActiveView = AdminSection.Tweaks;
-        ActiveDrawer = AdminDrawerType.Tweak;
-        await RefreshAdminViewAsync();
+        CommandPaletteOpen = false;
+        AdminSection = "Tweaks";
+        SetAdminDrawer("tweak");
+        await LoadAdminSectionDataAsync();
     }
 
     [RelayCommand]
     private async Task QuickCreateAnnouncement()
     {
-        CommandPaletteVisible = false;
-        await OpenAdminSection(AdminSection.Notices);
+        CommandPaletteOpen = false;
+        await OpenAdminSection("Announcements");
         NewAnnouncement();
     }
 
     [RelayCommand]
     private async Task QuickSearchUser()
     {
-        CommandPaletteVisible = false;
-        await OpenAdminSection(AdminSection.Users);
+        CommandPaletteOpen = false;
+        await OpenAdminSection("Users");
     }
 
     [RelayCommand]
     private async Task QuickViewLogs()
     {
-        CommandPaletteVisible = false;
-        await OpenAdminSection(AdminSection.Logs);
+        CommandPaletteOpen = false;
+        await OpenAdminSection("Logs");
     }
 
     [RelayCommand]
     private async Task QuickTestEmail()
     {
-        CommandPaletteVisible = false;
-        await OpenAdminSection(AdminSection.Settings);
+        CommandPaletteOpen = false;
+        await OpenAdminSection("Settings");
         // Templates are loaded first if none are present, so the preview has something to render.
-        if (AdminEmailTemplates.Count == 0) await LoadAdminSettingsAsync();
+        if (EmailTemplates.Count == 0) await LoadAdminSettingsAsync();
         await PreviewEmailTemplateAsync();
     }
 
     [RelayCommand]
     private async Task QuickMaintenance()
     {
-        CommandPaletteVisible = false;
-        await OpenAdminSection(AdminSection.Settings);
+        CommandPaletteOpen = false;
+        await OpenAdminSection("Settings");
         SelectSettingGroup("الصيانة");
     }
 
     [RelayCommand]
     private async Task QuickPremium()
     {
-        CommandPaletteVisible = false;
-        await OpenAdminSection(AdminSection.Plans);
+        CommandPaletteOpen = false;
+        await OpenAdminSection("Plans");
     }
 
     [RelayCommand]
     private async Task QuickFeatures()
     {
-        CommandPaletteVisible = false;
-        await OpenAdminSection(AdminSection.Tweaks);
+        CommandPaletteOpen = false;
+        await OpenAdminSection("Tweaks");
     }
     [RelayCommand]
     private Task SetAdminSettingsGroupAsync(string? group)
@@ -188,7 +203,7 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void MarkSettingsDirty() => HasUnsavedSettings = true;
+    private void MarkSettingsDirty() => AdminSettingsDirty = true;
 
     [RelayCommand]
     private async Task SaveAdminSettingsAsync()
@@ -198,33 +213,30 @@ public sealed partial class ShellViewModel : ObservableObject
         var dirty = (AdminSettings ?? []).Where(IsSettingDirty).ToArray();
         foreach (var setting in dirty)
         {
-            if (await AdminClient.SaveSettingAsync(setting.Key, setting.Value))
+            if ((await _billing.SaveAdminSettingAsync(setting.Key, setting.Value, null, CancellationToken.None)).Succeeded)
                 AdminSettings = UpdateSetting(AdminSettings, setting.Key, setting.Value);
         }
 
         RebuildSettingsCatalog();
         // AdminSettings is reassigned inside the loop, so the dirty check runs again against the
         // updated list rather than the snapshot.
-        HasUnsavedSettings = dirty.Length > 0 && AdminSettings.Count(IsSettingDirty) == 0;
-        if (ActiveView == AdminSection.Acquisition) RebuildAcquisitionDashboard();
-        if (ActiveView == AdminSection.Experiments) RebuildExperimentBoard();
+        AdminSettingsDirty = AdminSettings.Any(IsSettingDirty);
     }
     [RelayCommand]
     private async Task DiscardAdminSettingsAsync()
     {
         // Local flags are cleared before reloading, so the guard closes even if the reload fails.
-        HasUnsavedSettings = false;
-        ShowUnsavedChangesGuard = false;
-        PendingSettingsLeave = null;
+        AdminSettingsDirty = false;
+        AdminLeavePrompt = false;
+        _pendingAdminSection = "";
         await LoadAdminSettingsAsync();
-        if (ActiveView == AdminSection.Experiments) RebuildExperimentBoard();
     }
 
     [RelayCommand]
     private Task ContinueAdminEditing()
     {
-        ShowUnsavedChangesGuard = false;
-        PendingSettingsLeave = null;
+        AdminLeavePrompt = false;
+        _pendingAdminSection = "";
         return Task.CompletedTask;
     }
 
@@ -234,14 +246,15 @@ public sealed partial class ShellViewModel : ObservableObject
         // The save runs before the guard closes and navigation happens. Navigation still goes
         // ahead even if some settings failed to save.
         await SaveAdminSettingsAsync();
-        ShowUnsavedChangesGuard = false;
-        // A pending section takes precedence over a pending drawer, and only one of them is
-        // applied. Both are then cleared so a later guard starts fresh.
-        if (PendingActiveView is { } section) ActiveView = section;
-        else if (PendingAdminDrawer is { } drawer) ActiveDrawer = drawer;
-        PendingActiveView = null;
-        PendingAdminDrawer = null;
-        PendingSettingsLeave = null;
+        AdminLeavePrompt = false;
+        // The pending section is applied and then cleared so a later guard starts fresh.
+        var section = _pendingAdminSection;
+        _pendingAdminSection = "";
+        if (section.Length > 0)
+        {
+            AdminSection = section;
+            await LoadAdminSectionDataAsync();
+        }
     }
     [RelayCommand]
     private async Task ResetAdminSettingAsync(AdminSettingDto? setting)
@@ -249,26 +262,26 @@ public sealed partial class ShellViewModel : ObservableObject
         if (setting is null) return;
         // The fallback value is both saved and stored locally, but only when the server accepts
         // the save.
-        var fallback = AdminClient.GetSettingFallback(setting.Key);
-        if (await AdminClient.SaveSettingAsync(setting.Key, fallback))
+        var reset = await _billing.ResetAdminSettingAsync(setting.Key, CancellationToken.None);
+        if (reset.Succeeded && reset.Value?.Value is { } fallback)
         {
             AdminSettings = UpdateSetting(AdminSettings, setting.Key, fallback);
             RebuildSettingsCatalog();
         }
         // The unsaved flag is recomputed from all settings, so other pending edits keep it set.
-        HasUnsavedSettings = AdminSettings?.Any(IsSettingDirty) == true;
+        AdminSettingsDirty = AdminSettings?.Any(IsSettingDirty) == true;
     }
 
     [RelayCommand]
     private async Task SaveOneAdminSettingAsync(AdminSettingDto? setting)
     {
         if (setting is null) return;
-        if (await AdminClient.SaveSettingAsync(setting.Key, setting.Value))
+        if ((await _billing.SaveAdminSettingAsync(setting.Key, setting.Value, null, CancellationToken.None)).Succeeded)
         {
             AdminSettings = UpdateSetting(AdminSettings, setting.Key, setting.Value);
             RebuildSettingsCatalog();
         }
-        HasUnsavedSettings = AdminSettings?.Any(IsSettingDirty) == true;
+        AdminSettingsDirty = AdminSettings?.Any(IsSettingDirty) == true;
     }
 
     [RelayCommand]
@@ -278,7 +291,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var title = AdminContentTitle.Trim();
         var body = AdminContentBody.Trim();
 
-        if (ActiveView == AdminSection.Content)
+        if (AdminSection == "Content")
         {
             if (string.IsNullOrWhiteSpace(title))
                 AdminContentError = "اكتب عنوان الإعلان أولاً.";
@@ -291,7 +304,7 @@ public sealed partial class ShellViewModel : ObservableObject
         }
 
         // Both dates must parse, and an end date equal to the start date is accepted.
-        if (ActiveView == AdminSection.Offers && AdminContentError is null)
+        if (AdminSection == "Offers" && AdminContentError is null)
         {
             if (string.IsNullOrWhiteSpace(title))
                 AdminContentError = "اكتب عنوان العرض أولاً.";
@@ -308,41 +321,47 @@ public sealed partial class ShellViewModel : ObservableObject
         // checks left no error, and the first failing rule wins.
         if (AdminContentError is not null) return;
 
-        if (ActiveView == AdminSection.Content)
+        if (AdminSection == "Content")
         {
-            await AdminClient.SaveAnnouncementAsync(AdminContentId, title, body, AdminContentStatus, AdminContentStart, AdminContentEnd);
-            // The list returns to page 1 after saving, so a new or changed item is not hidden on a
-            // later page.
-            CurrentPage = 1;
+            var saved = await SaveAnnouncementItemAsync(AdminContentId, title, body, AdminContentStatus, AdminContentAudience, AdminContentStart, AdminContentEnd);
+            if (!saved.Succeeded)
+            {
+                AdminContentError = saved.Message;
+                return;
+            }
+            AdminContentId = saved.Value?.Id ?? AdminContentId;
             await RefreshContentAsync();
         }
-        else if (ActiveView == AdminSection.Offers)
+        else if (AdminSection == "Offers")
         {
             // The discount is entered as a percentage (an optional trailing '%' is dropped), and
             // the value sent is the remainder. For example, "25%" sends 75. A blank discount sends
             // 100, meaning full price. This Parse cannot throw here because the validation above
             // already rejected any non-numeric value.
-            await AdminClient.SavePromotionAsync(AdminContentId, title, AdminContentStatus, AdminContentStart, AdminContentEnd, AdminContentAudience,
-                string.IsNullOrWhiteSpace(AdminContentDiscountPreview) ? 100 : 100 - decimal.Parse(AdminContentDiscountPreview.TrimEnd('%')));
-            CurrentPage = 1;
-            await RefreshOffersAsync();
+            // The offer goes through the one offer save, which reloads the offers.
+            SelectedOffer.Title = title;
+            SelectedOffer.Status = AdminContentStatus;
+            SelectedOffer.StartAt = DateTimeOffset.Parse(AdminContentStart);
+            SelectedOffer.EndAt = DateTimeOffset.Parse(AdminContentEnd);
+            SelectedOffer.TargetAudience = AdminContentAudience;
+            SelectedOffer.Discount =
+                string.IsNullOrWhiteSpace(AdminContentDiscountPreview) ? 100 : 100 - decimal.Parse(AdminContentDiscountPreview.TrimEnd('%'));
+            await SaveOfferAsync();
         }
-        ActiveDrawer = AdminDrawerType.None;
-        // The drawer's dirty flag is cleared only after a successful save path. An early return on
-        // a validation error leaves it set.
-        _drawerDirty = false;
+        SetAdminDrawer("None");
     }
 
     [RelayCommand]
     private async Task SaveAdminFlagAsync(AdminFlagDto? flag)
     {
         if (flag is null) return;
-        await AdminClient.SaveFlagAsync(flag.Name, flag.IsActive);
-        await RefreshAdminViewAsync();
+        var saved = await _billing.SaveAdminFlagAsync(flag, CancellationToken.None);
+        if (!saved.Succeeded) Status = saved.Message;
+        await LoadAdminSectionDataAsync();
     }
 
     [RelayCommand]
-    private Task SaveAnnouncementAsync()
+    private async Task SaveAnnouncementAsync()
     {
         AdminContentError = null;
         var title = AdminContentTitle.Trim();
@@ -358,22 +377,22 @@ public sealed partial class ShellViewModel : ObservableObject
             AdminContentError = "تاريخ الانتهاء لا يمكن أن يسبق تاريخ النشر.";
         else
         {
-            var item = new AdminAnnouncementDto(AdminContentId, title, body, AdminContentStatus, AdminContentAudience, AdminContentStart, AdminContentEnd);
-            // This only updates the local list; it makes no server call.
-            AnnouncementItems = UpsertContentItem(AnnouncementItems, item);
-            CurrentPage = 1;
-            RebuildContentSummary();
-            ActiveDrawer = AdminDrawerType.None;
-            RebuildOverview();
+            var saved = await SaveAnnouncementItemAsync(AdminContentId, title, body, AdminContentStatus, AdminContentAudience, AdminContentStart, AdminContentEnd);
+            // The server's copy replaces or joins the local list.
+            if (!saved.Succeeded) AdminContentError = saved.Message;
+            else if (saved.Value is { } item)
+            {
+                AdminContentId = item.Id;
+                AdminAnnouncements = UpsertContentItem(AdminAnnouncements, item);
+                SetAdminDrawer("None");
+            }
         }
-
-        return Task.CompletedTask;
     }
 
     [RelayCommand]
     private void NewAnnouncement()
     {
-        AdminContentId = 0;
+        AdminContentId = null;
         AdminContentTitle = string.Empty;
         AdminContentBody = string.Empty;
         AdminContentStatus = "قيد المراجعة";
@@ -382,26 +401,29 @@ public sealed partial class ShellViewModel : ObservableObject
         // seven days later.
         AdminContentStart = DateTime.Today.ToString("yyyy-MM-dd");         AdminContentEnd = DateTime.Today.AddDays(7).ToString("yyyy-MM-dd");         AdminContentError = null;
 
-        ActiveDrawer = AdminDrawerType.None;
-        RebuildOverview();
+        SetAdminDrawer("None");
     }
     [RelayCommand]
-    private Task DeleteAnnouncementAsync()
+    private async Task DeleteAnnouncementAsync()
     {
-        // Assigning a new list, even when nothing was removed, replaces the property instance so
-        // its change is raised. An id of 0 means an unsaved item, so nothing is removed.
-        if (AdminContentId > 0)
-            AnnouncementItems = AnnouncementItems.Where(x => x.Id != AdminContentId).ToList();
-        else
-            AnnouncementItems = AnnouncementItems.ToList();
-        RebuildContentSummary();
+        // The item is removed locally once the server deleted it. No id means an unsaved item, so
+        // nothing is sent.
+        if (AdminContentId is { } id)
+        {
+            var deleted = await _billing.DeleteAnnouncementAsync(id, CancellationToken.None);
+            if (!deleted.Succeeded)
+            {
+                AdminContentError = deleted.Message;
+                return;
+            }
+            AdminAnnouncements = AdminAnnouncements.Where(x => x.Id != id).ToList();
+        }
 
-        ActiveDrawer = AdminDrawerType.None;
+        SetAdminDrawer("None");
+        AdminContentId = null;
         AdminContentTitle = string.Empty;
         AdminContentBody = string.Empty;
         AdminContentError = null;
-        RebuildOverview();
-        return Task.CompletedTask;
     }
 
     [RelayCommand]
@@ -423,97 +445,118 @@ public sealed partial class ShellViewModel : ObservableObject
 
         // A null id creates a new announcement, which is published immediately to the selected
         // audience.
-        await AdminClient.SaveAnnouncementAsync(null, title, body, "منشور", target);
+        var sent = await SaveAnnouncementItemAsync(null, title, body, "منشور", target, null, null);
+        if (!sent.Succeeded) AdminContentError = sent.Message;
         // Recipients and announcements are reloaded from the server after sending, so the message
         // center reflects what the server actually stored.
-        MessageRecipients = await AdminClient.GetUsersAsync();
-        AnnouncementItems = await AdminClient.GetAnnouncementsAsync();
-        RebuildMessageCenter();
-        RebuildOverview();
+        await RefreshAdminUsersAsync();
+        await RefreshContentAsync();
     }
 
     [RelayCommand]
-    private Task SaveCatalogTweakAsync()
+    private async Task SaveCatalogTweakAsync()
     {
         if (string.IsNullOrWhiteSpace(EditorTitle))
-            return Task.CompletedTask;
+            return;
 
         // A new tweak gets a generated key made of "tweak." plus the first 8 hex characters of a
         // GUID, for example "tweak.3f9a1c0b". An existing tweak keeps its key, so the upsert
         // replaces it rather than adding a duplicate.
-        var name = string.IsNullOrWhiteSpace(SelectedCatalogTweak?.Name) ? $"tweak.{Guid.NewGuid().ToString("N")[..8]}" : SelectedCatalogTweak!.Name;
-        var item = new AdminTweakDto(name, EditorTitle.Trim(), EditorDescription.Trim(), EditorCategory, "طبيعي", EditorIsActive);
-        CatalogTweaks = UpsertCatalogItem(CatalogTweaks, item);
+        // An existing tweak keeps its other fields.
+        var name = string.IsNullOrWhiteSpace(SelectedCatalogTweak?.OptimizerId) ? $"tweak.{Guid.NewGuid().ToString("N")[..8]}" : SelectedCatalogTweak!.OptimizerId;
+        var item = SelectedCatalogTweak ?? new AdminCatalogTweak { Risk = "طبيعي" };
+        item.OptimizerId = name;
+        item.Name = EditorTitle.Trim();
+        item.Description = EditorDescription.Trim();
+        item.Category = EditorCategory;
+        item.Enabled = EditorIsActive;
+        var saved = await _billing.SaveCatalogTweakAsync(item, CancellationToken.None);
+        if (!saved.Succeeded)
+        {
+            Status = saved.Message;
+            return;
+        }
+        item = saved.Value ?? item;
+        AdminCatalog = UpsertCatalogItem(AdminCatalog, item);
         SelectedCatalogTweak = item;
-        RebuildOverview();
-        return Task.CompletedTask;
     }
 
     [RelayCommand]
-    private Task SaveCategoryAsync()
+    private async Task SaveCategoryAsync()
     {
         if (string.IsNullOrWhiteSpace(EditorTitle))
-            return Task.CompletedTask;
+            return;
 
         // An existing category keeps its original key even if its title changes. A new category
         // uses the trimmed title as its key.
-        var name = string.IsNullOrWhiteSpace(SelectedCategory?.Name) ? EditorTitle.Trim() : SelectedCategory!.Name;
-        var item = new AdminCategoryDto(name, EditorTitle.Trim(), EditorGlyph.Trim(), EditorAccent.Trim(), EditorIsActive);
-        CatalogCategories = UpsertCatalogItem(CatalogCategories, item);
+        // A new category is created on the server.
+        var name = string.IsNullOrWhiteSpace(SelectedCategory?.Key) ? EditorTitle.Trim() : SelectedCategory!.Key;
+        var item = new AdminCategoryDto { Key = name, Name = EditorTitle.Trim(), Description = EditorDescription.Trim(), SortOrder = SelectedCategory?.SortOrder ?? 0 };
+        var saved = SelectedCategory is null
+            ? await _billing.CreateCategoryAsync(item.Key, item.Name, item.Description, CancellationToken.None)
+            : await _billing.SaveCategoryAsync(item, CancellationToken.None);
+        if (!saved.Succeeded)
+        {
+            Status = saved.Message;
+            return;
+        }
+        AdminCategories = UpsertCatalogItem(AdminCategories, saved.Value ?? item);
         // Selection moves to the first tweak in the saved category, or to null if that category
         // has none.
-        SelectedCatalogTweak = CatalogTweaks.FirstOrDefault(x => x.Category == name);
-        RebuildOverview();
-        return Task.CompletedTask;
+        SelectedCatalogTweak = AdminCatalog.FirstOrDefault(x => x.Category == name);
     }
 
     [RelayCommand]
-    private Task CreateCategoryAsync()
+    private async Task CreateCategoryAsync()
     {
         // If no title is given, a numbered default is built from the current count. For example,
         // with 3 categories the title becomes "فئة جديدة 4".
-        var title = string.IsNullOrWhiteSpace(EditorTitle) ? $"فئة جديدة {CatalogCategories.Count + 1}" : EditorTitle.Trim();
+        var title = string.IsNullOrWhiteSpace(EditorTitle) ? $"فئة جديدة {AdminCategories.Count + 1}" : EditorTitle.Trim();
         // The search box doubles as an explicit key. When it is blank, the title is used as the
         // key.
         var name = string.IsNullOrWhiteSpace(EditorSearch) ? title : EditorSearch.Trim();
-        // A blank glyph falls back to "◇" and a blank accent falls back to "#2563EB". New
-        // categories always start active.
-        var category = new AdminCategoryDto(name, title, string.IsNullOrWhiteSpace(EditorGlyph) ? "◇" : EditorGlyph.Trim(), string.IsNullOrWhiteSpace(EditorAccent) ? "#2563EB" : EditorAccent.Trim(), true);
-        CatalogCategories = UpsertCatalogItem(CatalogCategories, category);
+        var category = await _billing.CreateCategoryAsync(name, title, EditorDescription.Trim(), CancellationToken.None);
+        if (!category.Succeeded)
+        {
+            Status = category.Message;
+            return;
+        }
+        AdminCategories = UpsertCatalogItem(AdminCategories, category.Value ?? new AdminCategoryDto { Key = name, Name = title });
         SelectedCatalogTweak = null;
         EditorTitle = string.Empty;
         EditorDescription = string.Empty;
-        RebuildOverview();
-        return Task.CompletedTask;
     }
 
     [RelayCommand]
-    private Task ToggleFreePoolAsync(AdminFreePoolRow? row)
+    private async Task ToggleFreePoolAsync(AdminFreePoolRow? row)
     {
-        if (row is null) return Task.CompletedTask;
+        if (row is null) return;
 
-        // Records are immutable, so the matching row is replaced with a flipped copy. Assigning a
+        // The matching row is replaced with the server's flipped copy. Assigning a
         // new array notifies the bound views.
-        FreePoolItems = FreePoolItems.Select(item => item.Id == row.Id ? item with { IsActive = !item.IsActive } : item).ToArray();
-        RebuildPlansPricing();
-        return Task.CompletedTask;
+        var saved = await _billing.SaveFreePoolAsync(row.OptimizerId, !row.Eligible, CancellationToken.None);
+        if (!saved.Succeeded)
+        {
+            Status = saved.Message;
+            return;
+        }
+        AdminFreePool = AdminFreePool.Select(item => item.OptimizerId == row.OptimizerId ? saved.Value ?? new AdminFreePoolRow { OptimizerId = row.OptimizerId, Eligible = !row.Eligible } : item).ToArray();
     }
 
     [RelayCommand]
-    private Task RandomizeFreePoolAsync()
+    private async Task RandomizeFreePoolAsync()
     {
-        var random = Random.Shared;
-        // This shuffles by sorting on random keys. The pool's contents are unchanged and only
-        // their order differs.
-        FreePoolItems = FreePoolItems.OrderBy(_ => random.Next()).ToArray();
-        RebuildPlansPricing();
-        return Task.CompletedTask;
+        // The server draws a new random pool of the same size as the current free selection.
+        var drawn = await _billing.RandomizeFreePoolAsync(AdminFreePool.Count(x => x.Eligible), CancellationToken.None);
+        if (drawn.Succeeded && drawn.Value is not null) AdminFreePool = drawn.Value;
+        else Status = drawn.Message;
     }
 
     [RelayCommand]
-    private Task BulkCatalogAsync(string? mode)
+    private async Task BulkCatalogAsync(string? mode)
     {
-        if (ActiveView == AdminSection.Announcements)
+        var ct = CancellationToken.None;
+        if (AdminSection == "Announcements")
         {
             // A null mode falls back to the quick-message mode.
             MessageTargetMode = mode ?? "سريع";
@@ -532,30 +575,29 @@ public sealed partial class ShellViewModel : ObservableObject
                 "صيانة" => "صيانة",
                 _ => "رسالة"
             };
-            return Task.CompletedTask;
+            return;
         }
 
-        if (ActiveView == AdminSection.FreePool)
+        if (AdminSection == "FreePool")
         {
-            var items = FreePoolItems.ToList();
+            var items = AdminFreePool.ToList();
             if (mode == "تنشيط")
             {
-                for (var i = 0; i < items.Count; i++)
-                    items[i] = items[i] with { IsActive = true };
+                foreach (var item in items.Where(x => !x.Eligible))
+                    await _billing.SaveFreePoolAsync(item.OptimizerId, true, ct);
             }
             else if (mode == "إيقاف")
             {
-                for (var i = 0; i < items.Count; i++)
-                    items[i] = items[i] with { IsActive = false };
+                foreach (var item in items.Where(x => x.Eligible))
+                    await _billing.SaveFreePoolAsync(item.OptimizerId, false, ct);
             }
             else if (mode == "خلط")
             {
-                items = items.OrderBy(_ => Random.Shared.Next()).ToList();
+                await _billing.RandomizeFreePoolAsync(items.Count(x => x.Eligible), ct);
             }
 
-            FreePoolItems = items;
-            RebuildPlansPricing();
-            return Task.CompletedTask;
+            AdminFreePool = (await _billing.AdminFreePoolAsync(ct)).Value ?? AdminFreePool;
+            return;
         }
 
         EditorTitle = mode switch
@@ -575,35 +617,34 @@ public sealed partial class ShellViewModel : ObservableObject
             _ => EditorCategory
         };
 
+        ApiResult<object> done;
         if (mode == "تنشيط")
         {
-            // Each element is replaced in place with an activated copy. The list instance itself
-            // stays the same.
-            for (var i = 0; i < CatalogTweaks.Count; i++)
-                CatalogTweaks[i] = CatalogTweaks[i] with { IsActive = true };
+            // Every tweak of the catalog is enabled on the server in one bulk call.
+            done = await _billing.BulkCatalogAsync("enable", AdminCatalog.Select(x => x.OptimizerId), ct);
         }
         else if (mode == "إيقاف")
         {
-            for (var i = 0; i < CatalogTweaks.Count; i++)
-                CatalogTweaks[i] = CatalogTweaks[i] with { IsActive = false };
+            done = await _billing.BulkCatalogAsync("disable", AdminCatalog.Select(x => x.OptimizerId), ct);
         }
         else if (mode == "استيراد")
         {
-            CatalogTweaks = CatalogTweaks.ToList();
             // The bulk import adds one active tweak with a full-GUID key, built from the current
             // editor fields.
-            CatalogTweaks.Add(new AdminTweakDto($"bulk.{Guid.NewGuid():N}", EditorTitle, EditorDescription, EditorCategory, "نسخة5", true));
+            var imported = await _billing.SaveCatalogTweakAsync(new AdminCatalogTweak { OptimizerId = $"bulk.{Guid.NewGuid():N}", Name = EditorTitle, Description = EditorDescription, Category = EditorCategory, Risk = "نسخة5", Enabled = true }, ct);
+            done = imported.Succeeded ? ApiResult<object>.Ok(imported.Value) : ApiResult<object>.Fail(imported.Status, imported.Message);
         }
         else
         {
             // This branch handles "أفضل", "ترتيب" and any unrecognised mode. It sorts active
             // tweaks first, then by name.
-            CatalogTweaks = CatalogTweaks.OrderByDescending(x => x.IsActive).ThenBy(x => x.Name).ToList();
+            // That order is sent to the server.
+            var ordered = AdminCatalog.OrderByDescending(x => x.Enabled).ThenBy(x => x.Name).Select(x => x.OptimizerId).ToList();
+            done = await _billing.BulkCatalogAsync(mode == "أفضل" ? "best" : "order", ordered, ct);
         }
 
-        RebuildCatalogManager();
-        RebuildOverview();
-        return Task.CompletedTask;
+        if (!done.Succeeded) Status = done.Message;
+        AdminCatalog = (await _billing.AdminCatalogAsync(ct)).Value ?? AdminCatalog;
     }
     [RelayCommand]
     private async Task RestoreSnapshotAsync(ConfigSnapshotDto? snap)
@@ -611,12 +652,12 @@ public sealed partial class ShellViewModel : ObservableObject
         if (snap is null) return;
         // Settings and snapshots are reloaded and the audit entry is written only when the restore
         // succeeds.
-        if (await AdminClient.RestoreSettingsSnapshotAsync(snap.Id))
+        if ((await _billing.RestoreSnapshotAsync(snap.Id, CancellationToken.None)).Succeeded)
         {
-            AdminSettings = await AdminClient.GetSettingsAsync();
-            SettingsSnapshots = await AdminClient.GetSettingsSnapshotsAsync();
+            await LoadAdminSettingsAsync();
+            await LoadSnapshotsForSelectedKeyAsync();
             RebuildSettingsCatalog();
-            Audit("استرجاع نسخة", snap.SettingKey, "تنبيه");
+            Audit("استرجاع نسخة", snap.TargetId, "تنبيه");
         }
     }
 
@@ -629,5 +670,5 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void ToggleAdminHelp() => ShowAdminHelp = !ShowAdminHelp;
+    private void ToggleAdminHelp() => AdminHelpOpen = !AdminHelpOpen;
 }

@@ -12,6 +12,7 @@ public sealed partial class ShellViewModel : ObservableObject
     /// Runs one RAM cache cleanup. Returns at once while a run is in progress or the run flag is
     /// off; otherwise ends with the cooldown started whether cleaning succeeds or throws.
     /// </summary>
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
     async Task RunRamCleanAsync()
     {
         if (_ramBusy || !RamCanRun)
@@ -46,7 +47,7 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             // Cleaning runs off the UI thread; the Progress callbacks come back on the captured UI
             // context, so they may set bound properties directly.
-            var result = await Task.Run(() => _ram.CleanCache(progress));
+            var result = await Task.Run(() => _ram.Clean(CancellationToken.None, progress));
 
             ApplyRamUi(result);
 

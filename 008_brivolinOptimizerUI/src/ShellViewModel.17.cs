@@ -89,6 +89,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     if (History.Count > 0 && DateTimeOffset.UtcNow - _activityStamp < TimeSpan.FromSeconds(8)) return;
                     var hist = await Task.Run(() => _history.List(), cancellationToken);
                     History = hist;
+                    Backups = _backups.List();
                     if (!StillCurrent(epoch, cancellationToken)) return;
                     // The log text shows at most the 80 newest entries as listed by the history
                     // store.
@@ -115,7 +116,7 @@ public sealed partial class ShellViewModel : ObservableObject
                         var snap = needSnap ? _hardware.Snapshot() : null;
                         var live = needSnap ? _hardware.SampleLive() : null;
                         var procs = needProcs
-                            ? ProcessInspector.TopProcesses(90).Select(p => new ProcessInfo(p.PID, p.Name)).ToList()
+                            ? ProcessInspector.Snapshot().Take(90).Select(p => new ProcessInfo(p.Pid, p.Name)).ToList()
                             : null;
                         return (snap, live, procs);
                     }, cancellationToken);
@@ -220,7 +221,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 case "Admin":
                     // Admin data counts as fresh for 8 seconds.
                     if (_warmPages.Contains("Admin") && DateTimeOffset.UtcNow - _adminStamp < TimeSpan.FromSeconds(8)) break;
-                    await LoadAdminDashboardAsync();
+                    await LoadAdminSectionDataAsync();
                     if (!StillCurrent(epoch, cancellationToken)) return;
                     _adminStamp = DateTimeOffset.UtcNow;
                     _warmPages.Add("Admin");

@@ -194,9 +194,17 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string warnings = string.Empty;
 
+    /// <summary>
+    /// The profile starts at Balanced until the user picks another one.
+    /// </summary>
     [ObservableProperty]
     string selectedProfile = "Balanced";
 
+    /// <summary>
+    /// Every list starts as an empty collection instead of null, so views and code can enumerate
+    /// before the first refresh. Each refresh replaces the whole list, which raises one change
+    /// notification.
+    /// </summary>
     [ObservableProperty]
     IReadOnlyList<OptimizerRow> optimizers = Array.Empty<OptimizerRow>();
 
@@ -263,6 +271,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string adminLogQuery = string.Empty;
 
+    /// <summary>
+    /// The filter fields default to "All" and "Newest"; these strings are the values compared
+    /// against, so renaming them changes filter matching.
+    /// </summary>
     [ObservableProperty]
     string adminLogLevel = "All";
 
@@ -311,9 +323,17 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string mailPhase = string.Empty;
 
+    /// <summary>
+    /// Starts as an empty list, never null, so bindings and queries can enumerate it before the
+    /// first load.
+    /// </summary>
     [ObservableProperty]
     IReadOnlyList<AdminUserRow> adminUsers = Array.Empty<AdminUserRow>();
 
+    /// <summary>
+    /// Holds the rows actually shown after search, filter, sort and paging, while AdminUsers keeps
+    /// the full unfiltered list; change notification fires only when a new list is assigned.
+    /// </summary>
     [ObservableProperty]
     IReadOnlyList<AdminUserRow> adminUserView = Array.Empty<AdminUserRow>();
 
@@ -326,18 +346,23 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string adminUserSort = "Newest";
 
+    /// <summary>Текущая страница списка пользователей.</summary>
     [ObservableProperty]
     int adminUserPage = 1;
 
+    /// <summary>Текст пагинации «стр. {n} из {max}».</summary>
     [ObservableProperty]
     string adminUserPageLabel = "";
 
+    /// <summary>Срок granted-подписки в днях.</summary>
     [ObservableProperty]
     int adminGrantDays = 30;
 
+    /// <summary>Причина granted-подписки в открытом диалоге.</summary>
     [ObservableProperty]
     string adminGrantReason = "";
 
+    /// <summary>Роль в открытом диалоге правки.</summary>
     [ObservableProperty]
     string adminRoleInput = "User";
 
@@ -356,6 +381,7 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     IReadOnlyList<EmailTemplateDto> emailTemplates = Array.Empty<EmailTemplateDto>();
 
+    /// <summary>Заголовок открытого диалога.</summary>
     [ObservableProperty]
     string adminDrawerTitle = "Details";
 
@@ -392,6 +418,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     IReadOnlyList<AdminFlagDto> adminFlags = Array.Empty<AdminFlagDto>();
 
+    /// <summary>
+    /// Display lists are separate properties from AdminFlags and AdminContent, so replacing the
+    /// source list does not change what is shown until these are assigned.
+    /// </summary>
     [ObservableProperty]
     IReadOnlyList<AdminFlagDto> displayAdminFlags = Array.Empty<AdminFlagDto>();
 
@@ -585,6 +615,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string optimizerCategory = "Performance";
 
+    /// <summary>
+    /// Starts as an empty string rather than null, so the query has a value before the user types
+    /// anything.
+    /// </summary>
     [ObservableProperty]
     string tweakQuery = string.Empty;
 
@@ -684,6 +718,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string optimizerEmptyBody = "Try another category or clear the search.";
 
+    /// <summary>
+    /// Starts at the locked text to match isPremiumUser's default of false; both need updating
+    /// together.
+    /// </summary>
     [ObservableProperty]
     string premiumLabel = "FREE";
 
@@ -844,6 +882,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string newPassword = string.Empty;
 
+    /// <summary>
+    /// Starts at the idle phase, as does the payment state below, so a new instance shows no
+    /// checkout in progress.
+    /// </summary>
     [ObservableProperty]
     string paymentPhase = "Checkout";
 
@@ -907,6 +949,9 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     bool passwordEmpty = true;
 
+    /// <summary>
+    /// Kept apart from PasswordEmpty. Both start true, but this class does not keep them in sync.
+    /// </summary>
     [ObservableProperty]
     bool passwordWatermarkVisible = true;
 
@@ -921,6 +966,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string confirmPassword = string.Empty;
 
+    /// <summary>
+    /// Phase, error kind, verify state and logo mode are plain strings, so a misspelled value still
+    /// compiles and is pushed to views.
+    /// </summary>
     [ObservableProperty]
     string sessionPhase = string.Empty;
 
@@ -972,6 +1021,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string authRetryLabel = "Retry";
 
+    /// <summary>
+    /// Starts empty. Its visibility is a separate flag below, and nothing here ties the two
+    /// together.
+    /// </summary>
     [ObservableProperty]
     string technicalDetails = string.Empty;
 
@@ -987,6 +1040,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string accountStatusText = "ACTIVE";
 
+    /// <summary>
+    /// The view only updates when a new list is assigned, because changes to an existing list's
+    /// items raise no notification.
+    /// </summary>
     [ObservableProperty]
     IReadOnlyList<AccountSessionDto> accountSessions = Array.Empty<AccountSessionDto>();
 
@@ -1317,6 +1374,8 @@ public sealed partial class ShellViewModel : ObservableObject
 
     /// <summary>
     /// Preset amounts in the account currency. DonationAmount defaults to 5, one of these presets.
+    /// Holds the preset amounts as plain decimals, and DonationPresetPicks holds them as pick rows.
+    /// The two are separate properties, so setting one never updates the other.
     /// </summary>
     [ObservableProperty]
     IReadOnlyList<decimal> donationPresets = new[] { 1m, 2m, 5m, 10m, 20m };

@@ -361,22 +361,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Refresh the current offer here too, so a returning user opens the
         // app already synced to the latest plan.
         await LoadCurrentOfferAsync();
-        var sub = await _billing.MySubscriptionAsync(CancellationToken.None);
-        if (sub.Succeeded && sub.Value is not null)
-        {
-            MySubscription = sub.Value;
-            var tokens = _tokens.Load();
-            if (tokens is not null)
-            {
-                tokens.IsPro = sub.Value.IsPro;
-
-                // Keep the cached session in sync with what the backend knows.
-                if (sub.Value.IsPro && tokens.Role == "User")
-                    tokens.Role = "Pro";
-
-                _tokens.Save(tokens);
-            }
-        }
+        await SyncEntitlementAsync();
         await RefreshCatalogAsync();
     }
 

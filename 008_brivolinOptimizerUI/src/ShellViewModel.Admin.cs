@@ -1,3 +1,4 @@
+using System.Windows.Threading;
 using brivolin.Optimizer.Application;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -13,23 +14,38 @@ public sealed partial class ShellViewModel
     [NotifyPropertyChangedFor(nameof(CheckoutButtonLabel))]
     private bool _checkoutBusy;
 
-    [ObservableProperty]
-    private string _adminSection = SafetyCopy.AdminSectionOverview;
-
-    [ObservableProperty] private AdminOverviewDto _adminMetrics;
-    /// <summary>
-    /// Starts as an empty list rather than null, so bindings and filters can enumerate it before
-    /// any logs load.
-    /// </summary>
-    [ObservableProperty] private IReadOnlyList<AdminLogRow> _adminLogs = [];
     [ObservableProperty] private AdminLogRow? _selectedAdminLog;
-    [ObservableProperty] private string _adminLogQuery = string.Empty;
-    /// <summary>
-    /// The filter fields default to "All" and "Newest"; these strings are the values compared
-    /// against, so renaming them changes filter matching.
-    /// </summary>
-    [ObservableProperty] private string _adminLogLevel = "All";
-    [ObservableProperty] private string _adminLogSort = "Newest";
-    [ObservableProperty] private string _adminLogCategory = "All";
-    [ObservableProperty] private string _adminLogActor = "All";
+
+    /// <summary>Polls the logs every 8 seconds while the Logs section is open.</summary>
+    readonly DispatcherTimer _logTimer;
+    readonly DispatcherTimer _adminSearchDebounce;
+    readonly DispatcherTimer _commandSearchDebounce;
+    DateTimeOffset _adminStamp;
+
+    /// <summary>Error-level log entries, shown as the dashboard's incident tile.</summary>
+    [ObservableProperty] private IReadOnlyList<AdminLogRow> _safetyIncidents = [];
+    /// <summary>AdminSettings filtered by AdminSettingsGroup ("ALL" shows every group).</summary>
+    [ObservableProperty] private IReadOnlyList<AdminSettingDto> _displayAdminSettings = [];
+    [ObservableProperty] private string _selectedSnapshotKey = string.Empty;
+
+    // The announcement, offer and notice editor. Dates are yyyy-MM-dd text; a null id is a new item.
+    [ObservableProperty] private Guid? _adminContentId;
+    [ObservableProperty] private string _adminContentTitle = string.Empty;
+    [ObservableProperty] private string _adminContentBody = string.Empty;
+    [ObservableProperty] private string _adminContentStatus = string.Empty;
+    [ObservableProperty] private string _adminContentAudience = string.Empty;
+    [ObservableProperty] private string _adminContentStart = string.Empty;
+    [ObservableProperty] private string _adminContentEnd = string.Empty;
+    [ObservableProperty] private string _adminContentDiscountPreview = string.Empty;
+    [ObservableProperty] private string? _adminContentError;
+    [ObservableProperty] private string _messageTargetMode = string.Empty;
+    public IReadOnlyCollection<string> MessageAudiences { get; } = new[] { "كل المشتركين", "Everyone" };
+
+    // The catalog and category editor.
+    [ObservableProperty] private string _editorTitle = string.Empty;
+    [ObservableProperty] private string _editorDescription = string.Empty;
+    [ObservableProperty] private string _editorCategory = string.Empty;
+    [ObservableProperty] private string _editorGlyph = string.Empty;
+    [ObservableProperty] private string _editorSearch = string.Empty;
+    [ObservableProperty] private bool _editorIsActive = true;
 }

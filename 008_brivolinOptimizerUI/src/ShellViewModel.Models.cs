@@ -128,6 +128,13 @@ public sealed class ActivityItem(string glyph, string title, string when, string
     public string Kind { get; } = kind;
 }
 
+/// <summary>One stage of the apply overlay: its name and "Pending", "Running" or "Done".</summary>
+public sealed class ApplyStageItem(string name, string state)
+{
+    public string Name { get; } = name;
+    public string State { get; } = state;
+}
+
 public sealed class HealthItem(string name, string state, string page)
 {
     public string Name { get; } = name;

@@ -1,5 +1,16 @@
 namespace brivolin.Optimizer.Windows;
 
+/// <summary>
+/// How far a setting can be managed on this PC. Supported means it was read and can be applied.
+/// </summary>
+public enum SettingCapability
+{
+    Unavailable,
+    Unsupported,
+    ReadOnly,
+    Supported
+}
+
 public sealed class DisplayModeInfo
 {
     /// <summary>

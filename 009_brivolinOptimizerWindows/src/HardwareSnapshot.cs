@@ -67,3 +67,63 @@ public sealed class LiveTelemetry
     public string NetworkStatus { get; init; } = "Unavailable";
     public string ConnectionLine { get; init; } = "Unavailable";
 }
+
+/// <summary>
+/// Reads the static hardware description from WMI. Nothing is cached; each call queries again.
+/// </summary>
+public static class HardwareDetector
+{
+    public static Task<HardwareSnapshot> DetectAsync(CancellationToken cancellationToken = default)
+        => Task.Run(Detect, cancellationToken);
+
+    public static HardwareSnapshot Detect()
+    {
+        var gpus = Query("Win32_VideoController", "Name", "DriverVersion", "CurrentHorizontalResolution", "CurrentVerticalResolution", "CurrentRefreshRate");
+        var board = Query("Win32_BaseBoard", "Manufacturer", "Product").FirstOrDefault();
+        var os = Query("Win32_OperatingSystem", "Caption", "BuildNumber").FirstOrDefault();
+        var ramBytes = Query("Win32_ComputerSystem", "TotalPhysicalMemory").Select(r => ToLong(r["TotalPhysicalMemory"])).FirstOrDefault();
+        var disks = Query("Win32_DiskDrive", "Model", "Size").Select(d => $"{Text(d["Model"])} ({FormatBytes(ToLong(d["Size"]))})").ToList();
+        var displays = gpus.Where(g => ToLong(g["CurrentHorizontalResolution"]) > 0)
+            .Select(g => $"{g["CurrentHorizontalResolution"]} × {g["CurrentVerticalResolution"]} @ {g["CurrentRefreshRate"]} Hz").ToList();
+        return new HardwareSnapshot
+        {
+            Cpu = Or(Query("Win32_Processor", "Name").Select(p => Text(p["Name"])).FirstOrDefault()),
+            Gpu = Or(string.Join(", ", gpus.Select(g => Text(g["Name"])).Where(n => n.Length > 0))),
+            GpuDriver = Or(gpus.Select(g => Text(g["DriverVersion"])).FirstOrDefault()),
+            Motherboard = board is null ? "Unknown" : Or($"{Text(board["Manufacturer"])} {Text(board["Product"])}".Trim()),
+            Ram = ramBytes > 0 ? FormatBytes(ramBytes) : "Unknown",
+            RamBytes = ramBytes,
+            Storage = Or(string.Join(", ", disks)),
+            Displays = Or(string.Join(", ", displays)),
+            Windows = os is null ? "Unknown" : Or($"{Text(os["Caption"])} (build {Text(os["BuildNumber"])})")
+        };
+    }
+
+    /// <summary>Binary units up to GB, e.g. 17 072 495 616 bytes gives "15.9 GB".</summary>
+    public static string FormatBytes(long bytes)
+    {
+        string[] units = ["B", "KB", "MB", "GB"];
+        double value = bytes;
+        var unit = 0;
+        while (Math.Abs(value) >= 1024 && unit < units.Length - 1) { value /= 1024; unit++; }
+        return unit == 0 ? $"{bytes} B" : $"{value:0.0} {units[unit]}";
+    }
+
+    private static List<Dictionary<string, object?>> Query(string cls, params string[] props)
+    {
+        var rows = new List<Dictionary<string, object?>>();
+        try
+        {
+            using var s = new ManagementObjectSearcher($"SELECT {string.Join(", ", props)} FROM {cls}");
+            s.Options.Timeout = TimeSpan.FromSeconds(1);
+            foreach (ManagementObject o in s.Get())
+                using (o) rows.Add(props.ToDictionary(p => p, p => (object?)o[p]));
+        }
+        catch { }
+        return rows;
+    }
+
+    private static string Text(object? value) => value?.ToString()?.Trim() ?? "";
+    private static long ToLong(object? value) { try { return value is null ? 0 : Convert.ToInt64(value); } catch { return 0; } }
+    private static string Or(string? text) => string.IsNullOrWhiteSpace(text) ? "Unknown" : text;
+}

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
@@ -261,13 +262,13 @@ public sealed class LiveTelemetrySampler
             if (parts.Length < 4) return null;
             var s = new NvidiaSample();
             // Each field parses on its own, so a "[N/A]" value leaves just that field null.
-            if (double.TryParse(parts[0], out var u)) s.Util = u;
-            if (double.TryParse(parts[1], out var t)) s.Temp = t;
-            if (double.TryParse(parts[2], out var mu)) s.MemUsedMb = mu;
-            if (double.TryParse(parts[3], out var tm)) s.MemTotalMb = tm;
+            if (double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var u)) s.Util = u;
+            if (double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var t)) s.Temp = t;
+            if (double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var mu)) s.MemUsedMb = mu;
+            if (double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var tm)) s.MemTotalMb = tm;
             // The graphics clock is optional. Four fields are enough for usage, temperature and
             // memory.
-            if (parts.Length > 4 && double.TryParse(parts[4], out var clk)) s.Clock = clk;
+            if (parts.Length > 4 && double.TryParse(parts[4], NumberStyles.Float, CultureInfo.InvariantCulture, out var clk)) s.Clock = clk;
             return s;
         }
         catch

@@ -56,6 +56,12 @@ internal static class Nv
     private delegate int NvDrsGetSet(IntPtr session, IntPtr profile, ref NvDrsSetting setting);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate int NvDrsGet(IntPtr session, IntPtr profile, uint settingId, ref NvDrsSetting setting);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate int NvStatusThermal(IntPtr gpu, uint sensorIndex, IntPtr data);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int NvDrsFindApp(IntPtr session, IntPtr appName, out IntPtr profile, IntPtr application);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -65,16 +71,16 @@ internal static class Nv
     private delegate int NvEnumDisplay(int thisEnum, out IntPtr display);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate int NvGetDvc(IntPtr display, ref NvDvcInfo info);
+    private delegate int NvGetDvc(IntPtr display, uint outputId, ref NvDvcInfo info);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate int NvSetDvc(IntPtr display, int level);
+    private delegate int NvSetDvc(IntPtr display, uint outputId, int level);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate int NvGetDvcEx(IntPtr display, ref NvDvcInfoEx info);
+    private delegate int NvGetDvcEx(IntPtr display, uint outputId, ref NvDvcInfoEx info);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate int NvSetDvcEx(IntPtr display, ref NvDvcInfoEx info);
+    private delegate int NvSetDvcEx(IntPtr display, uint outputId, ref NvDvcInfoEx info);
 
     // --- Public API ---
 
@@ -204,7 +210,7 @@ internal static class Nv
         try
         {
             Marshal.StructureToPtr(info, infoPtr, false);
-            var r = Call<NvStatusStruct>(0xE3640A56).Invoke(gpu, infoPtr);
+            var r = Call<NvStatusThermal>(0xE3640A56).Invoke(gpu, 0, infoPtr);
             if (r != 0) return r;
             info = Marshal.PtrToStructure<NvThermal>(infoPtr);
             celsius = info.current0;
@@ -252,7 +258,7 @@ internal static class Nv
     public static int DrsBase(IntPtr session, out IntPtr profile) =>
         Call<NvDrsProfile>(0xDA8466A0).Invoke(session, out profile);
     public static int DrsGet(IntPtr session, IntPtr profile, ref NvDrsSetting setting) =>
-        Call<NvDrsGetSet>(0x73BF8338).Invoke(session, profile, ref setting);
+        Call<NvDrsGet>(0x73BF8338).Invoke(session, profile, setting.settingId, ref setting);
     public static int DrsSet(IntPtr session, IntPtr profile, ref NvDrsSetting setting) =>
         Call<NvDrsGetSet>(0x577DD202).Invoke(session, profile, ref setting);
     public static int DrsRestoreProfile(IntPtr session, IntPtr profile) =>
@@ -263,14 +269,19 @@ internal static class Nv
         // The name is padded with nulls to 2048 UTF-16 characters so the native side sees a
         // fixed-size buffer.
         var name = Marshal.StringToHGlobalUni(exe.PadRight(2048, '\0'));
+        // The driver fills a versioned NVDRS_APPLICATION (revision 1: 12 296 bytes).
+        const int appSize = 12296;
+        var app = Marshal.AllocHGlobal(appSize);
         try
         {
+            Marshal.Copy(new byte[appSize], 0, app, appSize);
+            Marshal.WriteInt32(app, (int)Ver(appSize, 1));
             // A missing export or marshalling error ends in the catch, which sets profile to zero
             // and returns -1.
-            return Call<NvDrsFindApp>(0xEEE566B2).Invoke(session, name, out profile, IntPtr.Zero);
+            return Call<NvDrsFindApp>(0xEEE566B2).Invoke(session, name, out profile, app);
         }
         catch { profile = IntPtr.Zero; return -1; }
-        finally { Marshal.FreeHGlobal(name); }
+        finally { Marshal.FreeHGlobal(name); Marshal.FreeHGlobal(app); }
     }
 
     public static int EnumDisplay(int index, out IntPtr display)
@@ -283,25 +294,25 @@ internal static class Nv
 
     public static int GetDvc(IntPtr display, ref NvDvcInfo info)
     {
-        try { return Call<NvGetDvc>(0x4085DE45).Invoke(display, ref info); }
+        try { return Call<NvGetDvc>(0x4085DE45).Invoke(display, 0, ref info); }
         catch { return -1; }
     }
 
     public static int SetDvc(IntPtr display, int level)
     {
-        try { return Call<NvSetDvc>(0x172409B4).Invoke(display, level); }
+        try { return Call<NvSetDvc>(0x172409B4).Invoke(display, 0, level); }
         catch { return -1; }
     }
 
     public static int GetDvcEx(IntPtr display, ref NvDvcInfoEx info)
     {
-        try { return Call<NvGetDvcEx>(0x0E45002D).Invoke(display, ref info); }
+        try { return Call<NvGetDvcEx>(0x0E45002D).Invoke(display, 0, ref info); }
         catch { return -1; }
     }
 
     public static int SetDvcEx(IntPtr display, ref NvDvcInfoEx info)
     {
-        try { return Call<NvSetDvcEx>(0x4A82C2B1).Invoke(display, ref info); }
+        try { return Call<NvSetDvcEx>(0x4A82C2B1).Invoke(display, 0, ref info); }
         catch { return -1; }
     }
 

@@ -27,7 +27,7 @@ public sealed class NvidiaDrsSetting
     public string Profile { get; init; } = "Global";
     public IReadOnlyList<NvidiaDrsOption> Options { get; init; } = Array.Empty<NvidiaDrsOption>();
     /// <summary>True when the setting is applyable and offers at least one option.</summary>
-    public bool CanApply => Capability == SettingCapability.Applyable && Options.Count > 0;
+    public bool CanApply => Capability == SettingCapability.Supported && Options.Count > 0;
 }
 
 /// <summary>

@@ -5,6 +5,9 @@ namespace brivolin.Optimizer.Windows;
 /// </summary>
 public sealed class ProcessInfo
 {
+    public ProcessInfo() { }
+    public ProcessInfo(int pid, string name) { Pid = pid; Name = name; }
+
     public int Pid { get; init; }
     public string Name { get; init; } = string.Empty;
     public string Path { get; init; } = string.Empty;
@@ -19,4 +22,12 @@ public sealed class ProcessInfo
     public long WorkingSet { get; init; }
     public ProcessClassification Classification { get; init; }
     public string Status { get; init; } = string.Empty;
+}
+
+/// <summary>Where a process comes from; Unknown when its path could not be read.</summary>
+public enum ProcessClassification
+{
+    Unknown,
+    System,
+    Application
 }

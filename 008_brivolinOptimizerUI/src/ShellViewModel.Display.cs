@@ -1,0 +1,6 @@
+namespace brivolin.Optimizer.UI;
+
+public sealed partial class ShellViewModel
+{
+    public DisplayGpuViewModel DisplayGpu { get; }
+}
