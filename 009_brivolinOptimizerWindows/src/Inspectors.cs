@@ -22,6 +22,9 @@ public sealed class StartupEntry
     public string Publisher { get; init; } = "";
     /// <summary>False when Task Manager's StartupApproved data marks the entry disabled.</summary>
     public bool Enabled { get; init; } = true;
+    internal RegistryHive ApprovedHive { get; init; }
+    internal string ApprovedKey { get; init; } = "";
+    internal string ApprovedName { get; init; } = "";
 }
 
 /// <summary>
@@ -99,6 +102,20 @@ public static class StartupInspector
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string ApprovedKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
 
+    /// <summary>
+    /// Enables or disables an entry the way Task Manager does, through its StartupApproved value
+    /// (02 = enabled, 03 + FILETIME = disabled); the Run value or shortcut itself is kept.
+    /// </summary>
+    public static void SetEnabled(StartupEntry entry, bool enabled)
+    {
+        var data = new byte[12];
+        data[0] = enabled ? (byte)2 : (byte)3;
+        if (!enabled) BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(data, 4);
+        using var root = RegistryKey.OpenBaseKey(entry.ApprovedHive, RegistryView.Registry64);
+        using var key = root.CreateSubKey(entry.ApprovedKey, true);
+        key.SetValue(entry.ApprovedName, data, RegistryValueKind.Binary);
+    }
+
     public static IReadOnlyList<StartupEntry> Snapshot()
     {
         var list = new List<StartupEntry>();
@@ -120,7 +137,7 @@ public static class StartupInspector
             foreach (var name in key.GetValueNames())
             {
                 var command = key.GetValue(name)?.ToString() ?? "";
-                list.Add(new StartupEntry { Name = name, Command = command, Location = $@"{label}\{RunKey}", Publisher = Publisher(command), Enabled = IsEnabled(hive, approved, name) });
+                list.Add(new StartupEntry { Name = name, Command = command, Location = $@"{label}\{RunKey}", Publisher = Publisher(command), Enabled = IsEnabled(hive, approved, name), ApprovedHive = hive, ApprovedKey = ApprovedKey + approved, ApprovedName = name });
             }
         }
         catch { }
@@ -134,7 +151,7 @@ public static class StartupInspector
             foreach (var file in Directory.GetFiles(folder).Where(f => !f.EndsWith("desktop.ini", StringComparison.OrdinalIgnoreCase)))
             {
                 var name = Path.GetFileName(file);
-                list.Add(new StartupEntry { Name = Path.GetFileNameWithoutExtension(file), Command = file, Location = folder, Publisher = Publisher(file), Enabled = IsEnabled(hive, "StartupFolder", name) });
+                list.Add(new StartupEntry { Name = Path.GetFileNameWithoutExtension(file), Command = file, Location = folder, Publisher = Publisher(file), Enabled = IsEnabled(hive, "StartupFolder", name), ApprovedHive = hive, ApprovedKey = ApprovedKey + "StartupFolder", ApprovedName = name });
             }
         }
         catch { }

@@ -12,6 +12,7 @@ public sealed class RainbowSixInstall
     public string? InstallPath { get; init; }
     public string? ExecutablePath { get; init; }
     public string? SettingsPath { get; init; }
+    public bool Found => GameFound || SettingsPath is not null;
 }
 
 /// <summary>One setting with its current and recommended value.</summary>

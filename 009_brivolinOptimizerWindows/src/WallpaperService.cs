@@ -46,7 +46,13 @@ public sealed class WallpaperService
     /// Applies the image with a fit mode (Center, Tile, Stretch, Fit, Fill or Span; any case) to
     /// the given monitors, or to all when monitorIds is null or empty.
     /// </summary>
-    public DisplayApplyResult Apply(string sourcePath, string fit, IEnumerable<string>? monitorIds)
+    public Task<DisplayApplyResult> ApplyAsync(string sourcePath, string fit, IEnumerable<string>? monitorIds, CancellationToken ct)
+        => Task.Run(() => Apply(sourcePath, fit, monitorIds), ct);
+
+    /// <summary>Puts back the wallpaper and fit that the last Apply replaced.</summary>
+    public Task<DisplayApplyResult> RestorePreviousAsync(CancellationToken ct) => Task.Run(RestorePrevious, ct);
+
+    private static DisplayApplyResult Apply(string sourcePath, string fit, IEnumerable<string>? monitorIds)
     {
         try
         {
@@ -72,8 +78,7 @@ public sealed class WallpaperService
         catch (Exception ex) { return Result(false, "", "", "The wallpaper could not be set: " + ex.Message); }
     }
 
-    /// <summary>Puts back the wallpaper and fit that the last Apply replaced.</summary>
-    public DisplayApplyResult RestorePrevious()
+    private DisplayApplyResult RestorePrevious()
     {
         try
         {
