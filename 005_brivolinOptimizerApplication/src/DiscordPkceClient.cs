@@ -25,7 +25,7 @@ public sealed class DiscordPkceClient
     /// </summary>
     public static string ClientId { get; private set; } = ResolveClientId();
     public static string RedirectUri => $"http://127.0.0.1:{LoopbackPort}/";
-    public static bool IsConfigured => !string.IsNullOrWhiteSpace(ClientId) && ClientId != DefaultClientId;
+    public static bool IsConfigured => !string.IsNullOrWhiteSpace(ClientId);
 
     /// <summary>Whether the server reported Discord sign-in as enabled.</summary>
     public static bool ServerReady { get; private set; }

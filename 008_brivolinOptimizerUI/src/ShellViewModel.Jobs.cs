@@ -57,9 +57,6 @@ public sealed partial class ShellViewModel
     }
 
     [RelayCommand]
-    void TogglePassword() => ShowPassword = !ShowPassword;
-
-    [RelayCommand]
     void CancelAuth() => _authCts?.Cancel();
 
     [RelayCommand]
@@ -519,19 +516,13 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
-    /// Diagnostic ICMP series to the API server's host; it measures reachability, not a game
-    /// server.
+    /// Diagnostic ICMP series to 1.1.1.1 (BRIVOLIN_PING_HOST points it at another host, such as this
+    /// machine for a local run); it measures reachability, not a game server.
     /// </summary>
     [RelayCommand]
     async Task RunPingAsync(CancellationToken cancellationToken)
     {
-        var host = Uri.TryCreate(_api.BaseUrl, UriKind.Absolute, out var uri) ? uri.Host : string.Empty;
-        if (host.Length == 0 || host.EndsWith(".invalid", StringComparison.OrdinalIgnoreCase))
-        {
-            PingText = PacketLossText = NetworkStability = "Unavailable";
-            return;
-        }
-
+        var host = Environment.GetEnvironmentVariable("BRIVOLIN_PING_HOST") is { Length: > 0 } configured ? configured : "1.1.1.1";
         var samples = await _network.PingAsync(host, 8, cancellationToken);
         var replies = samples.Where(s => s.Success).Select(s => (double)s.Roundtrip).ToList();
         var loss = samples.Count == 0 ? 100.0 : 100.0 * (samples.Count - replies.Count) / samples.Count;

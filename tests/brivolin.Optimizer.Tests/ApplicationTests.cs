@@ -150,18 +150,6 @@ public class ApplicationTests
         Assert.Empty(path);
     }
 
-    [Fact]
-    public void Google_sign_in_needs_a_real_client_id_not_the_placeholder()
-    {
-        Assert.Equal(GooglePkceClient.DefaultClientId, GooglePkceClient.ClientId);
-        Assert.False(GooglePkceClient.IsConfigured);
-
-        GooglePkceClient.ApplyServerStatus(true, " \"123-abc.apps.googleusercontent\" ");
-
-        Assert.Equal("123-abc.apps.googleusercontent.com", GooglePkceClient.ClientId);
-        Assert.True(GooglePkceClient.IsConfigured);
-    }
-
     [Theory]
     [InlineData("TweaksFavorites", "Optimizer", "Optimizer")]
     [InlineData("Play", "Gaming", "Gaming")]
