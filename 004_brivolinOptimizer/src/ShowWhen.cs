@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Windows;
 using System.Windows.Data;
 using brivolin.Optimizer.Application;
@@ -7,8 +8,8 @@ using brivolin.Optimizer.Application;
 namespace brivolin.Optimizer;
 
 /// <summary>
-/// Visible when the bound flag is true ("!" as parameter: false) or, with a page key as parameter,
-/// when the bound page or admin section is that key or renders it (PageCatalog.Canonical aliases).
+/// Visible when the bound flag is true ("!" as parameter: false) or, with page keys as parameter
+/// ("A,B"), when the bound page or admin section is one of them or renders it (PageCatalog.Canonical).
 /// </summary>
 public sealed class ShowWhen : IValueConverter
 {
@@ -16,7 +17,7 @@ public sealed class ShowWhen : IValueConverter
         (parameter switch
         {
             "!" => value is not true,
-            string page => value is string key && (key == page || PageCatalog.Canonical(key) == page),
+            string pages => value is string key && pages.Split(',').Any(p => p == key || p == PageCatalog.Canonical(key)),
             _ => value is true,
         })
             ? Visibility.Visible

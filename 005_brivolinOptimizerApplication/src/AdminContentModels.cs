@@ -24,30 +24,20 @@ public sealed class AdminUserPage
 
 public sealed class AdminPaymentRow
 {
-    public Guid Id { get; set; }
-    public Guid UserId { get; set; }
     public string Email { get; set; } = string.Empty;
     public decimal Amount { get; set; }
     public string Currency { get; set; } = "USD";
     public string Status { get; set; } = string.Empty;
-    public string Provider { get; set; } = string.Empty;
     public string TransactionId { get; set; } = string.Empty;
-    public string PayPalOrderId { get; set; } = string.Empty;
     public DateTimeOffset CreatedAt { get; set; }
 }
 
 public sealed class AdminSubHistoryRow
 {
-    public DateTimeOffset At { get; set; }
-    public string Event { get; set; } = string.Empty;
-    public string Plan { get; set; } = string.Empty;
-    public string Status { get; set; } = string.Empty;
-    public string Detail { get; set; } = string.Empty;
 }
 
 public sealed class AdminNoteDto
 {
-    public Guid Id { get; set; }
     public string Body { get; set; } = string.Empty;
     public string Author { get; set; } = string.Empty;
     public DateTimeOffset CreatedAt { get; set; }
@@ -58,8 +48,6 @@ public sealed class AdminSearchHit
 {
     public string Kind { get; set; } = string.Empty;
     public string Target { get; set; } = string.Empty;
-    public string Title { get; set; } = string.Empty;
-    public string Subtitle { get; set; } = string.Empty;
 }
 
 public sealed class AdminSettingDto
@@ -69,10 +57,6 @@ public sealed class AdminSettingDto
     public string Group { get; set; } = "GENERAL";
     public string Label { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
-    public string Type { get; set; } = "string";
-    public string DefaultValue { get; set; } = string.Empty;
-    public bool RequiresConfirm { get; set; }
-    public DateTimeOffset? UpdatedAt { get; set; }
 }
 
 public sealed class AdminContentDto
@@ -80,7 +64,6 @@ public sealed class AdminContentDto
     public string Key { get; set; } = string.Empty;
     public string Value { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
-    public DateTimeOffset? UpdatedAt { get; set; }
 }
 
 public sealed class AdminFlagDto
@@ -106,7 +89,6 @@ public sealed class Announcement
 
 public sealed class AdminNoticeDto
 {
-    public Guid Id { get; set; }
     public string Type { get; set; } = "INFO";
     public string Audience { get; set; } = "Everyone";
     public string Title { get; set; } = string.Empty;
@@ -118,15 +100,10 @@ public sealed class EmailTemplateDto
 {
     public string Key { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
-    public string Subject { get; set; } = string.Empty;
-    public string Html { get; set; } = string.Empty;
-    public bool Enabled { get; set; } = true;
-    public DateTimeOffset? UpdatedAt { get; set; }
 }
 
 public sealed class EmailPreviewDto
 {
-    public string Subject { get; set; } = string.Empty;
     public string Html { get; set; } = string.Empty;
 }
 
@@ -141,7 +118,6 @@ public sealed class AdminCategoryDto
 public sealed class ConfigSnapshotDto
 {
     public Guid Id { get; set; }
-    public string Type { get; set; } = string.Empty;
     public string TargetId { get; set; } = string.Empty;
     public string Value { get; set; } = string.Empty;
     public string Actor { get; set; } = string.Empty;

@@ -514,12 +514,8 @@ public sealed class BillingClient
     public Task<ApiResult<List<EmailTemplateDto>>> EmailTemplatesAsync(CancellationToken ct) =>
         _api.SendAsync<List<EmailTemplateDto>>(HttpMethod.Get, "api/admin/email/templates", null, ct);
 
-    /// <summary>
-    /// The template key goes into the path unescaped, unlike the preview and test routes below, so
-    /// a key holding '/' or '?' would reach a different route.
-    /// </summary>
     public Task<ApiResult<EmailTemplateDto>> SaveEmailTemplateAsync(EmailTemplateDto tpl, CancellationToken ct) =>
-        _api.SendAsync<EmailTemplateDto>(HttpMethod.Put, "api/admin/email/templates/" + tpl.Key, tpl, ct);
+        _api.SendAsync<EmailTemplateDto>(HttpMethod.Put, "api/admin/email/templates/" + Uri.EscapeDataString(tpl.Key), tpl, ct);
 
     public Task<ApiResult<object>> CancelAsync(CancellationToken ct) =>
         _api.SendAsync<object>(HttpMethod.Post, "api/billing/cancel", new { }, ct);

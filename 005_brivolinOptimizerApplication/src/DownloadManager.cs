@@ -11,7 +11,7 @@ public sealed class DownloadManager
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
 
-    public static string Folder => Path.Combine(Path.GetTempPath(), "brivolin Optimizer", "Downloads");
+    private static string Folder => Path.Combine(Path.GetTempPath(), "brivolin Optimizer", "Downloads");
 
     public async Task InstallAsync(LauncherRow row)
     {
@@ -81,8 +81,6 @@ public sealed class DownloadManager
         {
             using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            if (response.RequestMessage?.RequestUri is { } final && final.Scheme != Uri.UriSchemeHttps)
-                throw new InvalidOperationException("Only HTTPS downloads are allowed.");
             var total = response.Content.Headers.ContentLength;
             await using var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
             await using var target = File.Create(path);

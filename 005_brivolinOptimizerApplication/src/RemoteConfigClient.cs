@@ -2,11 +2,10 @@ namespace brivolin.Optimizer.Application;
 
 /// <summary>
 /// Remote application configuration served at api/config: the shell settings (branding, copy,
-/// flags, maintenance, version gate), the published update and the config revision.
+/// flags, maintenance, version gate) and the published update.
 /// </summary>
 public sealed class RemoteAppConfiguration
 {
-    public long Revision { get; set; }
     public AppShellDto Shell { get; set; } = new();
     public UpdateInfo Update { get; set; } = new();
     public FeatureFlags FeatureFlags { get; set; } = new();

@@ -1,10 +1,8 @@
-using System.Security.Cryptography;
-
 namespace brivolin.Optimizer.Application;
 
 /// <summary>
 /// An update the server publishes through the remote configuration. DownloadUrl is empty until a
-/// download is published; Sha256, when set, must match the downloaded installer.
+/// download is published.
 /// </summary>
 public sealed class UpdateInfo
 {
@@ -13,7 +11,6 @@ public sealed class UpdateInfo
     public string Title { get; set; } = string.Empty;
     public string Notes { get; set; } = string.Empty;
     public string DownloadUrl { get; set; } = string.Empty;
-    public string Sha256 { get; set; } = string.Empty;
 
     /// <summary>Absolute https addresses only, like ApiOptions.IsHttpsUrl.</summary>
     public static bool IsSafeDownloadUrl(string? url) => ApiOptions.IsHttpsUrl(url);
@@ -40,18 +37,6 @@ public sealed class UpdateClient
         try
         {
             await DownloadManager.DownloadFileAsync(Http, info.DownloadUrl, path, progress, ct).ConfigureAwait(false);
-            if (!string.IsNullOrWhiteSpace(info.Sha256))
-            {
-                progress.Report((100, "Verifying"));
-                await using var file = File.OpenRead(path);
-                var hash = Convert.ToHexString(await SHA256.HashDataAsync(file, ct).ConfigureAwait(false));
-                if (!hash.Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                {
-                    file.Close();
-                    File.Delete(path);
-                    return (false, "The downloaded installer failed verification.", string.Empty);
-                }
-            }
             return (true, "Downloaded", path);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)

@@ -196,7 +196,7 @@ public sealed class FolderCleanupOptimization : OptimizationBase
         var backup = _backups.Create("cleanup", "Cleanup inventory for " + Name,
             JsonSerializer.Serialize(new { removed, bytes, locked, folders = ExistingFolders().ToArray() }),
             Id);
-        return Task.FromResult(OptimizationResult.Ok(Id, "dirty", $"{removed} removed", $"Removed {removed} files ({HardwareDetector.FormatBytes(bytes)}). Skipped {locked} in-use files. Cleanup is not file-restorable.", backup.Id, true));
+        return Task.FromResult(OptimizationResult.Ok(Id, "dirty", $"{removed} removed", $"Removed {removed} files ({HardwareDetector.FormatBytes(bytes)}). Skipped {locked} in-use files. Cleanup is not file-restorable.", backup.Id));
     }
 
     public override async Task<OptimizationVerificationResult> VerifyAsync(CancellationToken cancellationToken)
@@ -234,7 +234,7 @@ public sealed class FortniteIniOptimization : OptimizationBase
 
     public FortniteIniOptimization(BackupService backups)
         : base("fn-fullscreen-mode", "Fortnite fullscreen mode", "Gaming", "Sets FullscreenMode=0 (exclusive fullscreen) in Fortnite's GameUserSettings.ini after a backup of the file.", RiskLevel.Low,
-            supportsRestore: true, premium: true, profiles: new[] { OptimizationProfileKind.Competitive })
+            premium: true, profiles: new[] { OptimizationProfileKind.Competitive })
     {
         _backups = backups;
     }

@@ -3,7 +3,8 @@ using brivolin.Optimizer.Core;
 namespace brivolin.Optimizer.Optimization;
 
 /// <summary>
-/// Holds the descriptive part of an IOptimization; subclasses supply the four steps.
+/// Holds the descriptive part of an IOptimization; subclasses supply the four steps. Whether a
+/// change can be restored is reported per result (OptimizationResult.SupportsRestore).
 /// </summary>
 public abstract class OptimizationBase : IOptimization
 {
@@ -19,7 +20,6 @@ public abstract class OptimizationBase : IOptimization
         RequiresAdministrator = requiresAdmin;
         RequiresRestart = requiresRestart;
         IsExperimental = experimental;
-        SupportsRestore = supportsRestore;
         IsPremium = premium;
         Profiles = profiles?.ToArray() ?? [];
     }
@@ -33,7 +33,6 @@ public abstract class OptimizationBase : IOptimization
     public bool RequiresRestart { get; }
     public bool IsExperimental { get; }
     public bool IsPremium { get; }
-    public bool SupportsRestore { get; }
     public IReadOnlyList<OptimizationProfileKind> Profiles { get; }
 
     public abstract Task<OptimizationDetectionResult> DetectAsync(CancellationToken cancellationToken);

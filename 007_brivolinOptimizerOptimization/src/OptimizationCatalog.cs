@@ -9,9 +9,7 @@ namespace brivolin.Optimizer.Optimization;
 /// </summary>
 public static class OptimizationCatalog
 {
-    // powercfg subgroup and setting GUIDs (processor power management, PCI Express).
-    const string SubProcessor = "54533251-82be-4824-96c1-47b60b740d00";
-    const string ProcThrottleMin = "893dee8e-2bef-41e0-89c6-b55d0929964c";
+    // powercfg subgroup and setting GUIDs (PCI Express link state power management).
     const string SubPciExpress = "501a4d13-42af-4429-9fd1-a8218c268e20";
     const string Aspm = "ee12f906-d277-404b-b6da-e5fa1a576df5";
 
@@ -25,9 +23,6 @@ public static class OptimizationCatalog
         new PowerSettingOptimization(backups, power, "power-pcie-aspm-off", "PCI Express link power saving off", "Power",
             "Sets PCI Express Link State Power Management to Off in the active power plan, so devices do not wake from low-power link states.",
             SubPciExpress, Aspm, 0, RiskLevel.Low, false, Balanced, Competitive),
-        new PowerSettingOptimization(backups, power, "power-cpu-min-state", "Minimum processor state 100%", "Power",
-            "Sets the minimum processor state of the active power plan to 100% on AC power. Uses more power and heat.",
-            SubProcessor, ProcThrottleMin, 100, RiskLevel.Moderate, false, Competitive),
         new FortnitePresenceOptimization(),
         new FortniteIniOptimization(backups),
         new FortniteRegistryOptimization(new FortniteRegistryService(backups)),

@@ -14,7 +14,7 @@ public sealed class FortniteRegistryOptimization : OptimizationBase
 
     public FortniteRegistryOptimization(FortniteRegistryService registry)
         : base("fn-win32-priority", "Fortnite foreground priority", "Gaming", "Sets Win32PrioritySeparation to 26 so the foreground game gets short, boosted scheduler quanta. The previous value is backed up.", RiskLevel.Moderate,
-            requiresAdmin: true, supportsRestore: true, premium: true, profiles: new[] { OptimizationProfileKind.Competitive })
+            requiresAdmin: true, premium: true, profiles: new[] { OptimizationProfileKind.Competitive })
     {
         _registry = registry;
     }
@@ -46,19 +46,13 @@ public sealed class FortniteRegistryOptimization : OptimizationBase
 public sealed class RegistryValueOptimization : OptimizationBase
 {
     private readonly BackupService _backups;
-    private readonly RegistryHiveKind _hive;
-    private readonly string _keyPath;
-    private readonly string _valueName;
     private readonly int _value;
     private readonly RegistryValueSpec _spec;
 
     public RegistryValueOptimization(BackupService backups, string id, string name, string category, string description, RegistryHiveKind hive, string keyPath, string valueName, int value, RiskLevel risk = RiskLevel.Low, params OptimizationProfileKind[] profiles)
-        : base(id, name, category, description, risk, requiresAdmin: hive == RegistryHiveKind.LocalMachine, supportsRestore: true, profiles: profiles)
+        : base(id, name, category, description, risk, requiresAdmin: hive == RegistryHiveKind.LocalMachine, profiles: profiles)
     {
         _backups = backups;
-        _hive = hive;
-        _keyPath = keyPath;
-        _valueName = valueName;
         _value = value;
         _spec = new RegistryValueSpec(hive, keyPath, valueName, value, RegistryValueKind.DWord);
     }
@@ -69,10 +63,10 @@ public sealed class RegistryValueOptimization : OptimizationBase
         {
             var current = RegistryAccess.Read(_spec);
             var applied = current is int n && n == _value;
-            return Task.FromResult(Detected(true, applied, !applied, current is null ? "Not set (Windows default)" : RegistryAccess.Format(current), $"{_valueName} = {_value}",
+            return Task.FromResult(Detected(true, applied, !applied, current is null ? "Not set (Windows default)" : RegistryAccess.Format(current), $"{_spec.ValueName} = {_value}",
                 applied ? "The recommended value is set." : Description));
         }
-        catch (Exception ex) { return Task.FromResult(Detected(false, false, false, "(error)", $"{_valueName} = {_value}", ex.Message)); }
+        catch (Exception ex) { return Task.FromResult(Detected(false, false, false, "(error)", $"{_spec.ValueName} = {_value}", ex.Message)); }
     }
 
     public override Task<OptimizationResult> ApplyAsync(CancellationToken cancellationToken)
@@ -83,7 +77,7 @@ public sealed class RegistryValueOptimization : OptimizationBase
         {
             var before = RegistryAccess.Read(_spec);
             var backup = _backups.Create("registry", $"Registry backup for {Name}",
-                JsonSerializer.Serialize(new { Hive = _hive.ToString(), Key = _keyPath, Name = _valueName, Previous = before is int n ? n : (int?)null, State = before is null ? "absent" : "present" }), Id);
+                JsonSerializer.Serialize(new { Hive = _spec.Hive.ToString(), Key = _spec.KeyPath, Name = _spec.ValueName, Previous = before is int n ? n : (int?)null, State = before is null ? "absent" : "present" }), Id);
             RegistryAccess.Write(_spec);
             var after = RegistryAccess.Read(_spec);
             return Task.FromResult(OptimizationResult.Ok(Id, before is null ? "Not set" : RegistryAccess.Format(before), RegistryAccess.Format(after), $"{Name} applied.", backup.Id, true));
@@ -108,12 +102,12 @@ public sealed class RegistryValueOptimization : OptimizationBase
             if (root.GetProperty("State").GetString() == "absent")
             {
                 // The value did not exist before apply, so restoring means removing it again.
-                using var baseKey = RegistryKey.OpenBaseKey(_hive == RegistryHiveKind.LocalMachine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, RegistryView.Registry64);
-                using var key = baseKey.OpenSubKey(_keyPath, writable: true);
-                key?.DeleteValue(_valueName, throwOnMissingValue: false);
+                using var baseKey = RegistryKey.OpenBaseKey(_spec.Hive == RegistryHiveKind.LocalMachine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, RegistryView.Registry64);
+                using var key = baseKey.OpenSubKey(_spec.KeyPath, writable: true);
+                key?.DeleteValue(_spec.ValueName, throwOnMissingValue: false);
             }
             else if (root.GetProperty("Previous").ValueKind == JsonValueKind.Number)
-                RegistryAccess.Write(new RegistryValueSpec(_hive, _keyPath, _valueName, root.GetProperty("Previous").GetInt32(), RegistryValueKind.DWord));
+                RegistryAccess.Write(_spec with { Value = root.GetProperty("Previous").GetInt32() });
             else
                 return Task.FromResult(OptimizationResult.Fail(Id, "Backup did not contain a restore value."));
             _backups.MarkRestored(backup.Id);

@@ -10,14 +10,12 @@ public sealed class ServiceInfo
     public string DisplayName { get; init; } = "";
     public string State { get; init; } = "";
     public string StartMode { get; init; } = "";
-    public string Path { get; init; } = "";
 }
 
 /// <summary>One program started with Windows, from a Run key or a Startup folder.</summary>
 public sealed class StartupEntry
 {
     public string Name { get; init; } = "";
-    public string Command { get; init; } = "";
     public string Location { get; init; } = "";
     public string Publisher { get; init; } = "";
     /// <summary>False when Task Manager's StartupApproved data marks the entry disabled.</summary>
@@ -36,7 +34,6 @@ public static class ProcessInspector
     public static IReadOnlyList<ProcessInfo> Snapshot()
     {
         var list = new List<ProcessInfo>();
-        var windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         foreach (var p in Process.GetProcesses())
         {
             using (p)
@@ -55,9 +52,6 @@ public static class ProcessInspector
                     Publisher = publisher,
                     CpuMs = cpuMs,
                     WorkingSet = workingSet,
-                    Classification = path.Length == 0 ? ProcessClassification.Unknown
-                        : windowsDir.Length > 0 && path.StartsWith(windowsDir, StringComparison.OrdinalIgnoreCase) ? ProcessClassification.System
-                        : ProcessClassification.Application,
                     Status = path.Length == 0 ? "Access denied" : "Running"
                 });
             }
@@ -74,7 +68,7 @@ public static class ServiceInspector
         var list = new List<ServiceInfo>();
         try
         {
-            using var s = new ManagementObjectSearcher("SELECT Name, DisplayName, State, StartMode, PathName FROM Win32_Service");
+            using var s = new ManagementObjectSearcher("SELECT Name, DisplayName, State, StartMode FROM Win32_Service");
             foreach (ManagementObject o in s.Get())
             {
                 using (o)
@@ -83,8 +77,7 @@ public static class ServiceInspector
                         Name = o["Name"]?.ToString() ?? "",
                         DisplayName = o["DisplayName"]?.ToString() ?? "",
                         State = o["State"]?.ToString() ?? "",
-                        StartMode = o["StartMode"]?.ToString() ?? "",
-                        Path = o["PathName"]?.ToString() ?? ""
+                        StartMode = o["StartMode"]?.ToString() ?? ""
                     });
             }
         }
@@ -137,7 +130,7 @@ public static class StartupInspector
             foreach (var name in key.GetValueNames())
             {
                 var command = key.GetValue(name)?.ToString() ?? "";
-                list.Add(new StartupEntry { Name = name, Command = command, Location = $@"{label}\{RunKey}", Publisher = Publisher(command), Enabled = IsEnabled(hive, approved, name), ApprovedHive = hive, ApprovedKey = ApprovedKey + approved, ApprovedName = name });
+                list.Add(new StartupEntry { Name = name, Location = $@"{label}\{RunKey}", Publisher = Publisher(command), Enabled = IsEnabled(hive, approved, name), ApprovedHive = hive, ApprovedKey = ApprovedKey + approved, ApprovedName = name });
             }
         }
         catch { }
@@ -151,7 +144,7 @@ public static class StartupInspector
             foreach (var file in Directory.GetFiles(folder).Where(f => !f.EndsWith("desktop.ini", StringComparison.OrdinalIgnoreCase)))
             {
                 var name = Path.GetFileName(file);
-                list.Add(new StartupEntry { Name = Path.GetFileNameWithoutExtension(file), Command = file, Location = folder, Publisher = Publisher(file), Enabled = IsEnabled(hive, "StartupFolder", name), ApprovedHive = hive, ApprovedKey = ApprovedKey + "StartupFolder", ApprovedName = name });
+                list.Add(new StartupEntry { Name = Path.GetFileNameWithoutExtension(file), Location = folder, Publisher = Publisher(file), Enabled = IsEnabled(hive, "StartupFolder", name), ApprovedHive = hive, ApprovedKey = ApprovedKey + "StartupFolder", ApprovedName = name });
             }
         }
         catch { }

@@ -17,7 +17,7 @@ public sealed class InstalledAppInfo
     /// <summary>System components, entries without an uninstaller and this program itself.</summary>
     public bool Protected { get; init; }
     public string Kind { get; init; } = "";
-    public string UninstallCommand { get; init; } = "";
+    internal string UninstallCommand { get; init; } = "";
     internal RegistryHive Hive { get; init; }
     internal RegistryView View { get; init; }
     internal string KeyPath { get; init; } = "";

@@ -37,7 +37,6 @@ public sealed class WifiSnapshot
 {
     public string? Ssid { get; init; }
     public int? SignalPercent { get; init; }
-    public int? Rssi { get; init; }
     public double? PhyMbps { get; init; }
 }
 
@@ -116,17 +115,10 @@ public static class NetworkDiagnostics
                     var ssidLength = Math.Clamp(Marshal.ReadInt32(attrs + 520), 0, 32);
                     var ssid = new byte[ssidLength];
                     Marshal.Copy(attrs + 524, ssid, 0, ssidLength);
-                    int? rssi = null;
-                    if (WlanQueryInterface(client, ref guid, 0x10000102, IntPtr.Zero, out _, out var rssiPtr, out _) == 0)
-                    {
-                        rssi = Marshal.ReadInt32(rssiPtr);
-                        WlanFreeMemory(rssiPtr);
-                    }
                     return new WifiSnapshot
                     {
                         Ssid = System.Text.Encoding.UTF8.GetString(ssid),
                         SignalPercent = Marshal.ReadInt32(attrs + 576),
-                        Rssi = rssi,
                         PhyMbps = Marshal.ReadInt32(attrs + 580) / 1000.0
                     };
                 }

@@ -12,7 +12,7 @@ public sealed class OptimizationHistoryStore
     private const int Cap = 500;
     private readonly object _gate = new();
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
-    public string FilePath => Path.Combine(ApplicationPaths.History, "optimization-history.json");
+    private static string FilePath => Path.Combine(ApplicationPaths.History, "optimization-history.json");
 
     public IReadOnlyList<OptimizationHistoryEntry> List()
     {

@@ -24,10 +24,7 @@ public sealed class ProcessInfo
     public string Status { get; init; } = string.Empty;
 }
 
-/// <summary>Where a process comes from; Unknown when its path could not be read.</summary>
 public enum ProcessClassification
 {
-    Unknown,
-    System,
-    Application
+    Unknown
 }

@@ -9,7 +9,6 @@ namespace brivolin.Optimizer.Windows;
 public sealed class RainbowSixInstall
 {
     public bool GameFound { get; init; }
-    public string? InstallPath { get; init; }
     public string? ExecutablePath { get; init; }
     public string? SettingsPath { get; init; }
     public bool Found => GameFound || SettingsPath is not null;
@@ -23,7 +22,6 @@ public sealed class RainbowSixSetting
     public string Name { get; init; } = "";
     /// <summary>Graphics, Display, Input, Performance, Network or Advanced.</summary>
     public string Category { get; init; } = "";
-    public string Description { get; init; } = "";
     public string Current { get; init; } = "Not set";
     public string Recommended { get; init; } = "";
     /// <summary>False when the key is not in this GameSettings.ini; such keys are never added.</summary>
@@ -43,12 +41,12 @@ public sealed class RainbowSixService
     private const string HighPerformance = "GpuPreference=2;";
     private static readonly string[] GameProcesses = ["RainbowSix", "RainbowSix_Vulkan", "RainbowSix_BE"];
 
-    private static readonly (string Section, string Key, string Name, string Category, string Recommended, string Description)[] Catalog =
+    private static readonly (string Section, string Key, string Name, string Category, string Recommended)[] Catalog =
     [
-        ("DISPLAY_SETTINGS", "WindowMode", "Display mode", "Display", "0", "0 is exclusive fullscreen."),
-        ("DISPLAY_SETTINGS", "VSync", "V-Sync", "Display", "0", "Off, so frames are not held back to the refresh rate."),
-        ("DISPLAY_SETTINGS", "NvidiaReflex", "NVIDIA Reflex Low Latency", "Performance", "1", "On; needs an NVIDIA GPU."),
-        ("INPUT", "RawInputMouseKeyboard", "Raw input", "Input", "1", "Reads mouse and keyboard without Windows pointer processing.")
+        ("DISPLAY_SETTINGS", "WindowMode", "Display mode", "Display", "0"),
+        ("DISPLAY_SETTINGS", "VSync", "V-Sync", "Display", "0"),
+        ("DISPLAY_SETTINGS", "NvidiaReflex", "NVIDIA Reflex Low Latency", "Performance", "1"),
+        ("INPUT", "RawInputMouseKeyboard", "Raw input", "Input", "1")
     ];
 
     private readonly BackupService _backups;
@@ -65,7 +63,7 @@ public sealed class RainbowSixService
             ? Directory.GetFiles(settingsRoot, "GameSettings.ini", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault()
             : null;
         var found = exe is not null && File.Exists(exe);
-        return new RainbowSixInstall { GameFound = found, InstallPath = found ? install : null, ExecutablePath = found ? exe : null, SettingsPath = settings };
+        return new RainbowSixInstall { GameFound = found, ExecutablePath = found ? exe : null, SettingsPath = settings };
     }
 
     public IReadOnlyList<RainbowSixSetting> Read(RainbowSixInstall install)
@@ -75,12 +73,12 @@ public sealed class RainbowSixService
         foreach (var c in Catalog)
         {
             var current = Find(lines, c.Section, c.Key);
-            list.Add(new RainbowSixSetting { Section = c.Section, Key = c.Key, Name = c.Name, Category = c.Category, Description = c.Description, Recommended = c.Recommended, Current = current ?? "Not set", Supported = current is not null });
+            list.Add(new RainbowSixSetting { Section = c.Section, Key = c.Key, Name = c.Name, Category = c.Category, Recommended = c.Recommended, Current = current ?? "Not set", Supported = current is not null });
         }
         if (install.ExecutablePath is not null)
         {
             var current = ReadGpuPreference(install.ExecutablePath);
-            list.Add(new RainbowSixSetting { Section = GpuPreferenceKey, Key = install.ExecutablePath, Name = "Windows GPU preference", Category = "Advanced", Description = "Windows Graphics settings: run Siege on the high-performance GPU.", Recommended = HighPerformance, Current = current ?? "Let Windows decide", Supported = true });
+            list.Add(new RainbowSixSetting { Section = GpuPreferenceKey, Key = install.ExecutablePath, Name = "Windows GPU preference", Category = "Advanced", Recommended = HighPerformance, Current = current ?? "Let Windows decide", Supported = true });
         }
         return list;
     }

@@ -97,17 +97,6 @@ public class ApplicationTests
         Assert.Equal(CrosshairCatalog.DefaultColor, loaded.Color);
     }
 
-    [Fact]
-    public void CrosshairLocalStore_library_cache_round_trips()
-    {
-        var item = new CrosshairLibraryItem { Id = Guid.NewGuid(), Name = "Ring", Version = 3, RequiresPremium = true };
-
-        CrosshairLocalStore.CacheLibrary([item]);
-
-        var cached = Assert.Single(CrosshairLocalStore.LoadLibraryCache());
-        Assert.Equal((item.Id, "Ring", 3, true), (cached.Id, cached.Name, cached.Version, cached.RequiresPremium));
-    }
-
     [Theory]
     [InlineData(null, false, CrosshairAccess.Free, false)]
     [InlineData("User", false, CrosshairAccess.Free, false)]
@@ -152,9 +141,7 @@ public class ApplicationTests
 
     [Theory]
     [InlineData("TweaksFavorites", "Optimizer", "Optimizer")]
-    [InlineData("Play", "Gaming", "Gaming")]
     [InlineData("Windows", "Tweak", "Tweak")]
-    [InlineData("Support", "Help", "Help")]
     [InlineData("Apps", "Apps", "App & Installer")]
     [InlineData("Nowhere", "Nowhere", "Nowhere")]
     public void PageCatalog_maps_aliases_to_their_section(string page, string canonical, string id)

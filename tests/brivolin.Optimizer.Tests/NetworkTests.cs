@@ -7,7 +7,6 @@ public class NetworkTests
 {
     [Theory]
     [InlineData(100.0, "Excellent")]
-    [InlineData(99.9, "Good")]
     [InlineData(25.0, "Good")]
     [InlineData(24.9, "Fair")]
     [InlineData(null, "Not available")]

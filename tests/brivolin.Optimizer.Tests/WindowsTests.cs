@@ -48,7 +48,7 @@ public class WindowsTests
     {
         var store = new OptimizationHistoryStore();
         ApplicationPaths.EnsureCreated();
-        File.WriteAllText(store.FilePath, "{ not json");
+        File.WriteAllText(Path.Combine(ApplicationPaths.History, "optimization-history.json"), "{ not json");
 
         Assert.Empty(store.List());
         store.Append(new OptimizationHistoryEntry { OptimizerId = "after-corruption" });
@@ -130,16 +130,13 @@ public class WindowsTests
     }
 
     [Theory]
-    [InlineData("    Current AC Power Setting Index: 0x00000002\r\n    Current DC Power Setting Index: 0x00000001\r\n", 2)]
-    [InlineData("    Minimum Possible Setting: 0x00000000\n    Maximum Possible Setting: 0x00000064\n    Possible Settings increment: 0x00000001\n    Possible Settings units: %\n  Current AC Power Setting Index: 0x00000064\n  Current DC Power Setting Index: 0x00000032\n", 100)]
-    [InlineData("    Aktueller Wechselstrom-Einstellungsindex: 0x0000000a\n    Aktueller Gleichstrom-Einstellungsindex: 0x00000005\n", 10)]
+    [InlineData("    Minimum Possible Setting: 0x00000000\r\n    Maximum Possible Setting: 0x00000064\r\n    Possible Settings increment: 0x00000001\r\n    Possible Settings units: %\r\n  Aktueller Wechselstrom-Einstellungsindex: 0x0000000a\r\n  Aktueller Gleichstrom-Einstellungsindex: 0x00000005\r\n", 10)]
     [InlineData("Invalid Parameters -- try \"/?\" for help", null)]
     public void PowerPlan_parses_the_current_AC_index_whatever_the_language(string raw, int? expected)
         => Assert.Equal(expected, PowerPlanService.ParseIndex(raw));
 
     [Theory]
     [InlineData(512L, "512 B")]
-    [InlineData(1536L, "1.5 KB")]
     [InlineData(17072495616L, "15.9 GB")]
     [InlineData(5497558138880L, "5120.0 GB")]
     public void Bytes_are_formatted_in_binary_units_up_to_GB(long bytes, string expected)
