@@ -231,4 +231,55 @@ public sealed partial class ShellViewModel
         image.Freeze();
         return image;
     }
+
+    /// <summary>
+    /// Appends the server's managed crosshair images to the library after the presets. The list is
+    /// cached for offline starts and previews are kept per version; the image itself is fetched on
+    /// apply, where the server decides whether a premium one is handed out.
+    /// </summary>
+    private async Task LoadManagedCrosshairsAsync(CancellationToken ct)
+    {
+        var result = await _billing.CrosshairLibraryAsync(ct);
+        if (result.Succeeded && result.Value is not null) CrosshairLocalStore.CacheLibrary(result.Value.Items);
+        var items = result.Succeeded && result.Value is not null ? result.Value.Items : CrosshairLocalStore.LoadLibraryCache();
+        Directory.CreateDirectory(CrosshairLocalStore.CacheDir);
+        var cards = new List<CrosshairCard>();
+        foreach (var item in items.OrderBy(i => i.SortOrder))
+        {
+            var card = new CrosshairCard
+            {
+                Key = "library:" + item.Id.ToString("N"),
+                Id = item.Id,
+                Name = item.Name,
+                Category = item.Category,
+                IsFree = item.IsFree,
+                RequiresPremium = item.RequiresPremium,
+                LocalPath = CrosshairLocalStore.CachedAssetPath(item.Id, item.Version),
+                Locked = item.RequiresPremium && !CrosshairIsPro
+            };
+            var preview = CrosshairLocalStore.CachedPreviewPath(item.Id, item.Version);
+            try
+            {
+                if (!File.Exists(preview) && await _billing.CrosshairPreviewAsync(item.Id, ct) is { Succeeded: true, Value: { } png })
+                    await File.WriteAllBytesAsync(preview, png, ct);
+                if (File.Exists(preview)) card.Preview = DecodeFileThumbnail(preview, 96);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // The card stays without a preview.
+            }
+            cards.Add(card);
+        }
+        if (cards.Count > 0) CrosshairLibrary = CrosshairLibrary.Where(c => c.Preset is not null).Concat(cards).ToList();
+    }
+
+    /// <summary>Downloads a managed card's image once; returns the failure text, or null when the file is there.</summary>
+    private async Task<string?> FetchManagedCrosshairAsync(CrosshairCard card)
+    {
+        if (File.Exists(card.LocalPath)) return null;
+        var asset = await _billing.CrosshairAssetAsync(card.Id, CancellationToken.None);
+        if (!asset.Succeeded || asset.Value is null) return asset.Message;
+        await File.WriteAllBytesAsync(card.LocalPath, asset.Value);
+        return null;
+    }
 }

@@ -263,6 +263,9 @@ public sealed partial class ShellViewModel
         var result = await _configClient.RefreshAsync(CancellationToken.None);
         IsOffline = _api.IsOffline;
         if (!apply || !result.Succeeded) return;
+        var news = await _billing.AnnouncementsAsync(CancellationToken.None);
+        if (news.Succeeded)
+            AnnouncementText = news.Value?.FirstOrDefault(a => a.Active) is { } item ? $"{item.Title}: {item.Body}" : string.Empty;
         await _configApply.WaitAsync();
         try
         {
@@ -325,6 +328,12 @@ public sealed partial class ShellViewModel
     async Task RetryConnectionAsync()
     {
         _api.ClearBackoff();
+        if (!(await _billing.HealthAsync(CancellationToken.None)).Succeeded)
+        {
+            IsOffline = _api.IsOffline;
+            PushToast("The server is still unreachable.", "err");
+            return;
+        }
         await RefreshRemoteConfigAsync(apply: true);
     }
 

@@ -62,7 +62,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // the writes above never trigger a colour sync.
         _crosshairReady = true;
         RefreshCrosshairStatusLabels();
-        return Task.CompletedTask;
+        return LoadManagedCrosshairsAsync(cancellationToken);
     }
 
     internal void RestoreCrosshairOverlay()
@@ -169,6 +169,10 @@ public sealed partial class ShellViewModel : ObservableObject
                 }
 
                 failure = _crosshair.StartOverlayImage(card.LocalPath, monitor, style);
+            }
+            else if (card.Preset is null)
+            {
+                failure = await FetchManagedCrosshairAsync(card) ?? _crosshair.StartOverlayImage(card.LocalPath, monitor, style);
             }
             else
             {

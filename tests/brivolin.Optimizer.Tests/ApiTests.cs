@@ -75,13 +75,22 @@ public sealed class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerF
     }
 
     [Fact]
-    public async Task Account_snapshot_shows_the_signed_in_user()
+    public async Task Account_snapshot_and_change_password()
     {
-        var (app, email, _) = await server.NewUserAsync();
+        var (app, email, password) = await server.NewUserAsync();
 
         var snapshot = await app.Auth.AccountSnapshotAsync(Ct);
         Assert.Equal((email, true, "Free"), (snapshot.Value!.Email, snapshot.Value.PasswordSet, snapshot.Value.Plan));
         Assert.Contains(snapshot.Value.Sessions, s => !s.Revoked);
+
+        var wrong = await app.Auth.ChangePasswordAsync(new ChangePasswordRequest("not-the-password-1", "Newer-secret-99"), Ct);
+        Assert.Equal(400, wrong.Status);
+        var changed = await app.Auth.ChangePasswordAsync(new ChangePasswordRequest(password, "Newer-secret-99"), Ct);
+        Assert.True(changed.Succeeded, changed.Message);
+
+        var other = new ClientApp(server.BaseUrl);
+        Assert.Equal(401, (await other.Auth.LoginAsync(new LoginRequest(email, password), Ct)).Status);
+        Assert.True((await other.Auth.LoginAsync(new LoginRequest(email, "Newer-secret-99"), Ct)).Succeeded);
     }
 
     [Fact]
@@ -111,13 +120,21 @@ public sealed class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerF
     }
 
     [Fact]
-    public async Task Admin_creates_a_crosshair_and_uploads_its_image()
+    public async Task Crosshair_library_lists_uploads_with_preview_and_keeps_premium_assets_back()
     {
         var created = await server.Admin.Billing.CreateAdminCrosshairAsync(
             new { name = "Test Dot", category = "Dot", isFree = false, isPremium = true, enabled = true, sortOrder = 1 }, Ct);
         var id = created.Value!.Id;
         var uploaded = await server.Admin.Api.SendFileAsync<AdminCrosshairItem>($"api/admin/crosshairs/{id}/image", "file", Png, "crosshair.png", "image/png", Ct);
         Assert.True(uploaded.Value!.HasPreview);
+        var (user, _, _) = await server.NewUserAsync();
+
+        var library = await user.Billing.CrosshairLibraryAsync(Ct);
+        var item = Assert.Single(library.Value!.Items, x => x.Id == id);
+        Assert.True(item.RequiresPremium);
+        Assert.Equal(Png, (await user.Billing.CrosshairPreviewAsync(id, Ct)).Value);
+        Assert.Equal(403, (await user.Billing.CrosshairAssetAsync(id, Ct)).Status);
+        Assert.Equal(Png, (await server.Admin.Billing.CrosshairAssetAsync(id, Ct)).Value);
     }
 
     [Fact]
