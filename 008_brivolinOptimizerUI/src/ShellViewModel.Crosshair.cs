@@ -233,44 +233,56 @@ public sealed partial class ShellViewModel
     }
 
     /// <summary>
-    /// Appends the server's managed crosshair images to the library after the presets. The list is
-    /// cached for offline starts and previews are kept per version; the image itself is fetched on
-    /// apply, where the server decides whether a premium one is handed out.
+    /// Fetches the server's managed crosshair images: the list is cached for offline starts and
+    /// previews are kept per version; the image itself is fetched on apply, where the server decides
+    /// whether a premium one is handed out.
     /// </summary>
     private async Task LoadManagedCrosshairsAsync(CancellationToken ct)
     {
         var result = await _billing.CrosshairLibraryAsync(ct);
-        if (result.Succeeded && result.Value is not null) CrosshairLocalStore.CacheLibrary(result.Value.Items);
-        var items = result.Succeeded && result.Value is not null ? result.Value.Items : CrosshairLocalStore.LoadLibraryCache();
+        if (!result.Succeeded || result.Value is null) return;
+        CrosshairLocalStore.CacheLibrary(result.Value.Items);
         Directory.CreateDirectory(CrosshairLocalStore.CacheDir);
+        foreach (var item in result.Value.Items)
+        {
+            var preview = CrosshairLocalStore.CachedPreviewPath(item.Id, item.Version);
+            if (!File.Exists(preview) && await _billing.CrosshairPreviewAsync(item.Id, ct) is { Succeeded: true, Value: { } png })
+                await File.WriteAllBytesAsync(preview, png, ct);
+        }
+        AddManagedCrosshairCards(result.Value.Items);
+    }
+
+    /// <summary>Puts the managed cards of the given list (the server's or the cached one) after the presets.</summary>
+    private void AddManagedCrosshairCards(IReadOnlyList<CrosshairLibraryItem> items)
+    {
         var cards = new List<CrosshairCard>();
         foreach (var item in items.OrderBy(i => i.SortOrder))
         {
+            var key = "library:" + item.Id.ToString("N");
             var card = new CrosshairCard
             {
-                Key = "library:" + item.Id.ToString("N"),
+                Key = key,
                 Id = item.Id,
                 Name = item.Name,
                 Category = item.Category,
                 IsFree = item.IsFree,
                 RequiresPremium = item.RequiresPremium,
                 LocalPath = CrosshairLocalStore.CachedAssetPath(item.Id, item.Version),
-                Locked = item.RequiresPremium && !CrosshairIsPro
+                Locked = item.RequiresPremium && !CrosshairIsPro,
+                Selected = SelectedCrosshair?.Key == key
             };
             var preview = CrosshairLocalStore.CachedPreviewPath(item.Id, item.Version);
             try
             {
-                if (!File.Exists(preview) && await _billing.CrosshairPreviewAsync(item.Id, ct) is { Succeeded: true, Value: { } png })
-                    await File.WriteAllBytesAsync(preview, png, ct);
                 if (File.Exists(preview)) card.Preview = DecodeFileThumbnail(preview, 96);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch
             {
                 // The card stays without a preview.
             }
             cards.Add(card);
         }
-        if (cards.Count > 0) CrosshairLibrary = CrosshairLibrary.Where(c => c.Preset is not null).Concat(cards).ToList();
+        CrosshairLibrary = CrosshairLibrary.Where(c => c.Preset is not null).Concat(cards).ToList();
     }
 
     /// <summary>Downloads a managed card's image once; returns the failure text, or null when the file is there.</summary>

@@ -64,6 +64,7 @@ public sealed partial class ShellViewModel
     {
         "register" => RegisterAsync(),
         "verify" => VerifyEmailAsync(),
+        "change-email" => ChangeEmailAsync(),
         "google" => GoogleSignInAsync(),
         "discord" => DiscordSignInAsync(),
         "forgot" => ForgotPasswordAsync(),
@@ -174,7 +175,7 @@ public sealed partial class ShellViewModel
     [RelayCommand]
     async Task ChangeEmailAsync()
     {
-        _lastAuthOp = "verify";
+        _lastAuthOp = "change-email";
         if (!LooksLikeEmail(ChangeEmail) || string.IsNullOrEmpty(Password))
         {
             ShowAuthInputError("Enter the new e-mail address and your password.");

@@ -56,6 +56,8 @@ public sealed partial class ShellViewModel
                 // Keep the cached session in sync with what the backend knows.
                 if (sub.Value.IsPro && tokens.Role == "User")
                     tokens.Role = "Pro";
+                else if (!sub.Value.IsPro && tokens.Role == "Pro")
+                    tokens.Role = "User";
 
                 _tokens.Save(tokens);
             }

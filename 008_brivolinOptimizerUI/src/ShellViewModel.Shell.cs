@@ -127,6 +127,10 @@ public sealed partial class ShellViewModel
             : string.IsNullOrWhiteSpace(tokens!.DisplayName) ? tokens.Email : tokens.DisplayName;
         AccountStateLabel = signedIn ? "Signed in" : "Signed out";
         ShowAuthShell = !signedIn;
+        if (signedIn) return;
+        // Signed out, the last account's subscription answer no longer applies.
+        MySubscription = new();
+        RefreshPremiumLabels();
     }
 
     void HandleSessionExpired()

@@ -52,6 +52,7 @@ public sealed partial class ShellViewModel : ObservableObject
         ApplySettingsToUi(_crosshairSettings);
         RefreshCrosshairMonitors();
         BuildCrosshairLibrary();
+        AddManagedCrosshairCards(CrosshairLocalStore.LoadLibraryCache());
         RefreshCustomCrosshairCards();
         RestoreCrosshairSelection();
         RefreshCrosshairLocks();
@@ -74,6 +75,7 @@ public sealed partial class ShellViewModel : ObservableObject
             ApplySettingsToUi(_crosshairSettings);
             RefreshCrosshairMonitors();
             BuildCrosshairLibrary();
+            AddManagedCrosshairCards(CrosshairLocalStore.LoadLibraryCache());
             RefreshCustomCrosshairCards();
             RestoreCrosshairSelection();
             RefreshCrosshairLocks();

@@ -2,7 +2,7 @@ namespace BrivolinApi;
 
 public sealed record RegisterBody(string? Email, string? Password, string? DisplayName);
 public sealed record LoginBody(string? Email, string? Password, bool RememberMe);
-public sealed record CodeBody(string? Code, string? CodeVerifier, string? RedirectUri, bool RememberMe);
+public sealed record CodeBody(string? Code, bool RememberMe);
 public sealed record AdminLoginBody(string? Username, string? Password);
 public sealed record RefreshBody(string? RefreshToken);
 public sealed record EmailBody(string? Email);
@@ -19,26 +19,21 @@ public static partial class BrivolinStub
     {
         foreach (var provider in new[] { "google", "discord" })
         {
-            app.MapGet($"api/auth/{provider}/status", (IConfiguration cfg) => Results.Ok(new
-            {
-                configured = true, secretConfigured = true, redirectUri = provider == "google" ? "http://127.0.0.1:17882/" : "http://127.0.0.1:17883/",
-                clientId = cfg[$"{provider}:ClientId"] ?? "", looksLikeOauthClientId = false,
-            }));
+            app.MapGet($"api/auth/{provider}/status", () => new { configured = true, secretConfigured = true });
+            // Sign-in stand-in: any code stands for this provider's one identity, the account that linked it
+            // (or a new account for it).
             app.MapPost($"api/auth/{provider}/code", (CodeBody b) =>
             {
-                if (b.Code is null || !db.ProviderCodes.Remove(b.Code, out var grant) || grant.Provider != provider)
-                    return Err(400, "invalid_grant: the sign-in code is unknown or expired.");
-                var u = db.Users.FirstOrDefault(x => x.Identities.TryGetValue(provider, out var e) && e.Equals(grant.Email, StringComparison.OrdinalIgnoreCase))
-                        ?? db.ByEmail(grant.Email);
+                if (string.IsNullOrWhiteSpace(b.Code)) return Err(400, "invalid_grant: no sign-in code.");
+                var u = db.Users.FirstOrDefault(x => x.Identities.Contains(provider));
                 if (u is null)
                 {
-                    u = new UserRec { Email = grant.Email, DisplayName = grant.Name.Length > 0 ? grant.Name : grant.Email.Split('@')[0] };
+                    u = new UserRec { Email = $"{provider}-user@{provider}.local", DisplayName = $"{provider} user", EmailVerified = true };
+                    u.Identities.Add(provider);
                     db.Users.Add(u);
                     db.Log("Info", "Auth", u.Email, "user.registered", $"Account created through {provider}");
                 }
                 if (u.Status != "ACTIVE") return Err(403, "This account is suspended.");
-                u.Identities[provider] = grant.Email;
-                u.EmailVerified = true;
                 db.Log("Info", "Auth", u.Email, "auth.login", $"Signed in with {provider}");
                 return Results.Ok(db.AuthReply(u, db.NewSession(u, b.RememberMe)));
             });
@@ -173,9 +168,9 @@ public static partial class BrivolinStub
 
     internal static object Subscription(UserRec u) => new
     {
-        role = u.Role, isPro = Db.IsPro(u), plan = Db.PremiumActive(u) ? u.Sub!.Plan : "Free",
-        status = u.Sub?.Status ?? "none", provider = u.Sub?.Provider ?? "none", payPalSubscriptionId = (string?)null,
-        grantSource = u.Sub?.GrantSource ?? "none", paymentBrand = u.Sub?.Provider == "PayPal" ? "PayPal" : "", paymentLast4 = "",
+        role = u.Role, isPro = Db.IsPro(u), plan = Db.PlanOf(u),
+        status = u.Sub?.Status ?? "none", provider = u.Sub?.Provider ?? "none",
+        grantSource = u.Sub?.GrantSource ?? "none", paymentBrand = u.Sub?.Provider == "PayPal" ? "PayPal" : "",
         expiresAt = u.Sub?.ExpiresAt, autoRenew = u.Sub?.AutoRenew ?? false, lastEvent = u.Sub?.LastEvent ?? "",
     };
 
@@ -193,10 +188,10 @@ public static partial class BrivolinStub
             return new
             {
                 id = u.Id, email = u.Email, displayName = u.DisplayName, accountStatus = u.Status, role = u.Role, emailVerified = u.EmailVerified,
-                googleLinked = u.Identities.ContainsKey("google"), discordLinked = u.Identities.ContainsKey("discord"), passwordSet = u.Hash is not null,
-                isPro = Db.IsPro(u), plan = Db.PremiumActive(u) ? u.Sub!.Plan : "Free",
+                googleLinked = u.Identities.Contains("google"), discordLinked = u.Identities.Contains("discord"), passwordSet = u.Hash is not null,
+                isPro = Db.IsPro(u), plan = Db.PlanOf(u),
                 subscriptionStatus = Db.PremiumActive(u) ? u.Sub!.Status : "free", expiresAt = u.Sub?.ExpiresAt, autoRenew = u.Sub?.AutoRenew ?? false,
-                grantSource = u.Sub?.GrantSource ?? "", paymentBrand = u.Sub?.Provider == "PayPal" ? "PayPal" : "", paymentLast4 = "",
+                grantSource = u.Sub?.GrantSource ?? "", paymentBrand = u.Sub?.Provider == "PayPal" ? "PayPal" : "",
                 freeTweakIds = db.Catalog.Values.Where(t => (bool?)t["freeEligible"] == true).Select(t => (string)t["optimizerId"]!).Take(10),
                 sessions = db.Sessions.Where(s => s.UserId == u.Id).Select(s => new { s.Id, s.CreatedAt, s.ExpiresAt, revoked = s.Revoked || s.ExpiresAt <= DateTimeOffset.UtcNow }),
             };
@@ -218,11 +213,9 @@ public static partial class BrivolinStub
         g.MapPost("api/account/identities/{provider}/code", (HttpContext c, string provider, CodeBody b) =>
         {
             var u = Me(c);
-            if (b.Code is null || !db.ProviderCodes.Remove(b.Code, out var grant) || !grant.Provider.Equals(provider, StringComparison.OrdinalIgnoreCase))
-                return Err(400, "invalid_grant: the sign-in code is unknown or expired.");
-            if (db.Users.Any(x => x != u && x.Identities.TryGetValue(provider, out var e) && e.Equals(grant.Email, StringComparison.OrdinalIgnoreCase)))
-                return Err(409, "This account is already linked to another account.");
-            u.Identities[provider] = grant.Email;
+            if (string.IsNullOrWhiteSpace(b.Code)) return Err(400, "invalid_grant: no sign-in code.");
+            if (db.Users.Any(x => x != u && x.Identities.Contains(provider))) return Err(409, "This account is already linked to another account.");
+            u.Identities.Add(provider);
             db.Log("Info", "Auth", u.Email, "identity.linked", $"{provider} linked");
             return Results.Ok(new { linked = true });
         });
@@ -257,14 +250,14 @@ public static partial class BrivolinStub
             var plan = db.Plans.FirstOrDefault(p => p.Id == offer.PlanId);
             var o = new Order
             {
-                Id = "ORDER-" + Db.Token()[..16], UserId = u.Id, OfferId = offer.Id, Plan = plan?.Name ?? offer.Name, Amount = offer.Price, Currency = offer.Currency,
+                Id = "ORDER-" + Db.Token()[..16], UserId = u.Id, Plan = plan?.Name ?? offer.Name, Amount = offer.Price, Currency = offer.Currency,
                 Months = plan is { BillingInterval: "YEAR" } ? 12 * plan.IntervalCount : Math.Max(1, plan?.IntervalCount ?? 1),
             };
             db.Orders[o.Id] = o;
             db.Log("Info", "Billing", u.Email, "checkout.created", $"Checkout {o.Id} for {o.Plan}", o.Amount.ToString());
             return Results.Ok(new
             {
-                approvalUrl = $"{c.Request.Scheme}://{c.Request.Host}/stub/checkout/{o.Id}", payPalOrderId = o.Id, payPalSubscriptionId = "",
+                approvalUrl = $"{c.Request.Scheme}://{c.Request.Host}/stub/checkout/{o.Id}", payPalOrderId = o.Id,
                 amount = o.Amount, currency = o.Currency, plan = o.Plan, status = "PAYPAL_CHECKOUT", paymentMethod = "PayPal",
             });
         });
@@ -274,7 +267,12 @@ public static partial class BrivolinStub
             var u = Me(c);
             if (!db.Orders.TryGetValue(orderId, out var o) || o.UserId != u.Id) return Err(404, "Unknown checkout.");
             db.Apply(o);
-            return Results.Ok(CheckoutView(o));
+            return Results.Ok(new
+            {
+                status = !o.Paid ? "PAYMENT_PENDING" : o.Kind == "donation" ? "PAYMENT_CONFIRMED" : "PREMIUM_ACTIVE",
+                payPalOrderId = o.Id, amount = o.Amount, currency = o.Currency, plan = o.Plan, verified = o.Paid, premiumActive = o.Applied,
+                created = o.Created, verifiedAt = o.VerifiedAt, paymentMethod = "PayPal", transactionId = o.TransactionId,
+            });
         });
 
         g.MapPost("api/billing/sync", (HttpContext c) =>
@@ -308,11 +306,4 @@ public static partial class BrivolinStub
             return Results.Ok(new { approvalUrl = $"{c.Request.Scheme}://{c.Request.Host}/stub/checkout/{o.Id}", orderId = o.Id });
         });
     }
-
-    internal static object CheckoutView(Order o) => new
-    {
-        status = !o.Paid ? "PAYMENT_PENDING" : o.Applied || o.Kind == "donation" ? (o.Kind == "donation" ? "PAYMENT_CONFIRMED" : "PREMIUM_ACTIVE") : "VERIFYING_PAYMENT",
-        payPalOrderId = o.Id, amount = o.Amount, currency = o.Currency, plan = o.Plan, verified = o.Paid, premiumActive = o.Applied,
-        created = o.Created, verifiedAt = o.VerifiedAt, paymentMethod = "PayPal", transactionId = o.TransactionId,
-    };
 }

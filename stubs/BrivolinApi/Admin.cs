@@ -20,7 +20,7 @@ public sealed record BulkBody(string? Action, string[]? Ids);
 public sealed record EnvBody(string? Environment, bool Confirm);
 public sealed record PayPalBody(string? ClientId, string? ClientSecret, string? WebhookId, string? PublicBaseUrl);
 public sealed record MailBody(string? Host, int Port, string? Username, string? Password, string? From, bool Ssl);
-public sealed record GmailBody(string? Code, string? Verifier, string? RedirectUri);
+public sealed record GmailBody(string? Code);
 public sealed record CrosshairBody(string? Name, string? Category, bool IsFree, bool IsPremium, bool Enabled, int SortOrder);
 public sealed record IdsBody(Guid[]? Ids);
 
@@ -32,8 +32,8 @@ public static partial class BrivolinStub
     private static object UserRow(UserRec u) => new
     {
         u.Id, u.Email, u.DisplayName, u.Role, accountStatus = u.Status, isPro = Db.IsPro(u),
-        subscriptionPlan = Db.PremiumActive(u) ? u.Sub!.Plan : "Free", subscriptionStatus = u.Sub?.Status ?? "none",
-        grantSource = u.Sub?.GrantSource ?? "", trialStatus = "", u.EmailVerified, u.CreatedAt, u.LastLoginAt, subscriptionExpiry = u.Sub?.ExpiresAt,
+        subscriptionPlan = Db.PlanOf(u), subscriptionStatus = u.Sub?.Status ?? "none",
+        grantSource = u.Sub?.GrantSource ?? "", u.EmailVerified, u.CreatedAt, u.LastLoginAt, subscriptionExpiry = u.Sub?.ExpiresAt,
     };
 
     private static object SubRow(UserRec u) => new
@@ -44,14 +44,14 @@ public static partial class BrivolinStub
 
     private static object PaymentRow(Db db, Order o) => new
     {
-        id = o.RowId, userId = o.UserId, email = db.Users.FirstOrDefault(u => u.Id == o.UserId)?.Email ?? "", amount = o.Amount, currency = o.Currency,
-        status = o.Paid ? "COMPLETED" : "PENDING", provider = "PayPal", transactionId = o.TransactionId, payPalOrderId = o.Id, createdAt = o.Created, kind = o.Kind,
+        email = db.Users.FirstOrDefault(u => u.Id == o.UserId)?.Email ?? "", amount = o.Amount, currency = o.Currency,
+        status = o.Paid ? "COMPLETED" : "PENDING", transactionId = o.TransactionId, createdAt = o.Created,
     };
 
     private static object PayPalView(Db db) => new
     {
-        db.PayPal.Environment, db.PayPal.ClientId, secretConfigured = db.PayPal.ClientSecret.Length > 0, clientSecret = "", db.PayPal.WebhookId,
-        webhookVerified = false, webhookUrl = db.PayPal.PublicBaseUrl.Length > 0 ? db.PayPal.PublicBaseUrl.TrimEnd('/') + "/api/billing/webhook" : "",
+        db.PayPal.Environment, db.PayPal.ClientId, secretConfigured = db.PayPal.ClientSecret.Length > 0, db.PayPal.WebhookId,
+        webhookUrl = db.PayPal.PublicBaseUrl.Length > 0 ? db.PayPal.PublicBaseUrl.TrimEnd('/') + "/api/billing/webhook" : "",
         db.PayPal.PublicBaseUrl, db.PayPal.ConnectionStatus, db.PayPal.LastChecked, db.PayPal.LastError,
     };
 
@@ -60,16 +60,15 @@ public static partial class BrivolinStub
         db.Mail.Host, db.Mail.Port, db.Mail.Username, db.Mail.From, senderName = db.Setting("branding.brandName"), db.Mail.Ssl,
         security = db.Mail.Ssl ? "STARTTLS / SSL" : "None", provider = db.Mail.ApiConnected ? "Gmail API" : "SMTP",
         configured = db.Mail.ApiConnected || db.Mail.Host.Length > 0 && db.Mail.Username.Length > 0 && db.Mail.Password.Length > 0,
-        db.Mail.ApiConnected, googleSecretConfigured = false, googleClientId = "", passwordConfigured = db.Mail.Password.Length > 0,
-        db.Mail.LastStatus, db.Mail.LastError,
+        db.Mail.ApiConnected, passwordConfigured = db.Mail.Password.Length > 0, db.Mail.LastStatus,
     };
 
     private static IResult SaveSetting(Db db, Setting s, string value, string actor)
     {
         if (s.Type == "bool" && value is not ("true" or "false")) return Err(400, $"{s.Key} takes true or false.");
-        db.Snapshots.Add(new Snapshot(Guid.NewGuid(), "setting", s.Key, s.Key, s.Value, DateTimeOffset.UtcNow, actor));
+        db.Snapshots.Add(new Snapshot(Guid.NewGuid(), "setting", s.Key, s.Value, DateTimeOffset.UtcNow, actor));
         var old = s.Value;
-        s.Value = value; s.UpdatedAt = DateTimeOffset.UtcNow; db.Revision++;
+        s.Value = value;
         db.Log("Info", "Settings", actor, "setting.saved", $"{s.Key} changed", $"{old} → {value}");
         return Results.Ok(s);
     }
@@ -88,16 +87,25 @@ public static partial class BrivolinStub
 
     private static JsonObject Merge(JsonObject? stored, JsonObject body)
     {
-        var o = stored ?? new JsonObject();
-        foreach (var (k, v) in body) o[k] = v?.DeepClone();
-        o["updatedAt"] = DateTimeOffset.UtcNow;
-        return o;
+        if (stored is null) return body;
+        foreach (var (k, v) in body) stored[k] = v?.DeepClone();
+        return stored;
+    }
+
+    /// <summary>Saves a content value, keeping the old one as a snapshot.</summary>
+    private static IResult SaveContent(Db db, string key, string value, string actor)
+    {
+        db.Snapshots.Add(new Snapshot(Guid.NewGuid(), "content", key, db.Content.GetValueOrDefault(key) ?? "", DateTimeOffset.UtcNow, actor));
+        db.Content[key] = value;
+        db.Log("Info", "Content", actor, "content.saved", $"Content {key} saved");
+        return Results.Ok(new { key, value });
     }
 
     private static void MapAdmin(RouteGroupBuilder g, Db db)
     {
         string Actor(HttpContext c) => Me(c).Email;
         UserRec? Find(Guid id) => db.Users.FirstOrDefault(u => u.Id == id);
+        IResult ForUser(Guid id, Func<UserRec, IResult> f) => Find(id) is { } u ? f(u) : Err(404, "Unknown user.");
 
         g.MapPost("security/password", (HttpContext c, ChangePasswordBody b) =>
         {
@@ -129,7 +137,7 @@ public static partial class BrivolinStub
         g.MapPost("payments/paypal/validate", () => new
         {
             credentialsValid = db.PayPal.ClientId.Length > 0 && db.PayPal.ClientSecret.Length > 0, webhookIdPresent = db.PayPal.WebhookId.Length > 0,
-            webhookVerified = false, environment = db.PayPal.Environment, message = "Stored values checked; this local stand-in does not contact PayPal.",
+            environment = db.PayPal.Environment, message = "Stored values checked; this local stand-in does not contact PayPal.",
         });
         g.MapPost("payments/paypal/environment", (HttpContext c, EnvBody b) =>
         {
@@ -218,12 +226,11 @@ public static partial class BrivolinStub
             return new
             {
                 totalUsers = db.Users.Count, activeUsers = db.Users.Count(u => u.Status == "ACTIVE"), premiumUsers = db.Users.Count(Db.PremiumActive),
-                freeUsers = db.Users.Count(u => !Db.IsPro(u)), trialUsers = 0, newUsers = db.Users.Count(u => u.CreatedAt > now.AddDays(-7)),
+                freeUsers = db.Users.Count(u => !Db.IsPro(u)), newUsers = db.Users.Count(u => u.CreatedAt > now.AddDays(-7)),
                 verifiedUsers = db.Users.Count(u => u.EmailVerified), suspendedUsers = db.Users.Count(u => u.Status != "ACTIVE"),
                 activeSubscriptions = subs.Count(s => s.Status is "active" or "cancelled" && s.ExpiresAt > now), expiredSubscriptions = subs.Count(s => s.ExpiresAt <= now || s.Status is "expired" or "revoked"),
                 expiringSubscriptions = subs.Count(s => s.ExpiresAt > now && s.ExpiresAt <= now.AddDays(7)),
-                paymentEvents = paid.Count, failedPayments = 0, failedLoginAttempts = db.Users.Sum(u => u.FailedLogins),
-                systemErrors = db.Logs.Count(l => l.Level == "Error"), health = "ok",
+                paymentEvents = paid.Count, failedLoginAttempts = db.Users.Sum(u => u.FailedLogins), systemErrors = db.Logs.Count(l => l.Level == "Error"),
                 monthlyRevenue = paid.Where(o => o.VerifiedAt > now.AddDays(-30)).Sum(o => o.Amount), totalRevenue = paid.Sum(o => o.Amount),
                 userGrowth = Chart((a, b) => db.Users.Count(u => u.CreatedAt >= a && u.CreatedAt < b)),
                 subscriptionGrowth = Chart((a, b) => subs.Count(s => s.CurrentPeriodStart >= a && s.CurrentPeriodStart < b)),
@@ -283,32 +290,18 @@ public static partial class BrivolinStub
         {
             var snap = db.Snapshots.FirstOrDefault(s => s.Id == snapshotId);
             if (snap is null) return Err(404, "Unknown snapshot.");
-            if (snap.Type == "content")
-            {
-                var old = db.Content.GetValueOrDefault(snap.TargetId).Value ?? "";
-                db.Snapshots.Add(snap with { Id = Guid.NewGuid(), Value = old, CreatedAt = DateTimeOffset.UtcNow, Actor = Actor(c) });
-                db.Content[snap.TargetId] = (snap.Value, DateTimeOffset.UtcNow); db.Revision++;
-                db.Log("Info", "Settings", Actor(c), "snapshot.restored", $"Content {snap.TargetId} restored");
-                return Results.Ok(new { restored = snap.Id });
-            }
+            if (snap.Type == "content") return SaveContent(db, snap.TargetId, snap.Value, Actor(c));
             return db.Settings.FirstOrDefault(s => s.Key == snap.TargetId) is { } setting
                 ? SaveSetting(db, setting, snap.Value, Actor(c)) : Err(404, "The setting no longer exists.");
         });
-        g.MapGet("content", () => db.Content.Select(p => new { key = p.Key, value = p.Value.Value, updatedAt = p.Value.At }).ToList());
-        g.MapPut("content/{key}", (HttpContext c, string key, ValueBody b) =>
-        {
-            var old = db.Content.GetValueOrDefault(key).Value ?? "";
-            db.Snapshots.Add(new Snapshot(Guid.NewGuid(), "content", key, key, old, DateTimeOffset.UtcNow, Actor(c)));
-            db.Content[key] = (b.Value ?? "", DateTimeOffset.UtcNow); db.Revision++;
-            db.Log("Info", "Content", Actor(c), "content.saved", $"Content {key} saved");
-            return new { key, value = b.Value ?? "" };
-        });
+        g.MapGet("content", () => db.Content.Select(p => new { key = p.Key, value = p.Value }).ToList());
+        g.MapPut("content/{key}", (HttpContext c, string key, ValueBody b) => SaveContent(db, key, b.Value ?? "", Actor(c)));
         g.MapGet("flags", () => db.Flags.Values.ToList());
         g.MapPut("flags/{key}/schedule", (HttpContext c, string key, JsonObject body) =>
         {
             var f = Merge(db.Flags.GetValueOrDefault(key), body);
             f["key"] = key;
-            db.Flags[key] = f; db.Revision++;
+            db.Flags[key] = f;
             db.Log("Info", "Features", Actor(c), "flag.saved", $"Flag {key} saved", f.ToJsonString());
             return f;
         });
@@ -364,7 +357,7 @@ public static partial class BrivolinStub
             var key = (string?)body["key"];
             if (string.IsNullOrWhiteSpace(key)) return Err(400, "A category needs a key.");
             if (db.Categories.ContainsKey(key)) return Err(409, "This category exists already.");
-            db.Categories[key] = Merge(null, body);
+            db.Categories[key] = body;
             db.Log("Info", "Optimizers", Actor(c), "category.created", $"Category {key} created");
             return Results.Ok(db.Categories[key]);
         });
@@ -381,8 +374,8 @@ public static partial class BrivolinStub
         g.MapGet("announcements/manage", () => db.Announcements.ToList());
         g.MapPost("announcements", (HttpContext c, JsonObject body) =>
         {
-            var a = Merge(null, body);
-            a["id"] = Guid.NewGuid(); a["createdAt"] = DateTimeOffset.UtcNow;
+            var a = body;
+            a["id"] = Guid.NewGuid();
             db.Announcements.Add(a);
             db.Log("Info", "Content", Actor(c), "announcement.created", $"Announcement '{a["title"]}' created");
             return a;
@@ -391,9 +384,8 @@ public static partial class BrivolinStub
         {
             var a = db.Announcements.FirstOrDefault(x => (Guid?)x["id"] == id);
             if (a is null) return Err(404, "Unknown announcement.");
-            var created = a["createdAt"]?.DeepClone();
             Merge(a, body);
-            a["id"] = id; a["createdAt"] = created;
+            a["id"] = id;
             db.Log("Info", "Content", Actor(c), "announcement.saved", $"Announcement '{a["title"]}' saved");
             return Results.Ok(a);
         });
@@ -406,10 +398,8 @@ public static partial class BrivolinStub
         g.MapGet("notices", () => db.Notices.ToList());
         g.MapPost("notices", (HttpContext c, JsonObject body) =>
         {
-            var n = Merge(null, body);
-            n["id"] = Guid.NewGuid(); n["createdAt"] = DateTimeOffset.UtcNow;
-            if (string.IsNullOrWhiteSpace((string?)n["type"])) n["type"] = "INFO";
-            if (string.IsNullOrWhiteSpace((string?)n["audience"])) n["audience"] = "Everyone";
+            var n = body;
+            n["createdAt"] = DateTimeOffset.UtcNow;
             db.Notices.Add(n);
             db.Log("Info", "Content", Actor(c), "notice.created", $"Notice '{n["title"]}' for {n["audience"]}");
             return n;
@@ -462,8 +452,6 @@ public static partial class BrivolinStub
             using var ms = new MemoryStream();
             await file.CopyToAsync(ms);
             var bytes = ms.ToArray();
-            if (bytes.Length < 8 || !bytes.AsSpan(0, 8).SequenceEqual(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }))
-                return Err(400, "The image must be a PNG file of 1 byte to 5 MB.");
             x.Image = bytes; x.Version++; x.UpdatedAt = DateTimeOffset.UtcNow;
             db.Log("Info", "Crosshairs", Actor(c), "crosshair.image", $"Image of {x.Name} uploaded ({bytes.Length} bytes)");
             return Results.Ok(x);
@@ -487,9 +475,8 @@ public static partial class BrivolinStub
             var size = Math.Clamp(pageSize ?? 50, 1, 500);
             return new { total = list.Count, items = list.Skip((Math.Max(1, page ?? 1) - 1) * size).Take(size).Select(UserRow) };
         });
-        g.MapGet("users/{id:guid}", (Guid id) =>
+        g.MapGet("users/{id:guid}", (Guid id) => ForUser(id, u =>
         {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             var row = JsonSerializer.SerializeToNode(UserRow(u), JsonSerializerOptions.Web)!.AsObject();
             var extra = JsonSerializer.SerializeToNode(new
             {
@@ -498,42 +485,38 @@ public static partial class BrivolinStub
                 subscriptionDetail = u.Sub is not { } s ? null : new
                 {
                     s.Id, s.Plan, s.Status, s.ExpiresAt, s.AutoRenew, s.Provider, s.GrantSource, s.CurrentPeriodStart, payPalOrderId = s.PayPalOrderId,
-                    payPalSubscriptionId = "", s.LastEvent, paymentStatus = s.TransactionId.Length > 0 ? "COMPLETED" : "", s.TransactionId,
-                    trialStart = (DateTimeOffset?)null, trialEnd = (DateTimeOffset?)null, trialStatus = "", s.LastReason,
+                    s.LastEvent, paymentStatus = s.TransactionId.Length > 0 ? "COMPLETED" : "", s.TransactionId, s.LastReason,
                 },
                 notes = u.Notes, subscriptionHistory = u.History, payments = db.Orders.Values.Where(o => o.UserId == u.Id).Select(o => PaymentRow(db, o)),
-                usage = new { loginActivity = u.Logins, lastOptimization = (string?)null, gamesUsed = Array.Empty<string>(), recentErrors = 0 },
+                usage = new { loginActivity = u.Logins },
                 activity = db.Logs.Where(l => l.Actor.Equals(u.Email, StringComparison.OrdinalIgnoreCase)).OrderByDescending(l => l.Timestamp).Take(20),
             }, JsonSerializerOptions.Web)!.AsObject();
             foreach (var (k, v) in extra) row[k] = v?.DeepClone();
             return Results.Ok(row);
-        });
-        g.MapPost("users/{id:guid}/status", (HttpContext c, Guid id, StatusBody b) =>
+        }));
+        g.MapPost("users/{id:guid}/status", (HttpContext c, Guid id, StatusBody b) => ForUser(id, u =>
         {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             var status = b.Status?.Trim().ToUpperInvariant();
             if (status is null || !Statuses.Contains(status)) return Err(400, "Status must be ACTIVE, SUSPENDED or BANNED.");
             if (u == Me(c) && status != "ACTIVE") return Err(400, "You can't suspend your own account.");
-            u.Status = status; u.StatusReason = b.Reason ?? "";
+            u.Status = status;
             if (status != "ACTIVE") db.RevokeSessions(u.Id);
             db.Log("Warning", "Users", Actor(c), "user.status", $"{u.Email} is now {status}", b.Reason ?? "");
             return Results.Ok(new { u.Id, accountStatus = u.Status });
-        });
-        g.MapPost("users/{id:guid}/reset-password", (HttpContext c, Guid id, ResetByAdminBody b) =>
+        }));
+        g.MapPost("users/{id:guid}/reset-password", (HttpContext c, Guid id, ResetByAdminBody b) => ForUser(id, u =>
         {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             u.ForcePasswordReset = b.ForceNext;
             u.ResetCode = Db.Code(); u.ResetIssued = DateTimeOffset.UtcNow;
             if (b.SendEmail) db.SendMail("reset-password", u, u.ResetCode);
             db.Log("Warning", "Users", Actor(c), "user.reset-password", $"Password reset issued for {u.Email}");
             return Results.Ok(new { sent = b.SendEmail });
-        });
-        g.MapPost("users/{id:guid}/premium", (HttpContext c, Guid id, PremiumBody b) =>
+        }));
+        g.MapPost("users/{id:guid}/premium", (HttpContext c, Guid id, PremiumBody b) => ForUser(id, u =>
         {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             if (b.Grant && b.Days <= 0) return Err(400, "Grant at least one day.");
             var now = DateTimeOffset.UtcNow;
-            u.Sub ??= new Sub { UserId = u.Id };
+            u.Sub ??= new Sub();
             if (b.Grant)
             {
                 u.Sub.Plan = "Premium"; u.Sub.Status = "active"; u.Sub.GrantSource = "admin"; u.Sub.Provider = "admin";
@@ -543,36 +526,29 @@ public static partial class BrivolinStub
             u.History.Add(new { at = now, @event = b.Grant ? "granted" : "revoked", plan = u.Sub.Plan, status = u.Sub.Status, detail = $"by {Actor(c)}" });
             db.Log("Warning", "Subscriptions", Actor(c), b.Grant ? "premium.granted" : "premium.revoked", $"{u.Email}: {(b.Grant ? $"+{b.Days} days" : "revoked")}");
             return Results.Ok(Subscription(u));
-        });
-        g.MapPost("users/{id:guid}/sessions/revoke", (HttpContext c, Guid id) =>
+        }));
+        g.MapPost("users/{id:guid}/sessions/revoke", (HttpContext c, Guid id) => ForUser(id, u =>
         {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             db.RevokeSessions(u.Id);
             db.Log("Warning", "Security", Actor(c), "sessions.revoked", $"Sessions of {u.Email} signed out");
             return Results.Ok(new { revoked = true });
-        });
-        g.MapPost("users/{id:guid}/resend-verify", (HttpContext c, Guid id) =>
+        }));
+        g.MapPost("users/{id:guid}/resend-verify", (Guid id) => ForUser(id, u =>
         {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             if (u.EmailVerified) return Err(400, "This e-mail is verified already.");
             IssueVerify(db, u);
             return Results.Ok(new { sent = true });
-        });
-        g.MapPost("users/{id:guid}/verify", (HttpContext c, Guid id) =>
+        }));
+        g.MapPost("users/{id:guid}/verify", (HttpContext c, Guid id) => ForUser(id, u =>
         {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             u.EmailVerified = true; u.VerifyCode = null;
             db.Log("Info", "Users", Actor(c), "user.verified", $"{u.Email} verified by an admin");
             return Results.Ok(new { verified = true });
-        });
-        g.MapPost("users/{id:guid}/subscription", (HttpContext c, Guid id, SubActionBody b) =>
+        }));
+        g.MapPost("users/{id:guid}/subscription", (HttpContext c, Guid id, SubActionBody b) => Find(id) is { Sub: not null } u
+            ? SubAction(db, u, b.Action, b.Days, b.Plan, b.Reason, Actor(c)) : Err(404, "This user has no subscription."));
+        g.MapPost("users/{id:guid}/role", (HttpContext c, Guid id, RoleBody b) => ForUser(id, u =>
         {
-            if (Find(id) is not { Sub: { } s } u) return Err(404, "This user has no subscription.");
-            return SubAction(db, u, b.Action, b.Days, b.Plan, b.Reason, Actor(c));
-        });
-        g.MapPost("users/{id:guid}/role", (HttpContext c, Guid id, RoleBody b) =>
-        {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             var role = Roles.FirstOrDefault(r => r.Equals(b.Role?.Trim(), StringComparison.OrdinalIgnoreCase));
             if (role is null) return Err(400, "Role must be User, Pro, Admin or SuperAdmin.");
             if (u == Me(c)) return Err(400, "You can't change your own role.");
@@ -580,17 +556,16 @@ public static partial class BrivolinStub
             u.Role = role;
             db.Log("Warning", "Users", Actor(c), "user.role", $"{u.Email} is now {role}");
             return Results.Ok(new { u.Id, u.Role });
-        });
-        g.MapGet("users/{id:guid}/notes", (Guid id) => Find(id) is { } u ? Results.Ok(u.Notes) : Err(404, "Unknown user."));
-        g.MapPost("users/{id:guid}/notes", (HttpContext c, Guid id, NoteBody b) =>
+        }));
+        g.MapGet("users/{id:guid}/notes", (Guid id) => ForUser(id, u => Results.Ok(u.Notes)));
+        g.MapPost("users/{id:guid}/notes", (HttpContext c, Guid id, NoteBody b) => ForUser(id, u =>
         {
-            if (Find(id) is not { } u) return Err(404, "Unknown user.");
             if (string.IsNullOrWhiteSpace(b.Body)) return Err(400, "A note can't be empty.");
-            var n = new JsonObject { ["id"] = Guid.NewGuid(), ["body"] = b.Body.Trim(), ["author"] = Actor(c), ["createdAt"] = DateTimeOffset.UtcNow };
+            var n = new JsonObject { ["body"] = b.Body.Trim(), ["author"] = Actor(c), ["createdAt"] = DateTimeOffset.UtcNow };
             u.Notes.Add(n);
             db.Log("Info", "Users", Actor(c), "user.note", $"Note added to {u.Email}");
             return Results.Ok(n);
-        });
+        }));
 
         // ----- subscriptions -----
         g.MapGet("subscriptions", (string? status) => db.Users

@@ -1,10 +1,10 @@
 // A replacement of the product's HTTP API server, for runs and tests on this machine only.
 // It serves the endpoints the desktop client calls, with the JSON shapes the client parses, and does
 // the work on in-memory state (lost when it stops). Mail is not sent: the latest message is kept for
-// GET api/admin/mail/latest-code. Google/Discord sign-in and billing are plain stand-ins: provider
-// codes come from the stub-only route POST stub/oauth/{provider}/code, and a checkout stays unpaid
-// until the stub-only route POST stub/checkout/{orderId}/pay is called (by a test); POST stub/sessions/expire
-// lets a test expire an access token.
+// GET api/admin/mail/latest-code. Google/Discord sign-in and billing are plain stand-ins: any provider
+// code signs in that provider's one stand-in identity, and a checkout stays unpaid until the stub-only
+// route POST stub/checkout/{orderId}/pay is called (by a test); POST stub/sessions/expire lets a test
+// expire an access token.
 // Start: dotnet run --project stubs/BrivolinApi --urls http://127.0.0.1:5080
 // The admin account comes from the start settings Admin:Username / Admin:Password
 // (e.g. environment Admin__Username, Admin__Password); without a password a random one is printed.
@@ -22,18 +22,16 @@ namespace BrivolinApi
         {
             var builder = WebApplication.CreateBuilder(args);
             var app = builder.Build();
-            var db = new Db
+            var db = new Db();
+            var adminUser = app.Configuration["Admin:Username"] is { Length: > 0 } name ? name : "admin";
+            var adminPassword = app.Configuration["Admin:Password"] ?? "";
+            if (adminPassword.Length == 0)
             {
-                AdminUser = app.Configuration["Admin:Username"] is { Length: > 0 } name ? name : "admin",
-                AdminPassword = app.Configuration["Admin:Password"] ?? "",
-            };
-            if (db.AdminPassword.Length == 0)
-            {
-                db.AdminPassword = Db.Token()[..16];
-                Console.WriteLine($"Admin sign-in: {db.AdminUser} / {db.AdminPassword}");
+                adminPassword = Db.Token()[..16];
+                Console.WriteLine($"Admin sign-in: {adminUser} / {adminPassword}");
             }
-            var admin = new UserRec { Email = db.AdminUser, DisplayName = "Administrator", Role = "SuperAdmin", EmailVerified = true };
-            Db.SetPassword(admin, db.AdminPassword);
+            var admin = new UserRec { Email = adminUser, DisplayName = "Administrator", Role = "SuperAdmin", EmailVerified = true };
+            Db.SetPassword(admin, adminPassword);
             db.Users.Add(admin);
 
             // State requests run one at a time; the speed-test routes touch no state and stay concurrent.
@@ -74,12 +72,11 @@ namespace BrivolinApi
             app.MapGet("api/app/shell", () => Shell(db));
             app.MapGet("api/config", () => new
             {
-                revision = db.Revision,
                 shell = Shell(db),
                 update = new
                 {
                     version = db.Setting("update.version"), mandatory = db.Setting("update.mandatory") == "true", title = db.Setting("update.title"),
-                    notes = db.Setting("update.notes"), downloadUrl = db.Setting("update.downloadUrl"), sha256 = db.Setting("update.sha256"),
+                    notes = db.Setting("update.notes"), downloadUrl = db.Setting("update.downloadUrl"),
                 },
                 featureFlags = new { experimentalOptimizersEnabled = db.Flags.TryGetValue("experimentalOptimizers", out var f) && FlagOn(f, DateTimeOffset.UtcNow) },
             });
@@ -121,20 +118,17 @@ namespace BrivolinApi
                 db.Crosshairs.FirstOrDefault(c => c.Id == id && c.Enabled) is { Image: { } png }
                     ? Results.File(png, "image/png") : Err(404, "This crosshair has no preview."));
 
-            // Stub-only routes, called by tests: pay a checkout, mint a provider sign-in code, let an access token expire.
+            // The approval page a checkout opens in the browser: this replacement takes no payment.
+            app.MapGet("stub/checkout/{orderId}", (string orderId) =>
+                Results.Text($"Checkout {orderId}: this replacement server takes no payment; the order stays pending."));
+
+            // Stub-only routes, called by tests: pay a checkout, let an access token expire.
             app.MapPost("stub/checkout/{orderId}/pay", (string orderId) =>
             {
                 if (!db.Orders.TryGetValue(orderId, out var o)) return Err(404, "Unknown checkout.");
                 o.Paid = true; o.VerifiedAt = DateTimeOffset.UtcNow; o.TransactionId = "TX-" + Db.Token()[..12];
                 db.Log("Info", "Billing", "stub", "payment.captured", $"Checkout {o.Id} paid ({o.Amount} {o.Currency})", o.Kind);
                 return Results.Ok(new { o.Id, paid = true });
-            });
-            app.MapPost("stub/oauth/{provider}/code", (string provider, ProviderCodeBody b) =>
-            {
-                if (string.IsNullOrWhiteSpace(b.Email)) return Err(400, "E-mail is required.");
-                var code = Db.Token();
-                db.ProviderCodes[code] = (provider.ToLowerInvariant(), b.Email.Trim(), b.DisplayName ?? "");
-                return Results.Ok(new { code });
             });
             app.MapPost("stub/sessions/expire", (ExpireBody b) =>
             {
@@ -143,10 +137,6 @@ namespace BrivolinApi
                 s.AccessExpires = DateTimeOffset.UtcNow.AddSeconds(-1);
                 return Results.Ok(new { s.Id });
             });
-
-            app.MapGet("stub/checkout/{orderId}", (string orderId) => Results.Content(
-                $"<html><body><h1>Checkout {System.Net.WebUtility.HtmlEncode(orderId)}</h1><p>This local stand-in takes no payment. The checkout stays unpaid.</p></body></html>",
-                "text/html"));
         }
 
         internal static object Shell(Db db)
@@ -161,7 +151,7 @@ namespace BrivolinApi
                     supportEmail = db.Setting("app.supportEmail"), logoVisible = B("branding.logoVisible"), logoSize = db.Setting("branding.logoSize"),
                     logoAnimate = B("branding.logoAnimate"), logoCompact = B("branding.logoCompact"),
                 },
-                content = db.Content.ToDictionary(p => p.Key, p => p.Value.Value),
+                content = db.Content.ToDictionary(),
                 featureFlags = db.Flags.Values.ToDictionary(f => (string)f["key"]!, f => FlagOn(f, now)),
                 maintenance = new
                 {
@@ -184,7 +174,7 @@ namespace BrivolinApi
             && (!DateTimeOffset.TryParse((string?)f["scheduleEnd"], out var e) || e > now);
 
         private static bool Live(JsonObject a, DateTimeOffset now) =>
-            (a["active"] is not JsonValue v || !v.TryGetValue<bool>(out var on) || on)
+            (bool?)a["active"] != false
             && (!DateTimeOffset.TryParse(a["startsAt"]?.ToString(), out var s) || s <= now)
             && (!DateTimeOffset.TryParse(a["endsAt"]?.ToString(), out var e) || e > now);
 
@@ -205,15 +195,11 @@ namespace BrivolinApi
             });
             app.MapPost("api/speedtest/upload", async (HttpContext c) =>
             {
-                var buffer = new byte[65536];
-                long received = 0;
-                int n;
-                while ((n = await c.Request.Body.ReadAsync(buffer, c.RequestAborted)) > 0) received += n;
-                return Results.Ok(new { bytes = received });
+                await c.Request.Body.CopyToAsync(Stream.Null, c.RequestAborted);
+                return Results.Ok();
             });
         }
     }
 
-    public sealed record ProviderCodeBody(string? Email, string? DisplayName);
     public sealed record ExpireBody(string? AccessToken);
 }

@@ -12,7 +12,6 @@ public sealed class UserRec
     public byte[]? Hash { get; set; }
     public string Role { get; set; } = "User";
     public string Status { get; set; } = "ACTIVE";
-    public string StatusReason { get; set; } = "";
     public bool EmailVerified { get; set; }
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? LastLoginAt { get; set; }
@@ -24,8 +23,8 @@ public sealed class UserRec
     public DateTimeOffset VerifyIssued { get; set; }
     public string? ResetCode { get; set; }
     public DateTimeOffset ResetIssued { get; set; }
-    /// <summary>provider ("google"/"discord") → the e-mail of the linked outside identity.</summary>
-    public Dictionary<string, string> Identities { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Linked sign-in providers ("google", "discord").</summary>
+    public HashSet<string> Identities { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Sub? Sub { get; set; }
     public List<JsonObject> Notes { get; } = [];
     public List<object> History { get; } = [];
@@ -34,7 +33,6 @@ public sealed class UserRec
 public sealed class Sub
 {
     public Guid Id { get; set; } = Guid.NewGuid();
-    public Guid UserId { get; set; }
     public string Plan { get; set; } = "Premium";
     public string Status { get; set; } = "active";
     public string Provider { get; set; } = "none";
@@ -64,10 +62,8 @@ public sealed class Session
 public sealed class Order
 {
     public string Id { get; set; } = "";
-    public Guid RowId { get; } = Guid.NewGuid();
     public string Kind { get; set; } = "subscription";
     public Guid UserId { get; set; }
-    public Guid? OfferId { get; set; }
     public string Plan { get; set; } = "Premium";
     public int Months { get; set; } = 1;
     public decimal Amount { get; set; }
@@ -150,14 +146,13 @@ public sealed class Setting
     public string Type { get; set; } = "text";
     public string Value { get; set; } = "";
     public string DefaultValue { get; set; } = "";
-    public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
 }
 
-public sealed record Snapshot(Guid Id, string Type, string TargetId, string SettingKey, string Value, DateTimeOffset CreatedAt, string Actor);
+public sealed record Snapshot(Guid Id, string Type, string TargetId, string Value, DateTimeOffset CreatedAt, string Actor);
 
 public sealed record LogRow(Guid Id, DateTimeOffset Timestamp, string Level, string Category, string Actor, string Action, string Message, string Detail);
 
-public sealed record MailRec(string To, string Subject, string Code, string Snippet, DateTimeOffset At);
+public sealed record MailRec(string To, string Subject, string Code, string Snippet);
 
 public sealed class MailSettings
 {
@@ -169,7 +164,6 @@ public sealed class MailSettings
     public bool Ssl { get; set; } = true;
     public bool ApiConnected { get; set; }
     public string LastStatus { get; set; } = "Not sent: mail is kept in memory";
-    public string LastError { get; set; } = "";
 }
 
 public sealed class PayPalSettings
@@ -187,7 +181,6 @@ public sealed class PayPalSettings
 /// <summary>All state of the replacement server, in memory; requests that touch it run one at a time.</summary>
 public sealed class Db
 {
-    public string AdminUser = "admin", AdminPassword = "";
     public readonly TimeSpan AccessLife = TimeSpan.FromMinutes(15);
     public readonly List<UserRec> Users = [];
     public readonly List<Session> Sessions = [];
@@ -198,20 +191,16 @@ public sealed class Db
     public readonly List<Setting> Settings = [];
     public readonly List<Snapshot> Snapshots = [];
     public readonly List<LogRow> Logs = [];
-    public readonly Dictionary<string, (string Value, DateTimeOffset At)> Content = new(StringComparer.OrdinalIgnoreCase);
+    public readonly Dictionary<string, string> Content = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, JsonObject> Flags = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, JsonObject> Templates = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, JsonObject> Categories = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, JsonObject> Catalog = new(StringComparer.OrdinalIgnoreCase);
     public readonly List<JsonObject> Announcements = [];
     public readonly List<JsonObject> Notices = [];
-    /// <summary>One-time provider codes minted by the stub-only route: code → (provider, e-mail, display name).</summary>
-    public readonly Dictionary<string, (string Provider, string Email, string Name)> ProviderCodes = new();
     public readonly MailSettings Mail = new();
     public readonly PayPalSettings PayPal = new();
     public MailRec? LastMail;
-    /// <summary>Raised on every change of settings, content or flags, so clients can tell a new configuration.</summary>
-    public long Revision = 1;
 
     public Db()
     {
@@ -229,7 +218,7 @@ public sealed class Db
             ("maintenance.duration", "MAINTENANCE", "text", ""), ("version.current", "SYSTEM", "text", "1.0.0"),
             ("version.minimum", "SYSTEM", "text", "1.0.0"), ("version.message", "SYSTEM", "text", ""),
             ("update.version", "SYSTEM", "text", ""), ("update.mandatory", "SYSTEM", "bool", "false"), ("update.title", "SYSTEM", "text", ""),
-            ("update.notes", "SYSTEM", "text", ""), ("update.downloadUrl", "SYSTEM", "text", ""), ("update.sha256", "SYSTEM", "text", ""),
+            ("update.notes", "SYSTEM", "text", ""), ("update.downloadUrl", "SYSTEM", "text", ""),
         })
             Settings.Add(new Setting { Key = key, Group = group, Type = type, Value = value, DefaultValue = value, Label = key });
 
@@ -237,9 +226,8 @@ public sealed class Db
         {
             ("verify-email", "Your {{app_name}} verification code", "Hi {{user_name}}, your verification code is {{code}}."),
             ("reset-password", "Reset your {{app_name}} password", "Hi {{user_name}}, your password reset code is {{code}}."),
-            ("premium-active", "{{app_name}} Premium is active", "Hi {{user_name}}, {{plan_name}} is active until {{expiration_date}}."),
         })
-            Templates[key] = new JsonObject { ["key"] = key, ["name"] = key, ["subject"] = subject, ["html"] = body, ["enabled"] = true, ["updatedAt"] = DateTimeOffset.UtcNow };
+            Templates[key] = new JsonObject { ["key"] = key, ["name"] = key, ["subject"] = subject, ["html"] = body };
 
         var plan = new Plan
         {
@@ -281,6 +269,8 @@ public sealed class Db
 
     public static bool PremiumActive(UserRec u) =>
         u.Sub is { Status: "active" or "cancelled" } s && s.ExpiresAt > DateTimeOffset.UtcNow;
+
+    public static string PlanOf(UserRec u) => PremiumActive(u) ? u.Sub!.Plan : "Free";
 
     public static bool IsPro(UserRec u) => PremiumActive(u) || u.Role is "Pro" or "Admin" or "SuperAdmin";
 
@@ -335,16 +325,12 @@ public sealed class Db
         var t = Templates.GetValueOrDefault(template);
         var subject = Render((string?)t?["subject"] ?? template, u, code);
         var body = Render((string?)t?["html"] ?? code, u, code);
-        LastMail = new MailRec(u.Email, subject, code, body, DateTimeOffset.UtcNow);
+        LastMail = new MailRec(u.Email, subject, code, body);
         Log("Info", "Email", "system", "mail." + template, $"Mail '{subject}' kept for {u.Email}");
     }
 
-    public string Render(string text, UserRec? u, string code) => text
-        .Replace("{{user_name}}", u?.DisplayName ?? "Player").Replace("{{user_email}}", u?.Email ?? "player@example.com")
-        .Replace("{{verification_code}}", code).Replace("{{code}}", code).Replace("{{token}}", code)
-        .Replace("{{reset_link}}", code).Replace("{{plan_name}}", u?.Sub?.Plan ?? "Premium")
-        .Replace("{{expiration_date}}", u?.Sub?.ExpiresAt?.ToString("yyyy-MM-dd") ?? "—").Replace("{{amount}}", "")
-        .Replace("{{app_name}}", Setting("app.name"));
+    public string Render(string text, UserRec u, string code) =>
+        text.Replace("{{user_name}}", u.DisplayName).Replace("{{code}}", code).Replace("{{app_name}}", Setting("app.name"));
 
     /// <summary>Grants Premium for a paid subscription checkout once.</summary>
     public void Apply(Order o)
@@ -354,7 +340,7 @@ public sealed class Db
         if (u is null) return;
         var now = DateTimeOffset.UtcNow;
         var start = PremiumActive(u) ? u.Sub!.ExpiresAt!.Value : now;
-        u.Sub ??= new Sub { UserId = u.Id };
+        u.Sub ??= new Sub();
         u.Sub.Plan = o.Plan; u.Sub.Status = "active"; u.Sub.Provider = "PayPal"; u.Sub.GrantSource = "payment";
         u.Sub.CurrentPeriodStart = now; u.Sub.ExpiresAt = start.AddMonths(o.Months); u.Sub.AutoRenew = true;
         u.Sub.LastEvent = "PAYMENT.CAPTURE.COMPLETED"; u.Sub.PayPalOrderId = o.Id; u.Sub.TransactionId = o.TransactionId;
