@@ -1,3 +1,5 @@
+// Part of the replacement of the product's HTTP API (stubs/BrivolinApi, runs and tests on this machine only):
+// account, sign-in stand-in, billing stand-in (unpaid), crosshair library and donation routes.
 namespace BrivolinApi;
 
 public sealed record RegisterBody(string? Email, string? Password, string? DisplayName);

@@ -1,3 +1,5 @@
+// Part of the replacement of the product's HTTP API (stubs/BrivolinApi, runs and tests on this machine only):
+// the admin workspace routes, on the same in-memory state.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -1,3 +1,5 @@
+// Part of the replacement of the product's HTTP API (stubs/BrivolinApi, runs and tests on this machine only):
+// its in-memory state and shared helpers.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
