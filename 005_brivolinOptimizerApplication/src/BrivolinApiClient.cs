@@ -130,7 +130,9 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
     private readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
     private int _failures;
     private DateTimeOffset _nextAttempt = DateTimeOffset.MinValue;
-    private int _refreshing;
+    private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    // HttpClient.BaseAddress can't change once a request was sent, so requests are made absolute here.
+    private Uri? _baseAddress = http.BaseAddress;
 
     public bool IsOffline { get; private set; }
     /// <summary>
@@ -141,7 +143,7 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
 
     public event Action? SessionExpired;
 
-    public string? BaseUrl => _http.BaseAddress?.ToString();
+    public string? BaseUrl => _baseAddress?.ToString();
 
     /// <summary>
     /// A URL that fails to parse leaves the previous BaseAddress in place. Back-off and offline
@@ -150,7 +152,7 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
     public void UseBaseUrl(string baseUrl)
     {
         if (Uri.TryCreate(ApiOptions.Normalize(baseUrl), UriKind.Absolute, out var uri))
-            _http.BaseAddress = uri;
+            _baseAddress = uri;
         IsOffline = false;
         _failures = 0;
         _nextAttempt = DateTimeOffset.MinValue;
@@ -175,8 +177,9 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
 
         try
         {
-            using var request = new HttpRequestMessage(method, path);
+            using var request = new HttpRequestMessage(method, Url(path));
             var currentSession = _tokens.Load();
+            var sentToken = currentSession?.AccessToken;
             if (currentSession != null && !string.IsNullOrWhiteSpace(currentSession.AccessToken) && !anonymous)
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", currentSession.AccessToken);
             if (body is not null) request.Content = JsonContent.Create(body);
@@ -187,7 +190,7 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
             // call cannot loop. SessionExpired fires only when a session existed before the call.
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && allowRefresh && !anonymous)
             {
-                if (await TryRefreshAsync(cancellationToken).ConfigureAwait(false))
+                if (await TryRefreshAsync(sentToken, cancellationToken).ConfigureAwait(false))
                     return await SendAsync<T>(method, path, body, cancellationToken, allowRefresh: false, recordFailures).ConfigureAwait(false);
                 if (currentSession != null) SessionExpired?.Invoke();
             }
@@ -225,7 +228,7 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, path);
+            using var request = new HttpRequestMessage(HttpMethod.Get, Url(path));
             var tokens = _tokens.Load();
             if (tokens != null && !string.IsNullOrWhiteSpace(tokens.AccessToken))
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
@@ -245,7 +248,7 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, path);
+            using var request = new HttpRequestMessage(HttpMethod.Post, Url(path));
             var tokens = _tokens.Load();
             if (tokens != null && !string.IsNullOrWhiteSpace(tokens.AccessToken))
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
@@ -277,16 +280,19 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
         IsOffline = false;
     }
 
-    private async Task<bool> TryRefreshAsync(CancellationToken cancellationToken)
+    private Uri Url(string path) => _baseAddress is null ? new Uri(path, UriKind.RelativeOrAbsolute) : new Uri(_baseAddress, path);
+
+    private async Task<bool> TryRefreshAsync(string? refusedToken, CancellationToken cancellationToken)
     {
-        var tokens = _tokens.Load();
-        if (tokens == null || string.IsNullOrWhiteSpace(tokens.RefreshToken)) return false;
-        // Only one refresh runs at a time. A concurrent caller gets false at once rather than
-        // waiting, so its request fails with 401 and may raise SessionExpired.
-        if (Interlocked.Exchange(ref _refreshing, 1) == 1) return false;
+        // Only one refresh runs at a time. A caller that finds one running waits for it; when that
+        // refresh replaced the token its request was refused with, it retries with the new one.
+        await _refreshGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "api/auth/refresh");
+            var tokens = _tokens.Load();
+            if (tokens == null || string.IsNullOrWhiteSpace(tokens.RefreshToken)) return false;
+            if (tokens.AccessToken != refusedToken) return true;
+            using var request = new HttpRequestMessage(HttpMethod.Post, Url("api/auth/refresh"));
             request.Content = JsonContent.Create(new RefreshRequest(tokens.RefreshToken));
             using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
             var payload = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
@@ -302,7 +308,7 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
             return true;
         }
         catch { return false; }
-        finally { Interlocked.Exchange(ref _refreshing, 0); }
+        finally { _refreshGate.Release(); }
     }
 
     /// <summary>

@@ -238,6 +238,10 @@ public sealed partial class ShellViewModel : ObservableObject
     [ObservableProperty]
     string email = string.Empty;
 
+    /// <summary>The signed-in account's e-mail (session, then account snapshot); Email is the sign-in form's.</summary>
+    [ObservableProperty]
+    string accountEmail = string.Empty;
+
     [ObservableProperty]
     string password = string.Empty;
 

@@ -184,7 +184,9 @@ public sealed partial class ShellViewModel
 
         await RunAuthAsync(async ct =>
         {
-            var result = await _auth.ChangeEmailAsync(new ChangeEmailRequest(Email.Trim(), Password, ChangeEmail.Trim()), ct);
+            // Signed in (Account page) the current address is the account's, not the sign-in form's.
+            var current = ShowAuthShell ? Email : AccountEmail;
+            var result = await _auth.ChangeEmailAsync(new ChangeEmailRequest(current.Trim(), Password, ChangeEmail.Trim()), ct);
             if (!result.Succeeded)
             {
                 ShowAuthFailure(result.Status, result.Message);
@@ -195,6 +197,33 @@ public sealed partial class ShellViewModel
             ChangeEmail = string.Empty;
             AuthStatus = $"We sent a new code to {Email}.";
             StartResendCooldown(0);
+        });
+    }
+
+    /// <summary>Account page: Password is the current password, NewPassword the new one.</summary>
+    [RelayCommand]
+    async Task ChangePasswordAsync()
+    {
+        if (string.IsNullOrEmpty(Password) || !NewPasswordMeetsMinimum)
+        {
+            ShowAuthInputError(string.IsNullOrEmpty(Password) ? "Enter your current password."
+                : "Use at least 10 characters with a letter and a number.");
+            return;
+        }
+
+        await RunAuthAsync(async ct =>
+        {
+            var result = await _auth.ChangePasswordAsync(new ChangePasswordRequest(Password, NewPassword), ct);
+            if (!result.Succeeded)
+            {
+                ShowAuthFailure(result.Status, result.Message);
+                return;
+            }
+
+            Password = string.Empty;
+            NewPassword = string.Empty;
+            AuthStatus = result.Value is System.Text.Json.JsonElement { ValueKind: System.Text.Json.JsonValueKind.Object } body
+                && body.TryGetProperty("message", out var message) ? message.GetString() ?? "" : "Your password was changed.";
         });
     }
 
@@ -380,6 +409,7 @@ public sealed partial class ShellViewModel
 
         var account = result.Value;
         AccountLabel = string.IsNullOrWhiteSpace(account.DisplayName) ? account.Email : account.DisplayName;
+        AccountEmail = account.Email;
         DisplayName = account.DisplayName;
         AccountStatusText = account.AccountStatus;
         AccountSessions = account.Sessions;

@@ -126,6 +126,7 @@ public sealed partial class ShellViewModel
         AccountLabel = !signedIn ? "Account"
             : string.IsNullOrWhiteSpace(tokens!.DisplayName) ? tokens.Email : tokens.DisplayName;
         AccountStateLabel = signedIn ? "Signed in" : "Signed out";
+        AccountEmail = signedIn ? tokens!.Email : string.Empty;
         ShowAuthShell = !signedIn;
         if (signedIn) return;
         // Signed out, the last account's subscription answer no longer applies.

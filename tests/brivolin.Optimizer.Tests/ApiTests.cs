@@ -55,6 +55,23 @@ public sealed class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerF
         Assert.NotEqual(refresh, app.Store.Load()!.RefreshToken);
     }
 
+    [Fact]
+    public async Task Overlapping_calls_after_expiry_wait_for_one_refresh_and_keep_the_session()
+    {
+        var (app, _, _) = await server.NewUserAsync();
+        var expired = 0;
+        app.Api.SessionExpired += () => Interlocked.Increment(ref expired);
+        (await server.Raw.PostAsJsonAsync("stub/sessions/expire", new { accessToken = app.Store.Load()!.AccessToken })).EnsureSuccessStatusCode();
+
+        var me = app.Auth.MeAsync(Ct);
+        var account = app.Auth.AccountSnapshotAsync(Ct);
+        var subscription = app.Billing.MySubscriptionAsync(Ct);
+        await Task.WhenAll(me, account, subscription);
+
+        Assert.Equal((200, 200, 200), (me.Result.Status, account.Result.Status, subscription.Result.Status));
+        Assert.Equal(0, expired);
+    }
+
     [Theory]
     [InlineData("known", "Wrong-password-1", 401, "Wrong e-mail or password.")]
     [InlineData("", "Secret-12345", 400, "Enter your e-mail address.")]
@@ -78,6 +95,8 @@ public sealed class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerF
         Assert.Equal((email, true, "Free"), (snapshot.Value!.Email, snapshot.Value.PasswordSet, snapshot.Value.Plan));
         Assert.Contains(snapshot.Value.Sessions, s => !s.Revoked);
 
+        var wrong = await app.Auth.ChangePasswordAsync(new ChangePasswordRequest("Not-my-password-1", "Newer-secret-99"), Ct);
+        Assert.Equal((400, "The current password is wrong."), (wrong.Status, wrong.Message));
         var changed = await app.Auth.ChangePasswordAsync(new ChangePasswordRequest(password, "Newer-secret-99"), Ct);
         Assert.True(changed.Succeeded, changed.Message);
 
