@@ -288,6 +288,8 @@ public sealed class SpeedTestService
         var measureFrom = TimeSpan.FromMilliseconds(350);
         var windowBytes = 0L;
         var windowAt = Stopwatch.StartNew();
+        // Upload bytes are counted on the upload content's own clock, so its time span is read from there.
+        var uploadSeconds = 0.0;
 
         try
         {
@@ -330,6 +332,7 @@ public sealed class SpeedTestService
                     {
                         total = sent;
                         measuredBytes = measuredSent;
+                        uploadSeconds = elapsed;
                         progress?.Report(new SpeedTestProgress
                         {
                             Phase = "Testing Upload",
@@ -345,22 +348,19 @@ public sealed class SpeedTestService
                     });
                 using var response = await _http.PostAsync(server.UploadUrl, content, ct).ConfigureAwait(false);
                 total = content.Sent;
-                measuredBytes = total;
                 // A failure status after 64 KiB or more was sent is treated as the expected
                 // reaction to the early-truncated body, and the bytes still count.
                 if (!response.IsSuccessStatusCode && total < 65536)
                     return (null, total, "Upload endpoint unavailable.");
             }
 
-            var elapsedSec = clock.Elapsed.TotalSeconds;
-            // Warm-up-excluded bytes are used only above 64 KiB; otherwise the whole total is
-            // used. For example, with 10 MB measured over 2.35 s, actualSeconds is 2.0.
-            var bytesForMath = measuredBytes > 65536 ? measuredBytes : total;
-            // Subtracts the 350 ms warm-up so the measured bytes are divided by the time they
-            // actually took. If that leaves under 0.2 s, the full elapsed time is used instead.
-            var actualSeconds = elapsedSec > 0.35 ? elapsedSec - 0.35 : elapsedSec;
-            if (actualSeconds < 0.2)
-                actualSeconds = elapsedSec;
+            var elapsedSec = download ? clock.Elapsed.TotalSeconds : uploadSeconds;
+            // Warm-up-excluded bytes are used only above 64 KiB and with at least 0.2 s after the
+            // 350 ms warm-up, divided by that time; otherwise the whole total over the full elapsed
+            // time. For example, with 10 MB measured over 2.35 s, actualSeconds is 2.0.
+            var useMeasured = measuredBytes > 65536 && elapsedSec - 0.35 >= 0.2;
+            var bytesForMath = useMeasured ? measuredBytes : total;
+            var actualSeconds = useMeasured ? elapsedSec - 0.35 : elapsedSec;
             // Below 32 KiB the rate is too noisy to report, so the transfer counts as failed and
             // keeps only the byte count.
             if (bytesForMath < 32768)
@@ -370,11 +370,12 @@ public sealed class SpeedTestService
         }
         catch (OperationCanceledException) when (!userCt.IsCancellationRequested)
         {
-            var elapsedSec = clock.Elapsed.TotalSeconds;
+            var elapsedSec = download ? clock.Elapsed.TotalSeconds : uploadSeconds;
             var bytesForMath = measuredBytes > 0 ? measuredBytes : total;
             if (bytesForMath < 32768)
                 return (null, total, download ? "Download failure." : "Upload endpoint unavailable.");
-            return (SpeedTestMath.Mbps(bytesForMath, Math.Max(0.2, elapsedSec)), total, null);
+            var seconds = measuredBytes > 0 ? elapsedSec - 0.35 : elapsedSec;
+            return (SpeedTestMath.Mbps(bytesForMath, Math.Max(0.2, seconds)), total, null);
         }
         catch (OperationCanceledException)
         {

@@ -367,8 +367,8 @@ public sealed class FortniteIniOptimization : OptimizationBase
             // the header is found on the second call.
             text += "\r\n[/Script/FortniteGame.FortGameUserSettings]\r\n";
         }
-        // The key is appended without first adding a line break, so a file with no trailing
-        // newline gets the key joined to its last line.
+        // A file without a trailing line break gets one first, so the key never joins the last line.
+        if (text.Length > 0 && !text.EndsWith('\n')) text += "\r\n";
         return text + key + "=" + value + "\r\n";
     }
 }

@@ -641,9 +641,11 @@ public sealed partial class ShellViewModel
         if (record is null || record.Restored) return;
         if (Optimizers.Count == 0) await RefreshCatalogAsync();
         var row = Optimizers.FirstOrDefault(r => r.Id == record.RelatedOptimizerId);
-        if (row is null)
+        // A module's rollback restores its first unrestored backup in the list, so only that one is restored here.
+        var next = _backups.List().FirstOrDefault(b => b.RelatedOptimizerId == record.RelatedOptimizerId && !b.Restored);
+        if (row is null || next?.Id != record.Id)
         {
-            PushToast("No module can restore this backup.", "err");
+            PushToast(row is null ? "No module can restore this backup." : "This option restores its earlier backup first; restore that one.", "err");
             return;
         }
 

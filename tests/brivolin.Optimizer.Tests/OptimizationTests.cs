@@ -38,14 +38,15 @@ public class OptimizationTests
         Assert.False(entry.Succeeded);
     }
 
-    [Fact]
-    public async Task FortniteIni_detect_apply_verify_rollback_round_trips_the_file()
+    [Theory]
+    [InlineData("[/Script/FortniteGame.FortGameUserSettings]\r\nFullscreenMode=1\r\nResolutionSizeX=1920\r\n", "ResolutionSizeX=1920\r\n")]
+    [InlineData("[/Script/FortniteGame.FortGameUserSettings]\r\nResolutionSizeY=1080", "ResolutionSizeY=1080\r\n")]
+    public async Task FortniteIni_detect_apply_verify_rollback_round_trips_the_file(string original, string keptLine)
     {
         var backups = new BackupService();
         var root = Directory.CreateTempSubdirectory().FullName;
         var config = Directory.CreateDirectory(Path.Combine(root, "FortniteGame", "Saved", "Config", "WindowsClient")).FullName;
         var ini = Path.Combine(config, "GameUserSettings.ini");
-        const string original = "[/Script/FortniteGame.FortGameUserSettings]\r\nFullscreenMode=1\r\nResolutionSizeX=1920\r\n";
         File.WriteAllText(ini, original);
         var saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
@@ -58,6 +59,7 @@ public class OptimizationTests
 
             Assert.True((await module.ApplyAsync(CancellationToken.None)).Succeeded);
             Assert.Contains("FullscreenMode=0\r\n", File.ReadAllText(ini));
+            Assert.Contains(keptLine, File.ReadAllText(ini));
             Assert.True((await module.VerifyAsync(CancellationToken.None)).Verified);
 
             Assert.True((await module.RollbackAsync(CancellationToken.None)).Succeeded);
