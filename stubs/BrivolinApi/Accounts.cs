@@ -245,9 +245,8 @@ public static partial class BrivolinStub
         g.MapPost("api/billing/subscribe", (HttpContext c, OfferIdBody b) =>
         {
             var u = Me(c);
-            var now = DateTimeOffset.UtcNow;
             var offer = db.Offers.FirstOrDefault(o => o.Id == b.OfferId);
-            if (offer is null || !offer.Available || offer.Status != "Active" || offer.StartAt > now || offer.EndAt <= now)
+            if (offer is null || !offer.Available)
                 return Err(400, "This offer is not available.");
             var plan = db.Plans.FirstOrDefault(p => p.Id == offer.PlanId);
             var o = new Order
@@ -271,7 +270,7 @@ public static partial class BrivolinStub
             db.Apply(o);
             return Results.Ok(new
             {
-                status = !o.Paid ? "PAYMENT_PENDING" : o.Kind == "donation" ? "PAYMENT_CONFIRMED" : "PREMIUM_ACTIVE",
+                status = !o.Paid ? "PAYPAL_CHECKOUT" : o.Kind == "donation" ? "PAYMENT_CONFIRMED" : "PREMIUM_ACTIVE",
                 payPalOrderId = o.Id, amount = o.Amount, currency = o.Currency, plan = o.Plan, verified = o.Paid, premiumActive = o.Applied,
                 created = o.Created, verifiedAt = o.VerifiedAt, paymentMethod = "PayPal", transactionId = o.TransactionId,
             });

@@ -34,7 +34,7 @@ public static partial class BrivolinStub
     private static object UserRow(UserRec u) => new
     {
         u.Id, u.Email, u.DisplayName, u.Role, accountStatus = u.Status, isPro = Db.IsPro(u),
-        subscriptionPlan = Db.PlanOf(u), subscriptionStatus = u.Sub?.Status ?? "none",
+        subscriptionPlan = Db.PremiumActive(u) ? u.Sub!.Plan : "", subscriptionStatus = u.Sub?.Status ?? "none",
         grantSource = u.Sub?.GrantSource ?? "", u.EmailVerified, u.CreatedAt, u.LastLoginAt, subscriptionExpiry = u.Sub?.ExpiresAt,
     };
 
@@ -275,7 +275,7 @@ public static partial class BrivolinStub
             return db.Users.Where(u => u.Email.Contains(q, StringComparison.OrdinalIgnoreCase) || u.DisplayName.Contains(q, StringComparison.OrdinalIgnoreCase))
                 .Select(u => (object)new { kind = "user", target = u.Id.ToString(), title = u.Email, subtitle = u.DisplayName })
                 .Concat(db.Settings.Where(s => s.Key.Contains(q, StringComparison.OrdinalIgnoreCase))
-                    .Select(s => (object)new { kind = "setting", target = s.Key, title = s.Key, subtitle = s.Group }))
+                    .Select(s => (object)new { kind = "page", target = "Settings", title = s.Key, subtitle = s.Group }))
                 .Take(50).ToList();
         });
 
@@ -329,7 +329,13 @@ public static partial class BrivolinStub
                     case "premium": db.Catalog[id]["premium"] = true; db.Catalog[id]["accessLevel"] = "Premium"; break;
                     case "free": db.Catalog[id]["premium"] = false; db.Catalog[id]["accessLevel"] = "Free"; break;
                     case "delete": db.Catalog.Remove(id); break;
-                    default: return Err(400, "Unknown action; use enable, disable, premium, free or delete.");
+                    // Both take the sent order as the catalog's order; "best" also recommends the enabled, non-experimental tweaks.
+                    case "order": db.Catalog[id]["sortOrder"] = ids.IndexOf(id); break;
+                    case "best":
+                        db.Catalog[id]["sortOrder"] = ids.IndexOf(id);
+                        db.Catalog[id]["recommended"] = (bool?)db.Catalog[id]["enabled"] != false && (bool?)db.Catalog[id]["experimental"] != true;
+                        break;
+                    default: return Err(400, "Unknown action; use enable, disable, premium, free, delete, best or order.");
                 }
             db.Log("Info", "Optimizers", Actor(c), "optimizer.bulk", $"{b.Action} on {ids.Count} tweaks");
             return Results.Ok(new { updated = ids.Count });
@@ -605,7 +611,7 @@ public static partial class BrivolinStub
         {
             if (db.Offers.FirstOrDefault(x => x.Id == id) is not { } src) return Err(404, "Unknown offer.");
             var copy = JsonSerializer.Deserialize<Offer>(JsonSerializer.Serialize(src))!;
-            copy.Id = Guid.NewGuid(); copy.Name += " (copy)"; copy.Available = false; copy.Status = "Draft";
+            copy.Id = Guid.NewGuid(); copy.Name += " (copy)"; copy.Status = "Draft";
             db.Offers.Add(copy);
             db.Log("Info", "Offers", Actor(c), "offer.duplicated", $"Offer {src.Name} duplicated");
             return Results.Ok(copy);
@@ -613,7 +619,7 @@ public static partial class BrivolinStub
         g.MapPost("offers/{id:guid}/disable", (HttpContext c, Guid id) =>
         {
             if (db.Offers.FirstOrDefault(x => x.Id == id) is not { } o) return Err(404, "Unknown offer.");
-            o.Available = false; o.Status = "Disabled";
+            o.Status = "Disabled";
             db.Log("Info", "Offers", Actor(c), "offer.disabled", $"Offer {o.Name} disabled");
             return Results.Ok(o);
         });

@@ -100,8 +100,8 @@ namespace BrivolinApi
 
             app.MapGet("api/offers/current", () =>
             {
-                var now = DateTimeOffset.UtcNow;
-                var offer = db.Offers.FirstOrDefault(o => o.Available && o.Status == "Active" && o.StartAt <= now && (o.EndAt is null || o.EndAt > now));
+                // The newest available offer is the current one.
+                var offer = db.Offers.LastOrDefault(o => o.Available);
                 return offer is null ? Results.Ok(new { available = false }) : Results.Ok(offer);
             });
 

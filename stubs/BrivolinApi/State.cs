@@ -80,7 +80,8 @@ public sealed class Order
 
 public sealed class Offer
 {
-    public bool Available { get; set; } = true;
+    /// <summary>The server's own answer, from the status and the start/end dates (a sent value is not read).</summary>
+    public bool Available => Status == "Active" && StartAt <= DateTimeOffset.UtcNow && (EndAt is null || EndAt > DateTimeOffset.UtcNow);
     public string InternalId { get; set; } = "";
     public Guid Id { get; set; }
     public string Name { get; set; } = "";
@@ -230,6 +231,24 @@ public sealed class Db
             ("reset-password", "Reset your {{app_name}} password", "Hi {{user_name}}, your password reset code is {{code}}."),
         })
             Templates[key] = new JsonObject { ["key"] = key, ["name"] = key, ["subject"] = subject, ["html"] = body };
+
+        // The catalog starts with the program's module ids (those OptimizationCatalog.Create gives, part 007), as the
+        // product's server holds its catalog; the free pool draws from them.
+        foreach (var (id, name, category, premium) in new[]
+        {
+            ("mem-clean-ram-cache", "Clean RAM Cache", "Memory", false), ("perf-temp-files", "Clean temporary files", "Performance", false),
+            ("power-restore-previous", "Restore previous power plan", "Power", false),
+            ("power-pcie-aspm-off", "PCI Express link power saving off", "Power", false),
+            ("fn-presence", "Fortnite installation", "Gaming", false), ("fn-fullscreen-mode", "Fortnite fullscreen mode", "Gaming", true),
+            ("fn-win32-priority", "Fortnite foreground priority", "Gaming", true),
+            ("privacy-telemetry", "Limit diagnostic data (telemetry)", "Privacy", false),
+            ("privacy-advertising-id", "Turn off advertising ID", "Privacy", false),
+        })
+            Catalog[id] = new JsonObject
+            {
+                ["optimizerId"] = id, ["name"] = name, ["category"] = category, ["enabled"] = true, ["premium"] = premium,
+                ["accessLevel"] = premium ? "Premium" : "Free", ["sortOrder"] = Catalog.Count,
+            };
 
         var plan = new Plan
         {

@@ -3,6 +3,8 @@ using System.Text;
 using System.Text.Json;
 using brivolin.Optimizer.Application;
 using brivolin.Optimizer.Network;
+using brivolin.Optimizer.Optimization;
+using brivolin.Optimizer.Windows;
 using Xunit;
 
 namespace brivolin.Optimizer.Tests;
@@ -96,7 +98,7 @@ public sealed class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerF
         Assert.False(string.IsNullOrWhiteSpace(checkout.Value!.ApprovalUrl));
 
         var pending = await app.Billing.CheckoutStatusAsync(checkout.Value.PayPalOrderId, Ct);
-        Assert.Equal(("PAYMENT_PENDING", false), (pending.Value!.Status, pending.Value.PremiumActive));
+        Assert.Equal(("PAYPAL_CHECKOUT", false), (pending.Value!.Status, pending.Value.PremiumActive));
         await app.Billing.SyncAsync(Ct);
         Assert.False((await app.Billing.MySubscriptionAsync(Ct)).Value!.IsPro);
         Assert.False(entitlements.IsPro(app.Store.Load()));
@@ -107,6 +109,19 @@ public sealed class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerF
         Assert.True((await app.Billing.MySubscriptionAsync(Ct)).Value!.IsPro);
         await app.Auth.LoginAsync(new LoginRequest(email, password), Ct);
         Assert.True(entitlements.IsPro(app.Store.Load()));
+    }
+
+    [Fact]
+    public async Task Free_pool_draw_marks_the_programs_modules_for_a_free_user()
+    {
+        var drawn = await server.Admin.Billing.RandomizeFreePoolAsync(3, Ct);
+        Assert.True(drawn.Succeeded, drawn.Message);
+        var (user, _, _) = await server.NewUserAsync();
+
+        var freeIds = (await user.Auth.AccountSnapshotAsync(Ct)).Value!.FreeTweakIds;
+
+        var modules = OptimizationCatalog.Create(new BackupService(), new PowerPlanService(), new RamCacheService());
+        Assert.Equal(3, modules.Count(m => freeIds.Contains(m.Id, StringComparer.OrdinalIgnoreCase)));
     }
 
     [Fact]
