@@ -43,11 +43,13 @@ public sealed class AdminNoteDto
     public DateTimeOffset CreatedAt { get; set; }
 }
 
-/// <summary>A command-palette hit; Kind is "user" or "page" and Target the id or page key.</summary>
+/// <summary>A command-palette hit; Kind is "user" or "page", Target the id or page key, Title and Subtitle its row.</summary>
 public sealed class AdminSearchHit
 {
     public string Kind { get; set; } = string.Empty;
     public string Target { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string Subtitle { get; set; } = string.Empty;
 }
 
 public sealed class AdminSettingDto

@@ -192,6 +192,38 @@ public sealed partial class ShellViewModel : ObservableObject
         }
     }
 
+    partial void OnSelectedAnnouncementChanged(Announcement value)
+    {
+        // Selecting an announcement fills the editor that Save and Delete read. A list reload
+        // clears the selection (null) and leaves the editor as it is.
+        if (value is null) return;
+        AdminContentId = value.Id;
+        AdminContentTitle = value.Title;
+        AdminContentBody = value.Body;
+        AdminContentStatus = value.Active ? "منشور" : "قيد المراجعة";
+        AdminContentAudience = value.Audience;
+        AdminContentStart = value.StartsAt?.ToString("yyyy-MM-dd") ?? string.Empty;
+        AdminContentEnd = value.EndsAt?.ToString("yyyy-MM-dd") ?? string.Empty;
+        AdminContentError = null;
+    }
+
+    /// <summary>The catalog editor shows the selected tweak; no selection leaves it empty for a new one.</summary>
+    partial void OnSelectedCatalogTweakChanged(AdminCatalogTweak? value)
+    {
+        EditorTitle = value?.Name ?? string.Empty;
+        EditorDescription = value?.Description ?? string.Empty;
+        EditorCategory = value?.Category ?? string.Empty;
+        EditorIsActive = value?.Enabled ?? true;
+    }
+
+    partial void OnSelectedCategoryChanged(AdminCategoryDto? value)
+    {
+        // The same editor shows the selected category; a list reload (null) leaves it as it is.
+        if (value is null) return;
+        EditorTitle = value.Name;
+        EditorDescription = value.Description;
+    }
+
     partial void OnCurrentPageChanged(string? value)
     {
         // Optimizer cards are published before the auth check, so they are updated even while the

@@ -32,6 +32,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
         // Sign-in always lands on the dashboard and records an audit entry.
         AdminUnlocked = true;
+        ShowAdminLogin = false;
         AdminSection = SafetyCopy.AdminSectionOverview;
         Audit("تسجيل دخول أدمن", AdminUser, "INFO");
         await LoadAdminSectionDataAsync();
@@ -70,6 +71,8 @@ public sealed partial class ShellViewModel : ObservableObject
             return;
         }
         AdminSection = target;
+        // The command palette opens sections from any page, so the Admin page is shown first.
+        if (CurrentPage != "Admin") await NavigateAsync("Admin");
         await LoadAdminSectionDataAsync();
     }
 
@@ -108,8 +111,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 break;
             case "page":
                 // Unknown page targets fall back to the dashboard.
-                AdminSection = hit.Target switch { "Users" => "Users", _ => SafetyCopy.AdminSectionOverview };
-                await LoadAdminSectionDataAsync();
+                await OpenAdminSection(hit.Target);
                 break;
         }
     }
@@ -118,27 +120,25 @@ public sealed partial class ShellViewModel : ObservableObject
     private async Task QuickCreateOffer()
     {
         CommandPaletteOpen = false;
-        AdminSection = "Plans";
-        SetAdminDrawer("offer");
-        await LoadAdminSectionDataAsync();
+        await OpenAdminSection("Offers");
+        SelectedOffer = new();
     }
 
     [RelayCommand]
     private async Task QuickCreatePlan()
     {
         CommandPaletteOpen = false;
-        AdminSection = "Plans";
-        SetAdminDrawer("plan");
-        await LoadAdminSectionDataAsync();
+        await OpenAdminSection("Plans");
+        NewAdminPlan();
     }
 
     [RelayCommand]
     private async Task QuickCreateTweak()
     {
         CommandPaletteOpen = false;
-        AdminSection = "Tweaks";
-        SetAdminDrawer("tweak");
-        await LoadAdminSectionDataAsync();
+        await OpenAdminSection("Tweaks");
+        // No selected tweak leaves the editor empty, and its save creates a new tweak.
+        SelectedCatalogTweak = null;
     }
 
     [RelayCommand]
@@ -167,7 +167,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private async Task QuickTestEmail()
     {
         CommandPaletteOpen = false;
-        await OpenAdminSection("Settings");
+        await OpenAdminSection("Email");
         // Templates are loaded first if none are present, so the preview has something to render.
         if (EmailTemplates.Count == 0) await LoadAdminSettingsAsync();
         await PreviewEmailTemplateAsync();
@@ -361,6 +361,32 @@ public sealed partial class ShellViewModel : ObservableObject
     }
 
     [RelayCommand]
+    private async Task SaveAdminContentAsync()
+    {
+        if (SelectedAdminContent is not { } content) return;
+        var saved = await _billing.SaveAdminContentAsync(content.Key, content.Value, CancellationToken.None);
+        if (!saved.Succeeded) Status = saved.Message;
+        await LoadAdminSectionDataAsync();
+    }
+
+    [RelayCommand]
+    private async Task SaveEmailTemplateAsync()
+    {
+        if (SelectedEmailTemplate is not { } template) return;
+        var saved = await _billing.SaveEmailTemplateAsync(template, CancellationToken.None);
+        MailStatus = saved.Succeeded ? $"Template {template.Key} saved." : saved.Message;
+        EmailTemplates = Loaded(await _billing.EmailTemplatesAsync(CancellationToken.None), EmailTemplates);
+    }
+
+    [RelayCommand]
+    private async Task TestEmailTemplateAsync()
+    {
+        if (SelectedEmailTemplate is not { } template) return;
+        var result = await _billing.TestEmailTemplateAsync(template.Key, CancellationToken.None);
+        MailStatus = result.Succeeded && result.Value is not null ? result.Value.Message : result.Message;
+    }
+
+    [RelayCommand]
     private async Task SaveAnnouncementAsync()
     {
         AdminContentError = null;
@@ -450,6 +476,16 @@ public sealed partial class ShellViewModel : ObservableObject
         // Recipients and announcements are reloaded from the server after sending, so the message
         // center reflects what the server actually stored.
         await RefreshAdminUsersAsync();
+        await RefreshContentAsync();
+    }
+
+    [RelayCommand]
+    private async Task CreateNoticeAsync()
+    {
+        // The draft is sent as typed; once the server stored it a fresh draft starts.
+        var created = await _billing.CreateNoticeAsync(DraftNotice, CancellationToken.None);
+        AdminContentError = created.Succeeded ? null : created.Message;
+        if (created.Succeeded) DraftNotice = new() { Type = "INFO", Audience = "Everyone" };
         await RefreshContentAsync();
     }
 

@@ -959,7 +959,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     public IReadOnlyList<string> EmailVariables { get; } = new[] { "user_name", "user_email", "verification_code", "reset_link", "plan_name", "expiration_date", "amount", "code", "token", "app_name" };
 
-    public IReadOnlyList<string> AdminNavItems { get; } = new[] { "Overview", "Users", "Subscriptions", "Plans", "Payments", "Logs", "Offers", "Announcements", "Features", "Tweaks", "Email", "Settings", "Security" };
+    public IReadOnlyList<string> AdminNavItems { get; } = new[] { "Overview", "Users", "Subscriptions", "Plans", "Payments", "Logs", "Offers", "Announcements", "Features", "Tweaks", "FreePool", "Email", "Settings", "Security" };
 
     public IReadOnlyList<string> SettingWorkspaceTabs { get; } = new[] { "Settings", "Features", "Content", "Announcements", "Notifications" };
 

@@ -32,6 +32,22 @@ public sealed partial class ShellViewModel
         await LoadCurrentOfferAsync();
     }
 
+    [RelayCommand]
+    private Task DuplicateOfferAsync() => RunOfferActionAsync(_billing.DuplicateOfferAsync, "Offer duplicated.");
+
+    [RelayCommand]
+    private Task DisableOfferAsync() => RunOfferActionAsync(_billing.DisableOfferAsync, "Offer disabled.");
+
+    /// <summary>Runs an action on the selected offer, then reloads the offers as SaveOfferAsync does.</summary>
+    async Task RunOfferActionAsync(Func<Guid, CancellationToken, Task<ApiResult<OfferDto>>> action, string done)
+    {
+        if (SelectedOffer is not { } offer) return;
+        var result = await action(offer.Id, CancellationToken.None);
+        Status = result.Succeeded ? done : result.Message;
+        await LoadAdminSectionDataAsync();
+        await LoadCurrentOfferAsync();
+    }
+
     /// <summary>
     /// Loads the data of the open admin section from the server. The logs poll runs only while the
     /// Logs section is open.

@@ -19,7 +19,11 @@ public sealed partial class ShellViewModel
 
     /// <summary>The last style built for the overlay; null until the crosshair page is ready.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CrosshairIsLive))]
     private CrosshairStyle? crosshairLive;
+
+    /// <summary>True once a live style is built; shows the page's "Live" label.</summary>
+    public bool CrosshairIsLive => CrosshairLive is not null;
 
     [ObservableProperty]
     private bool crosshairIsPro;
