@@ -288,7 +288,7 @@ public sealed class SpeedTestService
         var measureFrom = TimeSpan.FromMilliseconds(350);
         var windowBytes = 0L;
         var windowAt = Stopwatch.StartNew();
-        // Upload bytes are counted on the upload content's own clock, so its time span is read from there.
+        // The early-stop path pairs the upload's warm-up-excluded bytes with the time span they were counted in.
         var uploadSeconds = 0.0;
 
         try
@@ -354,11 +354,12 @@ public sealed class SpeedTestService
                     return (null, total, "Upload endpoint unavailable.");
             }
 
-            var elapsedSec = download ? clock.Elapsed.TotalSeconds : uploadSeconds;
-            // Warm-up-excluded bytes are used only above 64 KiB and with at least 0.2 s after the
-            // 350 ms warm-up, divided by that time; otherwise the whole total over the full elapsed
-            // time. For example, with 10 MB measured over 2.35 s, actualSeconds is 2.0.
-            var useMeasured = measuredBytes > 65536 && elapsedSec - 0.35 >= 0.2;
+            var elapsedSec = clock.Elapsed.TotalSeconds;
+            // Download: warm-up-excluded bytes are used only above 64 KiB and with at least 0.2 s after
+            // the 350 ms warm-up, divided by that time; otherwise the whole total over the full elapsed
+            // time. For example, with 10 MB measured over 2.35 s, actualSeconds is 2.0. Upload: all
+            // bytes sent over the phase clock's time up to the server's answer.
+            var useMeasured = download && measuredBytes > 65536 && elapsedSec - 0.35 >= 0.2;
             var bytesForMath = useMeasured ? measuredBytes : total;
             var actualSeconds = useMeasured ? elapsedSec - 0.35 : elapsedSec;
             // Below 32 KiB the rate is too noisy to report, so the transfer counts as failed and
