@@ -125,11 +125,17 @@ public sealed class AdaptiveSplit : Panel
         var sidebar = Math.Clamp(active[1].DesiredSize.Width, MinSidebarWidth, SidebarMaxWidth);
         var primary = Math.Max(0, width - Gap - sidebar);
         var bandHeight = Math.Max(active[0].DesiredSize.Height, active[1].DesiredSize.Height);
-        // With a finite final height, the side by side band stretches to fill it. Children past
-        // the second are then placed below that stretched band.
-        if (!double.IsInfinity(finalSize.Height) && finalSize.Height > bandHeight)
+        var rest = 0.0;
+        for (var i = 2; i < active.Count; i++)
         {
-            bandHeight = finalSize.Height;
+            rest += Gap + active[i].DesiredSize.Height;
+        }
+
+        // With a finite final height, the side by side band stretches to fill what the children
+        // past the second leave, so they are placed below it inside the panel.
+        if (!double.IsInfinity(finalSize.Height) && finalSize.Height - rest > bandHeight)
+        {
+            bandHeight = finalSize.Height - rest;
         }
 
         active[0].Arrange(new Rect(0, 0, primary, bandHeight));
