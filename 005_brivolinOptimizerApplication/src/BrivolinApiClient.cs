@@ -205,6 +205,12 @@ public sealed class BrivolinApiClient(HttpClient http, TokenStore tokens)
             if (string.IsNullOrWhiteSpace(payload)) return ApiResult<T>.Ok(default);
             return ApiResult<T>.Ok(JsonSerializer.Deserialize<T>(payload, _json));
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // The caller cancelled: the server was not found unreachable, so the offline state
+            // and back-off stay as they are.
+            return ApiResult<T>.Unavailable("Request cancelled.");
+        }
         catch (Exception)
         {
             IsOffline = true;

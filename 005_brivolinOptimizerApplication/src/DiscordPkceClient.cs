@@ -11,7 +11,7 @@ public sealed class DiscordPkceClient
 {
     /// <summary>
     /// Fallback OAuth application identifier, used when neither an environment variable
-    /// nor a local configuration file supplies one.
+    /// nor a local configuration file supplies one; IsConfigured stays false with it.
     /// </summary>
     public const string DefaultClientId = "YOUR_DISCORD_CLIENT_ID";
     /// <summary>
@@ -25,7 +25,7 @@ public sealed class DiscordPkceClient
     /// </summary>
     public static string ClientId { get; private set; } = ResolveClientId();
     public static string RedirectUri => $"http://127.0.0.1:{LoopbackPort}/";
-    public static bool IsConfigured => !string.IsNullOrWhiteSpace(ClientId);
+    public static bool IsConfigured => !string.IsNullOrWhiteSpace(ClientId) && ClientId != DefaultClientId;
 
     /// <summary>Whether the server reported Discord sign-in as enabled.</summary>
     public static bool ServerReady { get; private set; }

@@ -9,8 +9,8 @@ public sealed record GoogleAuthorizationCode(string Code, string Verifier, strin
 public sealed class GooglePkceClient
 {
     /// <summary>
-    /// Placeholder value: it is non-empty, so ResolveClientId always returns something and
-    /// IsConfigured stays true unless an override or env var replaces it.
+    /// Placeholder value: ResolveClientId falls back to it, and IsConfigured stays false until an
+    /// override, env var or sidecar file replaces it.
     /// </summary>
     public const string DefaultClientId = "YOUR_GOOGLE_CLIENT_ID.apps.googleusercontent.com";
     /// <summary>
@@ -29,7 +29,7 @@ public sealed class GooglePkceClient
     /// </summary>
     public static string ClientId { get; private set; } = ResolveClientId();
 
-    public static bool IsConfigured => !string.IsNullOrWhiteSpace(ClientId);
+    public static bool IsConfigured => !string.IsNullOrWhiteSpace(ClientId) && ClientId != DefaultClientId;
 
     /// <summary>True when the installed client ID uses Google's OAuth client format.</summary>
     public static bool LooksLikeOauthClientId =>

@@ -35,6 +35,12 @@ public sealed class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerF
         var me = await app.Auth.MeAsync(Ct);
         Assert.Equal(("New", "User"), (me.Value!.DisplayName, me.Value.Role));
 
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+        await app.Auth.MeAsync(cancelled.Token);
+        Assert.False(app.Api.IsOffline);
+        Assert.True((await app.Auth.MeAsync(Ct)).Succeeded);
+
         await app.Auth.LogoutAsync(Ct);
         Assert.Null(app.Store.Load());
     }
