@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using brivolin.Optimizer.Core;
 using brivolin.Optimizer.Windows;
 
@@ -254,11 +255,10 @@ public sealed class FortniteIniOptimization : OptimizationBase
             });
         }
 
-        // This substring check also matches lines such as PreferredFullscreenMode=0 or
-        // FullscreenMode=01, so this state counts as applied.
+        // Only the FullscreenMode key's own line counts, so PreferredFullscreenMode=0 or
+        // LastConfirmedFullscreenMode=0 beside another FullscreenMode value is not applied.
         var text = File.ReadAllText(install.GameUserSettingsPath);
-        var fullscreen = text.Contains("FullscreenMode=0", StringComparison.OrdinalIgnoreCase)
-            || text.Contains("PreferredFullscreenMode=0", StringComparison.OrdinalIgnoreCase);
+        var fullscreen = Regex.IsMatch(text, @"^FullscreenMode=0\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
         return Task.FromResult(new OptimizationDetectionResult
         {
@@ -287,8 +287,8 @@ public sealed class FortniteIniOptimization : OptimizationBase
         var updated = current;
         // Each key is replaced only at its first occurrence, and the match ignores case.
         updated = ReplaceOrAppend(updated, "FullscreenMode", "0");
-        // Searching for "FullscreenMode=" can land inside "PreferredFullscreenMode=". Whichever
-        // occurrence comes first is the one rewritten.
+        // Keys are found at a line start, so "FullscreenMode=" never lands inside
+        // "PreferredFullscreenMode=".
         updated = ReplaceOrAppend(updated, "PreferredFullscreenMode", "0");
         // The file is written as UTF-8 whatever its original encoding was.
         File.WriteAllText(install.GameUserSettingsPath, updated, Encoding.UTF8);
@@ -335,20 +335,28 @@ public sealed class FortniteIniOptimization : OptimizationBase
         // the end of the text.
         string Grab(string key)
         {
-            var idx = text.IndexOf(key + "=", StringComparison.OrdinalIgnoreCase);
+            var idx = KeyIndex(text, key);
             if (idx < 0) return key + "=?";
             // Stops at either CR or LF, so the value never includes a line break from CRLF or LF
             // files.
             var end = text.IndexOfAny(new[] { '\r', '\n' }, idx);
             return end < 0 ? text[idx..] : text[idx..end];
         }
-        // The output shows only the first FullscreenMode match, which can be the Preferred key.
         return string.Join("; ", new[] { Grab("FullscreenMode"), Grab("ResolutionSizeX"), Grab("ResolutionSizeY"), Grab("PreferredRenderingDevice") });
+    }
+
+    /// <summary>Index of the first "key=" that starts a line, or -1.</summary>
+    private static int KeyIndex(string text, string key)
+    {
+        var idx = text.IndexOf(key + "=", StringComparison.OrdinalIgnoreCase);
+        while (idx > 0 && text[idx - 1] is not ('\r' or '\n'))
+            idx = text.IndexOf(key + "=", idx + 1, StringComparison.OrdinalIgnoreCase);
+        return idx;
     }
 
     private static string ReplaceOrAppend(string text, string key, string value)
     {
-        var idx = text.IndexOf(key + "=", StringComparison.OrdinalIgnoreCase);
+        var idx = KeyIndex(text, key);
         if (idx >= 0)
         {
             var end = text.IndexOfAny(new[] { '\r', '\n' }, idx);
@@ -367,6 +375,9 @@ public sealed class FortniteIniOptimization : OptimizationBase
             // the header is found on the second call.
             text += "\r\n[/Script/FortniteGame.FortGameUserSettings]\r\n";
         }
+        // When another section follows, the key goes at the end of this one, before that header.
+        var next = text.IndexOf("\n[", text.IndexOf("[/Script/FortniteGame.FortGameUserSettings]", StringComparison.OrdinalIgnoreCase), StringComparison.Ordinal);
+        if (next >= 0) return text[..(next + 1)] + key + "=" + value + "\r\n" + text[(next + 1)..];
         // A file without a trailing line break gets one first, so the key never joins the last line.
         if (text.Length > 0 && !text.EndsWith('\n')) text += "\r\n";
         return text + key + "=" + value + "\r\n";

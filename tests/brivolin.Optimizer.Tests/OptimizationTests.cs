@@ -41,6 +41,7 @@ public class OptimizationTests
     [Theory]
     [InlineData("[/Script/FortniteGame.FortGameUserSettings]\r\nFullscreenMode=1\r\nResolutionSizeX=1920\r\n", "ResolutionSizeX=1920\r\n")]
     [InlineData("[/Script/FortniteGame.FortGameUserSettings]\r\nResolutionSizeY=1080", "ResolutionSizeY=1080\r\n")]
+    [InlineData("[/Script/FortniteGame.FortGameUserSettings]\r\nLastConfirmedFullscreenMode=1\r\nPreferredFullscreenMode=0\r\nFullscreenMode=1\r\n", "LastConfirmedFullscreenMode=1\r\n")]
     public async Task FortniteIni_detect_apply_verify_rollback_round_trips_the_file(string original, string keptLine)
     {
         var backups = new BackupService();
@@ -58,7 +59,7 @@ public class OptimizationTests
             Assert.False(before.IsApplied);
 
             Assert.True((await module.ApplyAsync(CancellationToken.None)).Succeeded);
-            Assert.Contains("FullscreenMode=0\r\n", File.ReadAllText(ini));
+            Assert.Contains("\nFullscreenMode=0\r\n", File.ReadAllText(ini));
             Assert.Contains(keptLine, File.ReadAllText(ini));
             Assert.True((await module.VerifyAsync(CancellationToken.None)).Verified);
 
