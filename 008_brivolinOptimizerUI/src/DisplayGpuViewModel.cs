@@ -128,6 +128,8 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
     private ColorValues _previousColor = new ColorValues();
     private ColorValues _committedColor = new ColorValues();
     private bool _loadingColor;
+    // Bumps on every LoadColorAsync, so only the newest colour load fills the sliders.
+    private int _colorGen;
     private readonly DispatcherTimer _colorPreview;
 
     public string CurrentDisplayLine =>
@@ -492,12 +494,12 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
                 {
                     // These raw DWORD values are written only if the driver lists them as options;
                     // ApplyIfSupported checks this.
-                    ApplyIfSupported("Global", "vsync", 0x0872425A);
+                    ApplyIfSupported("Global", "vsync", 0x08416747);
                     ApplyIfSupported("Global", "lowlatency", 2);
                     ApplyIfSupported("Global", "power", 1);
                     if (AllowFortniteProfile && Gpu.FortniteProfileFound)
                     {
-                        ApplyIfSupported("Fortnite", "vsync", 0x0872425A);
+                        ApplyIfSupported("Fortnite", "vsync", 0x08416747);
                         ApplyIfSupported("Fortnite", "lowlatency", 2);
                         ApplyIfSupported("Fortnite", "power", 1);
                     }
@@ -768,8 +770,10 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
     private async Task LoadColorAsync(MonitorInfo? monitor)
     {
         _colorPreview.Stop();
+        int gen = ++_colorGen;
         if (monitor is null || string.IsNullOrWhiteSpace(monitor.DeviceName))
         {
+            _loadingColor = false;
             ColorCaps = new ColorCapabilities { Message = "No display is selected." };
             ColorCapabilityMessage = ColorCaps.Message;
             NotifyColor();
@@ -790,6 +794,9 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
                 var profiles = _color.LoadProfiles();
                 return (caps, values, profiles);
             });
+            // A later load (another monitor or a reload) has started: its values win.
+            if (gen != _colorGen)
+                return;
             ColorCaps = loaded.caps;
             ColorBrightness = loaded.values.Brightness;
             ColorContrast = loaded.values.Contrast;
@@ -809,14 +816,19 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
         }
         catch
         {
+            if (gen != _colorGen)
+                return;
             ColorCaps = new ColorCapabilities { Message = "Unable to detect" };
             ColorCapabilityMessage = ColorCaps.Message;
             ColorStatus = "Unavailable";
         }
         finally
         {
-            _loadingColor = false;
-            NotifyColor();
+            if (gen == _colorGen)
+            {
+                _loadingColor = false;
+                NotifyColor();
+            }
         }
     }
 

@@ -445,7 +445,9 @@ public sealed partial class ShellViewModel : ObservableObject
     [RelayCommand]
     public Task TryPaymentAgainAsync()
     {
-        // Clear the lock and start a brand-new attempt from the payment window.
+        // Stop polling the old order, clear the lock and start a brand-new attempt from the payment
+        // window.
+        StopPaymentPoll();
         CheckoutBusy = false;
         return SubscribeAsync();
     }

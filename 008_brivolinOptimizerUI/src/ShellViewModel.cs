@@ -166,6 +166,9 @@ public sealed partial class ShellViewModel : ObservableObject
                 {
                     CrosshairStatus = "The custom image is missing.";
                     CrosshairEnabled = false;
+                    _crosshair.StopOverlay();
+                    PersistCrosshairSettings();
+                    RefreshCrosshairStatusLabels();
                     // This return still runs the finally block, so the busy flag is cleared.
                     return;
                 }

@@ -96,9 +96,10 @@ public sealed class NvidiaSettingsService : IDisposable
         if(saveResult!=0)return NvFail(name,profile,item?.Label(before)??before.ToString(),Nv.Error(saveResult));
         // The read-back after DrsSave is what makes Verified true; a write the driver accepts but
         // silently ignores shows up here as a mismatch.
-        if(!TryGetDword(p,settingId,out var actual)||actual!=value)
+        var read=TryGetDword(p,settingId,out var actual);
+        if(!read||actual!=value)
         {
-            var result=new NvidiaApplyResult{Succeeded=false,Verified=false,Setting=name,Profile=profile,Before=item?.Label(before)??before.ToString(),After=item?.Label(actual)??actual.ToString(),Message="NVIDIA did not apply the requested value."};
+            var result=new NvidiaApplyResult{Succeeded=false,Verified=false,Setting=name,Profile=profile,Before=item?.Label(before)??before.ToString(),After=read?item?.Label(actual)??actual.ToString():"Could not be read back",Message="NVIDIA did not apply the requested value."};
             _store.Record(new DisplayApplyResult{Setting=name,Device=profile,Before=result.Before,After=result.After,Succeeded=false,Verified=false,Message=result.Message});
             return result;
         }
@@ -222,9 +223,10 @@ public sealed class NvidiaSettingsService : IDisposable
             var rc = Nv.DrsRestoreProfile(_session, p);
             if (rc != 0)
                 return NvFail("Reset NVIDIA Profile", profile, "", Nv.Error(rc));
-            // The return code of DrsSave is not checked here, so a reset is reported as succeeded
-            // once DrsRestoreProfile returns 0.
-            Nv.DrsSave(_session);
+            // The reset counts only once DrsSave has committed it.
+            rc = Nv.DrsSave(_session);
+            if (rc != 0)
+                return NvFail("Reset NVIDIA Profile", profile, "", Nv.Error(rc));
             return new NvidiaApplyResult
             {
                 Succeeded = true,
@@ -415,12 +417,12 @@ public sealed class NvidiaSettingsService : IDisposable
     private static NvidiaApplyResult NvFail(string setting,string profile,string before,string message)=>new(){Succeeded=false,Verified=false,Setting=setting,Profile=profile,Before=before,After=before,Message=message};
 
     private static DrsCatalogEntry[] Catalog()=>[
-       new(0x1057E831,"power","Power Management Mode","Power","GPU power policy used when this profile is active.",Opt(0,"Adaptive"),Opt(1,"Prefer maximum performance"),Opt(2,"Driver controlled"),Opt(3,"Prefer consistent performance"),Opt(4,"Prefer minimum power")),
+       new(0x1057EB71,"power","Power Management Mode","Power","GPU power policy used when this profile is active.",Opt(0,"Adaptive"),Opt(1,"Prefer maximum performance"),Opt(2,"Driver controlled"),Opt(3,"Prefer consistent performance"),Opt(4,"Prefer minimum power")),
        new(0x20EED7B6,"lowlatency","Low Latency Mode","Latency","NVIDIA low latency / reflex-style pre-render control when the driver exposes it.",Opt(0,"Off"),Opt(1,"On"),Opt(2,"Ultra")),
-       new(0x00A879CF,"vsync","Vertical Sync","Display","Vertical sync policy for this profile.",Opt(0x0872425A,"Force off"),Opt(0x44270972,"Force on"),Opt(0x8C31479E,"Fast"),Opt(0x609A6472,"Use 3D application setting")),
+       new(0x00A879CF,"vsync","Vertical Sync","Display","Vertical sync policy for this profile.",Opt(0x08416747,"Force off"),Opt(0x47814940,"Force on"),Opt(0x18888888,"Fast"),Opt(0x60925292,"Use 3D application setting")),
        new(0x007BA09E,"prerender","Max Pre-Rendered Frames","Latency","Older pre-render limit. Shown only if this driver still exposes it.",Opt(0,"Auto"),Opt(1,"1"),Opt(2,"2"),Opt(3,"3"),Opt(4,"4")),
-       new(0x00CE2692,"texture","Texture Filtering Quality","Texture / Image Quality","Texture filtering quality vs performance.",Opt(0,"High quality"),Opt(1,"Quality"),Opt(2,"Performance"),Opt(3,"High performance")),
-       new(0x00198EFF,"shadercache","Shader Cache","Shader Cache","Driver shader cache enable state.",Opt(0,"Off"),Opt(1,"On")),
+       new(0x00CE2691,"texture","Texture Filtering Quality","Texture / Image Quality","Texture filtering quality vs performance.",Opt(0xFFFFFFF6,"High quality"),Opt(0,"Quality"),Opt(10,"Performance"),Opt(20,"High performance")),
+       new(0x00198FFF,"shadercache","Shader Cache","Shader Cache","Driver shader cache enable state.",Opt(0,"Off"),Opt(1,"On")),
        new(0x20C1221E,"threaded","Threaded Optimization","Performance","Driver threaded optimization.",Opt(0,"Auto"),Opt(1,"On"),Opt(2,"Off")),
        new(0x10834FEE,"maxfps","Max Frame Rate","Performance","Driver frame-rate limiter. Off is 0. Custom FPS is written only if the driver accepts it.",Opt(0,"Off"))];
 
