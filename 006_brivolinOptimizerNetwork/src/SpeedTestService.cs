@@ -79,7 +79,7 @@ public sealed class SpeedTestService
             Report(progress, "Finding Test Server", "Finding nearby test server...", 4);
             server = await SelectServerAsync(apiBaseUrl, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return BuildFailure(
                 "Connecting",
@@ -126,7 +126,7 @@ public sealed class SpeedTestService
 
         if (hasSpeed)
             Report(progress, "Complete", $"Measured ~{show!.Value.ToString("0.0")} Mbps.", 100);
-        else if (!ping.has)
+        else if (ping.avg is null)
             Report(progress, "Failed", "Unable to reach the test server.", 100);
         else
             Report(progress, "Complete", "Latency measured; speed unavailable.", 100);
@@ -134,7 +134,7 @@ public sealed class SpeedTestService
         return new SpeedTestResult
         {
             Succeeded = hasSpeed,
-            Error = hasSpeed ? string.Empty : (ping.has ? "No download bytes measured." : "No HTTPS path to speed.cloudflare.com."),
+            Error = hasSpeed ? string.Empty : (ping.avg is not null ? "No download bytes measured." : "No HTTPS path to speed.cloudflare.com."),
             PingMs = ping.avg,
             PingMinMs = ping.min,
             PingMaxMs = ping.max,
