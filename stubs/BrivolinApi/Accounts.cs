@@ -21,7 +21,7 @@ public static partial class BrivolinStub
     {
         foreach (var provider in new[] { "google", "discord" })
         {
-            app.MapGet($"api/auth/{provider}/status", () => new { configured = true, secretConfigured = true });
+            app.MapGet($"api/auth/{provider}/status", () => new { configured = true, secretConfigured = true, clientId = $"brivolin-stub-{provider}-client" });
             // Sign-in stand-in: any code stands for this provider's one identity, the account that linked it
             // (or a new account for it).
             app.MapPost($"api/auth/{provider}/code", (CodeBody b) =>

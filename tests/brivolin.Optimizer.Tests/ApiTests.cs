@@ -34,6 +34,8 @@ public sealed class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerF
         Assert.Equal(email, app.Store.Load()!.Email);
         var me = await app.Auth.MeAsync(Ct);
         Assert.Equal(("New", "User"), (me.Value!.DisplayName, me.Value.Role));
+        await app.Auth.RefreshProviderStatusAsync(Ct);
+        Assert.True(GooglePkceClient.IsConfigured && DiscordPkceClient.IsConfigured);
 
         using var cancelled = new CancellationTokenSource();
         cancelled.Cancel();
