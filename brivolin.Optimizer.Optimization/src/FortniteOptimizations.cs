@@ -313,20 +313,20 @@ public sealed class FortniteIniOptimization : OptimizationBase
     {
         // Uses the first backup for this module that has not yet been restored, in the order List
         // returns. After MarkRestored, a second rollback moves on to the next backup.
-        var latest = _backups.List().FirstOrDefault(b => b.RelatedOptimizerId == Id && !b.Restored);
+        var backup = _backups.List().FirstOrDefault(b => b.RelatedOptimizerId == Id && !b.Restored);
         var install = FortniteDetector.Detect();
-        if (latest is null || install.GameUserSettingsPath is null)
+        if (backup is null || install.GameUserSettingsPath is null)
         {
             return Task.FromResult(OptimizationResult.Fail(Id, "No Fortnite INI backup is available."));
         }
 
         // Prefers the payload file and falls back to the inline JSON when the file is gone.
-        var original = File.Exists(latest.PayloadPath) ? File.ReadAllText(latest.PayloadPath) : latest.PayloadJson;
+        var original = File.Exists(backup.PayloadPath) ? File.ReadAllText(backup.PayloadPath) : backup.PayloadJson;
         File.WriteAllText(install.GameUserSettingsPath, original, Encoding.UTF8);
         // The backup is marked restored only after the write succeeds. A failed write leaves it
         // available to retry.
-        _backups.MarkRestored(latest.Id);
-        return Task.FromResult(OptimizationResult.Ok(Id, "modified", "restored", "GameUserSettings.ini restored.", latest.Id, true));
+        _backups.MarkRestored(backup.Id);
+        return Task.FromResult(OptimizationResult.Ok(Id, "modified", "restored", "GameUserSettings.ini restored.", backup.Id, true));
     }
 
     private static string Summarize(string text)
