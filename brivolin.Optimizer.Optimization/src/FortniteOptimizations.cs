@@ -72,15 +72,15 @@ public sealed class CleanRamOptimization : OptimizationBase
     /// </summary>
     public override async Task<OptimizationVerificationResult> VerifyAsync(CancellationToken cancellationToken)
     {
-        var verifiedState = await DetectAsync(cancellationToken).ConfigureAwait(false);
+        var detection = await DetectAsync(cancellationToken).ConfigureAwait(false);
         var lastResult = _ram.LastResult;
         return new OptimizationVerificationResult
         {
             OptimizerId = Id,
-            Verified = lastResult?.Succeeded == true && verifiedState.IsSupported,
-            ActualState = verifiedState.CurrentState,
-            ExpectedState = lastResult?.Summary ?? verifiedState.RecommendedState,
-            Message = lastResult?.Message ?? verifiedState.Message
+            Verified = lastResult?.Succeeded == true && detection.IsSupported,
+            ActualState = detection.CurrentState,
+            ExpectedState = lastResult?.Summary ?? detection.RecommendedState,
+            Message = lastResult?.Message ?? detection.Message
         };
     }
 
