@@ -117,7 +117,7 @@ public sealed class PowerSettingOptimization : OptimizationBase
             var scheme = await _power.GetActiveSchemeGuidAsync(cancellationToken).ConfigureAwait(false);
             // The backup is written before the change, so the old value survives even if the write
             // throws. Its "power" type keeps it out of the previous-plan restore.
-            var backup = _backups.Create("power", $"Power setting backup for {Name}", System.Text.Json.JsonSerializer.Serialize(new { scheme, subgroup = _subgroup, setting = _setting, before = beforeIndex }), Id);
+            var backup = _backups.Create("power", $"Power setting backup for {Name}", JsonSerializer.Serialize(new { scheme, subgroup = _subgroup, setting = _setting, before = beforeIndex }), Id);
             await _power.SetAcValueAsync(_subgroup, _setting, _desired, cancellationToken).ConfigureAwait(false);
             // Queried again so the result shows the value actually in effect, not just the value
             // requested.
