@@ -26,28 +26,28 @@ public sealed class NvidiaSettingsService : IDisposable
     public NvidiaGpuInfo ReadInfo()
     {
         EnsureApi();
-        var (wn, wd, wdate, wv) = ReadWmi();
-        var (szip, sname, sdrv, sutil, stemp, svram, sclock, srest) = ReadSmi();
-        // NVAPI values take priority, then nvidia-smi, then WMI; sname and sdrv are null when
+        var (wmiName, wmiDriver, wmiDate, wmiVram) = ReadWmi();
+        var (smiOk, smiName, smiDriver, smiUtil, smiTemp, smiVram, smiClock, smiPower) = ReadSmi();
+        // NVAPI values take priority, then nvidia-smi, then WMI; smiName and smiDriver are null when
         // nvidia-smi failed, which is what makes the ?? fallback apply.
-        var n = _api ? NvName() : sname ?? wn;
-        var d = _api ? NvDriver() : sdrv ?? wd;
+        var n = _api ? NvName() : smiName ?? wmiName;
+        var d = _api ? NvDriver() : smiDriver ?? wmiDriver;
         return new NvidiaGpuInfo
         {
-            DriverInstalled = _api || szip || n.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase),
+            DriverInstalled = _api || smiOk || n.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase),
             ApiAvailable = _api,
             ApiStatus = _api ? "Available" : string.IsNullOrWhiteSpace(_apiError) ? "Unavailable" : _apiError,
             Name = string.IsNullOrWhiteSpace(n) ? "Unavailable" : n,
             DriverVersion = d,
-            DriverDate = wdate,
-            DriverStatus = _api ? "NVIDIA driver API loaded" : szip ? "nvidia-smi available" : "API unavailable",
+            DriverDate = wmiDate,
+            DriverStatus = _api ? "NVIDIA driver API loaded" : smiOk ? "nvidia-smi available" : "API unavailable",
             ControlPanel = DetectControlPanel(),
-            Vram = szip ? svram : _api ? NvMemory() : wv,
-            Utilization = szip ? sutil! : _api ? NvUtil() : "Unavailable",
-            Temperature = szip ? stemp! : _api ? NvTemp() : "Unavailable",
-            CoreClock = szip ? sclock! : _api ? NvClock(0) : "Unavailable",
+            Vram = smiOk ? smiVram : _api ? NvMemory() : wmiVram,
+            Utilization = smiOk ? smiUtil! : _api ? NvUtil() : "Unavailable",
+            Temperature = smiOk ? smiTemp! : _api ? NvTemp() : "Unavailable",
+            CoreClock = smiOk ? smiClock! : _api ? NvClock(0) : "Unavailable",
             MemoryClock = _api ? NvClock(4) : "Unavailable",
-            Power = srest,
+            Power = smiPower,
             Fan = _api ? NvFan() : "Unavailable",
             FortniteProfile = _fortniteProfile != 0 ? "Found" : "Not in NVIDIA profiles",
             FortniteProfileFound = _fortniteProfile != 0,
@@ -120,8 +120,8 @@ public sealed class NvidiaSettingsService : IDisposable
         {
             if (Nv.EnumDisplay(0, out var d) != 0 || d == 0) return (false, 50, 0, 100, 50);
             var info = NvDvcInfoEx.Create();
-            int ex = Nv.GetDvcEx(d, ref info);
-            if (ex == 0) return (true, info.currentLevel, info.minLevel, info.maxLevel, info.defaultLevel);
+            int exStatus = Nv.GetDvcEx(d, ref info);
+            if (exStatus == 0) return (true, info.currentLevel, info.minLevel, info.maxLevel, info.defaultLevel);
             var basic = NvDvcInfo.Create();
             // The basic structure carries no default, so 50 is reported as the default level.
             if (Nv.GetDvc(d, ref basic) == 0) return (true, (int)basic.currentLevel, (int)basic.minLevel, (int)basic.maxLevel, 50);
@@ -147,12 +147,12 @@ public sealed class NvidiaSettingsService : IDisposable
             // The requested level is clamped to the driver's reported range, so an out-of-range
             // request is applied as the nearest limit rather than rejected.
             var clamped = Math.Clamp(level, current.min, current.max);
-            var ex = NvDvcInfoEx.Create();
-            ex.currentLevel = clamped;
-            ex.minLevel = current.min;
-            ex.maxLevel = current.max;
-            ex.defaultLevel = current.def;
-            int rc = Nv.SetDvcEx(display, ref ex);
+            var dvcInfo = NvDvcInfoEx.Create();
+            dvcInfo.currentLevel = clamped;
+            dvcInfo.minLevel = current.min;
+            dvcInfo.maxLevel = current.max;
+            dvcInfo.defaultLevel = current.def;
+            int rc = Nv.SetDvcEx(display, ref dvcInfo);
             // The extended set call is tried first; the basic call is the fallback for drivers
             // that only support the older interface.
             if (rc != 0)
