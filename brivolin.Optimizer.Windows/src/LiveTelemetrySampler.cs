@@ -168,9 +168,9 @@ public sealed class LiveTelemetrySampler
         }
     }
 
-    private void SampleGpu(out bool useOk, out double pct, out string temp, out string vram, out string clock, out string err)
+    private void SampleGpu(out bool usageOk, out double pct, out string temp, out string vram, out string clock, out string err)
     {
-        useOk = false;
+        usageOk = false;
         pct = 0;
         temp = "Unable to read GPU temperature";
         clock = "Unavailable";
@@ -191,7 +191,7 @@ public sealed class LiveTelemetrySampler
         {
             if (_nvidia.Util.HasValue)
             {
-                useOk = true;
+                usageOk = true;
                 pct = _nvidia.Util.Value;
             }
             if (_nvidia.Temp.HasValue) temp = $"{_nvidia.Temp.Value:0}°C";
