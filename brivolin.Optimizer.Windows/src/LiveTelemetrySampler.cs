@@ -46,7 +46,7 @@ public sealed class LiveTelemetrySampler
         SampleGpu(out var gpuOk, out var gpuPct, out var gpuTemp, out var gpuVram, out var gpuClock, out var gpuErr);
         SampleNet(out var netUp, out var netType, out var netStatus);
 
-        var t = new LiveTelemetry
+        return new LiveTelemetry
         {
             CpuName = _cpuName ??= QueryWmi("Win32_Processor", "Name"),
             CpuUsageAvailable = cpuOk,
@@ -77,7 +77,6 @@ public sealed class LiveTelemetrySampler
             NetworkStatus = netStatus,
             ConnectionLine = netUp ? $"{netType} · {netStatus}" : "No connection"
         };
-        return t;
     }
 
     /// <summary>
