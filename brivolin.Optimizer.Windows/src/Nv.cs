@@ -26,7 +26,7 @@ internal static class Nv
     private delegate int NvStatusGpu([In] IntPtr[] gpus, out int count);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate int NvStatusName(IntPtr gpu, IntPtr name); // NvSH array pointer
+    private delegate int NvStatusName(IntPtr gpu, IntPtr name); // NvAPI_ShortString array pointer
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int NvStatusUInt(out uint value);
