@@ -13,7 +13,7 @@ public sealed class FortniteRegistryState
     public bool Present { get; init; }
     public bool Supported { get; init; }
     public string Current { get; init; } = "(unread)";
-    public int Target { get; init; } = 26;
+    public int Target { get; init; } = FortniteRegistryService.Target;
     public bool Applied { get; init; }
     public bool NeedsAdmin { get; init; }
     public int? CurrentNumber { get; init; }
