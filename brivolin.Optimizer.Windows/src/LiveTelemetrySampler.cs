@@ -46,7 +46,7 @@ public sealed class LiveTelemetrySampler
         SampleGpu(out var gpuOk, out var gpuPct, out var gpuTemp, out var gpuVram, out var gpuClock, out var gpuErr);
         SampleNet(out var netUp, out var netType, out var netStatus);
 
-        var t = new LiveTelemetry
+        return new LiveTelemetry
         {
             CpuName = _cpuName ??= QueryWmi("Win32_Processor", "Name"),
             CpuUsageAvailable = cpuOk,
@@ -77,7 +77,6 @@ public sealed class LiveTelemetrySampler
             NetworkStatus = netStatus,
             ConnectionLine = netUp ? $"{netType} · {netStatus}" : "No connection"
         };
-        return t;
     }
 
     /// <summary>
@@ -168,9 +167,9 @@ public sealed class LiveTelemetrySampler
         }
     }
 
-    private void SampleGpu(out bool useOk, out double pct, out string temp, out string vram, out string clock, out string err)
+    private void SampleGpu(out bool usageOk, out double pct, out string temp, out string vram, out string clock, out string err)
     {
-        useOk = false;
+        usageOk = false;
         pct = 0;
         temp = "Unable to read GPU temperature";
         clock = "Unavailable";
@@ -191,7 +190,7 @@ public sealed class LiveTelemetrySampler
         {
             if (_nvidia.Util.HasValue)
             {
-                useOk = true;
+                usageOk = true;
                 pct = _nvidia.Util.Value;
             }
             if (_nvidia.Temp.HasValue) temp = $"{_nvidia.Temp.Value:0}°C";
