@@ -11,7 +11,7 @@ public sealed class NvidiaSettingsService : IDisposable
 {
     private readonly DisplayChangeStore _store;
     private bool _initialized;
-    private bool _api;
+    private bool _apiLoaded;
     private nint _session;
     private nint _globalProfile;
     private nint _fortniteProfile;
@@ -30,35 +30,35 @@ public sealed class NvidiaSettingsService : IDisposable
         var (smiOk, smiName, smiDriver, smiUtil, smiTemp, smiVram, smiClock, smiPower) = ReadSmi();
         // NVAPI values take priority, then nvidia-smi, then WMI; smiName and smiDriver are null when
         // nvidia-smi failed, which is what makes the ?? fallback apply.
-        var n = _api ? NvName() : smiName ?? wmiName;
-        var d = _api ? NvDriver() : smiDriver ?? wmiDriver;
+        var n = _apiLoaded ? NvName() : smiName ?? wmiName;
+        var d = _apiLoaded ? NvDriver() : smiDriver ?? wmiDriver;
         return new NvidiaGpuInfo
         {
-            DriverInstalled = _api || smiOk || n.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase),
-            ApiAvailable = _api,
-            ApiStatus = _api ? "Available" : string.IsNullOrWhiteSpace(_apiError) ? "Unavailable" : _apiError,
+            DriverInstalled = _apiLoaded || smiOk || n.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase),
+            ApiAvailable = _apiLoaded,
+            ApiStatus = _apiLoaded ? "Available" : string.IsNullOrWhiteSpace(_apiError) ? "Unavailable" : _apiError,
             Name = string.IsNullOrWhiteSpace(n) ? "Unavailable" : n,
             DriverVersion = d,
             DriverDate = wmiDate,
-            DriverStatus = _api ? "NVIDIA driver API loaded" : smiOk ? "nvidia-smi available" : "API unavailable",
+            DriverStatus = _apiLoaded ? "NVIDIA driver API loaded" : smiOk ? "nvidia-smi available" : "API unavailable",
             ControlPanel = DetectControlPanel(),
-            Vram = smiOk ? smiVram : _api ? NvMemory() : wmiVram,
-            Utilization = smiOk ? smiUtil! : _api ? NvUtil() : "Unavailable",
-            Temperature = smiOk ? smiTemp! : _api ? NvTemp() : "Unavailable",
-            CoreClock = smiOk ? smiClock! : _api ? NvClock(0) : "Unavailable",
-            MemoryClock = _api ? NvClock(4) : "Unavailable",
+            Vram = smiOk ? smiVram : _apiLoaded ? NvMemory() : wmiVram,
+            Utilization = smiOk ? smiUtil! : _apiLoaded ? NvUtil() : "Unavailable",
+            Temperature = smiOk ? smiTemp! : _apiLoaded ? NvTemp() : "Unavailable",
+            CoreClock = smiOk ? smiClock! : _apiLoaded ? NvClock(0) : "Unavailable",
+            MemoryClock = _apiLoaded ? NvClock(4) : "Unavailable",
             Power = smiPower,
-            Fan = _api ? NvFan() : "Unavailable",
+            Fan = _apiLoaded ? NvFan() : "Unavailable",
             FortniteProfile = _fortniteProfile != 0 ? "Found" : "Not in NVIDIA profiles",
             FortniteProfileFound = _fortniteProfile != 0,
-            Message = _api ? "NVAPI is available. Settings are listed only after a successful read." : "NVIDIA Control API unavailable. This setting cannot be managed directly on this system."
+            Message = _apiLoaded ? "NVAPI is available. Settings are listed only after a successful read." : "NVIDIA Control API unavailable. This setting cannot be managed directly on this system."
         };
     }
 
     public IReadOnlyList<NvidiaDrsSetting> ReadSettings(string profile)
     {
         EnsureApi();
-        if (!_api || _session == 0)
+        if (!_apiLoaded || _session == 0)
             return Catalog().Select(c => new NvidiaDrsSetting { Id=c.Id,Key=c.Key,Name=c.Name,Category=c.Category,Description=c.Description,Capability=SettingCapability.Unavailable,CurrentLabel="NVIDIA Control API unavailable",Profile=profile }).ToList();
         var p=ProfileHandle(profile);
         if(p==0)return Catalog().Select(c=>new NvidiaDrsSetting{Id=c.Id,Key=c.Key,Name=c.Name,Category=c.Category,Description=c.Description,Capability=SettingCapability.Unavailable,CurrentLabel="NVIDIA profile not found",Profile=profile}).ToList();
@@ -83,7 +83,7 @@ public sealed class NvidiaSettingsService : IDisposable
         EnsureApi();
         var item=Catalog().FirstOrDefault(c=>c.Id==settingId);
         var name=item?.Name??$"0x{settingId:X8}";
-        if(!_api||_session==0)return NvFail(name,profile,"", "NVIDIA Control API unavailable.");
+        if(!_apiLoaded||_session==0)return NvFail(name,profile,"", "NVIDIA Control API unavailable.");
         var p=ProfileHandle(profile);
         if(p==0)return NvFail(name,profile,"", "NVIDIA profile not found.");
         // Reading first proves the setting exists as a DWORD on this profile and captures Before;
@@ -115,7 +115,7 @@ public sealed class NvidiaSettingsService : IDisposable
         EnsureApi();
         // On any failure the result is (false, 50, 0, 100, 50), a neutral placeholder range that
         // callers must ignore when ok is false.
-        if (!_api) return (false, 50, 0, 100, 50);
+        if (!_apiLoaded) return (false, 50, 0, 100, 50);
         try
         {
             if (Nv.EnumDisplay(0, out var d) != 0 || d == 0) return (false, 50, 0, 100, 50);
@@ -136,7 +136,7 @@ public sealed class NvidiaSettingsService : IDisposable
     public NvidiaApplyResult SetDigitalVibrance(int level)
     {
         EnsureApi();
-        if (!_api) return NvFail("Digital Vibrance", "Display", "", "NVIDIA Control API unavailable.");
+        if (!_apiLoaded) return NvFail("Digital Vibrance", "Display", "", "NVIDIA Control API unavailable.");
         try
         {
             if (Nv.EnumDisplay(0, out var display) != 0 || display == 0)
@@ -203,7 +203,7 @@ public sealed class NvidiaSettingsService : IDisposable
             }
             _globalProfile = 0;
             _fortniteProfile = 0;
-            _api = false;
+            _apiLoaded = false;
             _apiError = "";
             _initialized = false;
         }
@@ -213,7 +213,7 @@ public sealed class NvidiaSettingsService : IDisposable
     public NvidiaApplyResult RestoreProfileDefaults(string profile)
     {
         EnsureApi();
-        if (!_api || _session == 0)
+        if (!_apiLoaded || _session == 0)
             return NvFail("Reset NVIDIA Profile", profile, "", "NVIDIA Control API unavailable.");
         var p = ProfileHandle(profile);
         if (p == 0)
@@ -303,9 +303,9 @@ public sealed class NvidiaSettingsService : IDisposable
             {
                 int rc = Nv.Initialize();
                 if (rc != 0) { _apiError = Nv.Error(rc); return; }
-                _api = true;
+                _apiLoaded = true;
                 rc = Nv.DrsCreate(out _session);
-                // _api stays true even when the DRS session fails, so GPU info still comes from
+                // _apiLoaded stays true even when the DRS session fails, so GPU info still comes from
                 // NVAPI while every profile operation checks _session as well.
                 if (rc != 0 || _session == 0) { _apiError = "NVAPI loaded but DRS session failed: " + Nv.Error(rc); return; }
                 Nv.DrsLoad(_session);
@@ -315,7 +315,7 @@ public sealed class NvidiaSettingsService : IDisposable
                 if (_globalProfile == 0) Nv.DrsBase(_session, out _globalProfile);
                 _fortniteProfile = FindFortnite();
             }
-            catch (Exception ex) { _api = false; _apiError = ex.Message; }
+            catch (Exception ex) { _apiLoaded = false; _apiError = ex.Message; }
         }
     }
 
