@@ -196,7 +196,7 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
                 var snaps = _store.Snapshots();
                 var adapters = _display.VideoAdapters();
                 var (cacheAvailable, cacheLabel, _) = _nvidia.ShaderCacheStatus();
-                return (list, nv, global, fortnite, hist, snaps, adapters, (cacheAvailable, cacheLabel));
+                return (list, nv, global, fortnite, hist, snaps, adapters, cacheAvailable, cacheLabel);
             }, cancellationToken);
 
             // A newer LoadAsync has started, or the caller cancelled. The stale result is dropped
@@ -229,8 +229,8 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
             ApplyPreferredGpu(result.adapters);
             // Shader cache clearing is offered only when the driver reports a cache and the admin
             // switch allows it.
-            ShaderCacheAvailable = result.Item8.cacheAvailable && AllowShaderCache;
-            ShaderCacheStatus = result.Item8.cacheLabel;
+            ShaderCacheAvailable = result.cacheAvailable && AllowShaderCache;
+            ShaderCacheStatus = result.cacheLabel;
 
             RebuildRows();
             Status = Monitors.Count == 0
@@ -587,7 +587,7 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
     {
         ShowShaderConfirm = false;
         var result = await Task.Run(() => _nvidia.ClearShaderCache());
-        Report(result.Item1, result.Item2);
+        Report(result.ok, result.message);
         // The cache status is read again on the UI thread after the clear, so the label reflects
         // the result.
         var (available, label, _) = _nvidia.ShaderCacheStatus();
