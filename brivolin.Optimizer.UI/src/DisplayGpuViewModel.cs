@@ -105,10 +105,9 @@ public sealed partial class DisplayGpuViewModel : ObservableObject
     private DispatcherTimer? _revertTimer;
     private DateTimeOffset _loadedAt;
     private bool _previewBusy;
-    private int _loadGen;
-
     // Bumps on every LoadAsync; results from an older call are discarded so a
     // slow NVAPI pass cannot overwrite fresher data.
+    private int _loadGen;
 
     // --- Display color controls (persistent) ---
     [ObservableProperty] private ColorCapabilities colorCaps = new();
