@@ -89,7 +89,7 @@ public sealed partial class ShellViewModel
             case "Features":
             case "Content":
                 AdminFlags = Loaded(await _billing.AdminFlagsAsync(ct), AdminFlags);
-                RebuildMonitorFilter();
+                ShowAdminFlags();
                 AdminContent = Loaded(await _billing.AdminContentAsync(ct), AdminContent);
                 DisplayAdminContent = AdminContent;
                 if (AdminSection == "Content") await RefreshContentAsync();
@@ -181,7 +181,7 @@ public sealed partial class ShellViewModel
         SetAdminDrawer("log");
     }
 
-    void RebuildMonitorFilter() => DisplayAdminFlags = AdminFlags;
+    void ShowAdminFlags() => DisplayAdminFlags = AdminFlags;
 
     /// <summary>"None" closes the drawer; any other mode opens it.</summary>
     void SetAdminDrawer(string mode)

@@ -54,7 +54,7 @@ public sealed partial class ShellViewModel : ObservableObject
         AdminHealth = (await _billing.AdminStatusAsync(ct)).Value?.Checks ?? [];
         AdminFlags = (await _billing.AdminFlagsAsync(ct)).Value ?? [];
         SafetyIncidents = (await _billing.AdminLogsAsync(null, "Error", "Newest", ct)).Value?.Items ?? [];
-        RebuildMonitorFilter();
+        ShowAdminFlags();
         await settingsTask;
     }
 
