@@ -425,7 +425,9 @@ public sealed partial class ShellViewModel : ObservableObject
         AdminContentAudience = "كل المشتركين";
         // Dates use the yyyy-MM-dd format, and the default publishing window runs from today to
         // seven days later.
-        AdminContentStart = DateTime.Today.ToString("yyyy-MM-dd");         AdminContentEnd = DateTime.Today.AddDays(7).ToString("yyyy-MM-dd");         AdminContentError = null;
+        AdminContentStart = DateTime.Today.ToString("yyyy-MM-dd");
+        AdminContentEnd = DateTime.Today.AddDays(7).ToString("yyyy-MM-dd");
+        AdminContentError = null;
 
         SetAdminDrawer("None");
     }
