@@ -79,16 +79,14 @@ public sealed partial class ShellViewModel : ObservableObject
                     {
                         // Startup items load once; a non-empty list is reused on every later
                         // visit.
-                        var startup = await Task.Run(() => StartupInspector.Snapshot(), cancellationToken);
-                        Startup = startup;
+                        Startup = await Task.Run(() => StartupInspector.Snapshot(), cancellationToken);
                     }
                     break;
                 case "Activity":
                     // History counts as fresh for 8 seconds, but only when it holds entries; an
                     // empty history is fetched again each time.
                     if (History.Count > 0 && DateTimeOffset.UtcNow - _activityStamp < TimeSpan.FromSeconds(8)) return;
-                    var hist = await Task.Run(() => _history.List(), cancellationToken);
-                    History = hist;
+                    History = await Task.Run(() => _history.List(), cancellationToken);
                     Backups = _backups.List();
                     if (!StillCurrent(epoch, cancellationToken)) return;
                     // The log text shows at most the 80 newest entries as listed by the history
@@ -163,16 +161,14 @@ public sealed partial class ShellViewModel : ObservableObject
                 case "Network":
                     if (Adapters.Count == 0)
                     {
-                        var adapters = await Task.Run(() => _network.Adapters(), cancellationToken);
-                        Adapters = adapters;
+                        Adapters = await Task.Run(() => _network.Adapters(), cancellationToken);
                     }
                     LoadSpeedTestPage();
                     break;
                 case "Fortnite":
                     if (Fortnite == null)
                     {
-                        var fn = await Task.Run(FortniteDetector.Detect, cancellationToken);
-                        Fortnite = fn;
+                        Fortnite = await Task.Run(FortniteDetector.Detect, cancellationToken);
                     }
                     if (!StillCurrent(epoch, cancellationToken)) return;
                     GamingModeStatus = _gaming.Mode.ToString() + (_gaming.IsSessionActive ? " (session active)" : "");
@@ -198,8 +194,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     if (string.IsNullOrWhiteSpace(DiagnosticsReport) || DiagnosticsReport == "Loading...")
                     {
                         DiagnosticsReport = "Loading...";
-                        var diag = await Task.Run(BuildDiagnostics, cancellationToken);
-                        DiagnosticsReport = diag;
+                        DiagnosticsReport = await Task.Run(BuildDiagnostics, cancellationToken);
                     }
                     LoadSettingsExtrasAsync();
                     break;
