@@ -46,10 +46,8 @@ public sealed partial class ShellViewModel : ObservableObject
         }
 
         EmailLooksValid = LooksLikeEmail(value);
-        // Whitespace input has already returned above, so only the valid and invalid branches can
-        // be reached here.
-        EmailHint = string.IsNullOrWhiteSpace(value) ? string.Empty : EmailLooksValid ? "Valid email" : "Please enter a valid email address.";
-        EmailHintBrush = string.IsNullOrWhiteSpace(value) ? "#B7C6E4" : EmailLooksValid ? "#34D399" : "#F87171";
+        EmailHint = EmailLooksValid ? "Valid email" : "Please enter a valid email address.";
+        EmailHintBrush = EmailLooksValid ? "#34D399" : "#F87171";
     }
 
     partial void OnPasswordChanged(string? value)
