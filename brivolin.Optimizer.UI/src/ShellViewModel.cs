@@ -215,7 +215,6 @@ public sealed partial class ShellViewModel : ObservableObject
             // hand.
             OnPropertyChanged(nameof(CrosshairCanAddCustom));
         }
-        await Task.CompletedTask;
     }
 
     [RelayCommand]
