@@ -13,7 +13,7 @@ public static class CrosshairCatalog
     public const int FreeCount = 2;
 
     /// <summary>
-    /// Also the color P falls back to when a style passes no color, and the first entry of
+    /// Also the color Entry falls back to when a style passes no color, and the first entry of
     /// ColorPresets.
     /// </summary>
     public static readonly string DefaultColor = "#3B82F6";
@@ -32,7 +32,7 @@ public static class CrosshairCatalog
     /// Builds one catalog entry; any shape flag left unset is off, and Opacity is always 100 for
     /// built-in styles.
     /// </summary>
-    private static CrosshairStyle P(string id, string name, string category, bool premium, string description,
+    private static CrosshairStyle Entry(string id, string name, string category, bool premium, string description,
         bool plus = false, bool diagonals = false, bool circle = false, bool diamond = false,
         bool chevron = false, bool endCaps = false, bool outerDots = false, bool centerDot = false,
         int size = 50, int thickness = 2, int gap = 4, int length = 12,
@@ -50,50 +50,50 @@ public static class CrosshairCatalog
     /// <summary>First 2 are free; the remaining 28 are premium.</summary>
     public static IReadOnlyList<CrosshairStyle> All { get; } =
     [
-        P("classic-dot",     "Classic Dot",     "Classic",    false, "Simple center dot with a thin outline.",   dot: 6, radius: 12, plus: false, outline: true, outlineT: 1, color: "#FFFFFF", size: 42, gap: 0, length: 0, thickness: 2, centerDot: true),
-        P("classic-plus",    "Classic Plus",    "Classic",    false, "Standard plus with a small gap.",          plus: true, gap: 3, dot: 4, outline: true, outlineT: 1, length: 12, size: 48, thickness: 2, color: "#FFFFFF"),
+        Entry("classic-dot",     "Classic Dot",     "Classic",    false, "Simple center dot with a thin outline.",   dot: 6, radius: 12, plus: false, outline: true, outlineT: 1, color: "#FFFFFF", size: 42, gap: 0, length: 0, thickness: 2, centerDot: true),
+        Entry("classic-plus",    "Classic Plus",    "Classic",    false, "Standard plus with a small gap.",          plus: true, gap: 3, dot: 4, outline: true, outlineT: 1, length: 12, size: 48, thickness: 2, color: "#FFFFFF"),
 
-        P("tactical-plus",   "Tactical Plus",   "Tactical",   true,  "Longer arms and a wider gap.",             plus: true, gap: 6, length: 18, size: 56, outline: true),
-        P("precision",       "Precision",       "Tactical",   true,  "Thin plus with a center dot.",             plus: true, gap: 4, length: 10, thickness: 1, centerDot: true, dot: 3, outline: true, size: 44),
+        Entry("tactical-plus",   "Tactical Plus",   "Tactical",   true,  "Longer arms and a wider gap.",             plus: true, gap: 6, length: 18, size: 56, outline: true),
+        Entry("precision",       "Precision",       "Tactical",   true,  "Thin plus with a center dot.",             plus: true, gap: 4, length: 10, thickness: 1, centerDot: true, dot: 3, outline: true, size: 44),
 
-        P("minimal-dot",     "Minimal Dot",     "Minimal",    true,  "Smallest visible center mark.",            centerDot: true, dot: 3, gap: 0, length: 0, size: 28, thickness: 1, color: "#FFFFFF"),
-        P("competitive",     "Competitive",     "Competitive", true,  "Short cyan plus for close range.",        plus: true, gap: 2, length: 8, thickness: 2, size: 40, color: "#22D3EE"),
+        Entry("minimal-dot",     "Minimal Dot",     "Minimal",    true,  "Smallest visible center mark.",            centerDot: true, dot: 3, gap: 0, length: 0, size: 28, thickness: 1, color: "#FFFFFF"),
+        Entry("competitive",     "Competitive",     "Competitive", true,  "Short cyan plus for close range.",        plus: true, gap: 2, length: 8, thickness: 2, size: 40, color: "#22D3EE"),
 
-        P("pro-plus",        "Pro Plus",        "Competitive", true,  "Balanced plus with a stronger outline.",  plus: true, gap: 5, length: 14, thickness: 2, outline: true, outlineT: 2, size: 52),
-        P("sharp-plus",      "Sharp Plus",      "Minimal",     true,  "Hairline plus, almost no gap.",            plus: true, gap: 1, length: 16, thickness: 1, color: "#FFFFFF", outline: false, size: 50),
+        Entry("pro-plus",        "Pro Plus",        "Competitive", true,  "Balanced plus with a stronger outline.",  plus: true, gap: 5, length: 14, thickness: 2, outline: true, outlineT: 2, size: 52),
+        Entry("sharp-plus",      "Sharp Plus",      "Minimal",     true,  "Hairline plus, almost no gap.",            plus: true, gap: 1, length: 16, thickness: 1, color: "#FFFFFF", outline: false, size: 50),
 
-        P("hollow",          "Hollow",          "Tactical",    true,  "Open ring with no inner mark.",            circle: true, radius: 11, thickness: 2, gap: 0, length: 0, dot: 4, outline: true, size: 54),
-        P("hollow-plus",     "Hollow Plus",     "Tactical",    true,  "Ring with a plus inside.",                 plus: true, circle: true, radius: 14, gap: 4, thickness: 2, length: 8, dot: 4, outline: true, size: 58),
+        Entry("hollow",          "Hollow",          "Tactical",    true,  "Open ring with no inner mark.",            circle: true, radius: 11, thickness: 2, gap: 0, length: 0, dot: 4, outline: true, size: 54),
+        Entry("hollow-plus",     "Hollow Plus",     "Tactical",    true,  "Ring with a plus inside.",                 plus: true, circle: true, radius: 14, gap: 4, thickness: 2, length: 8, dot: 4, outline: true, size: 58),
 
-        P("micro",           "Micro",           "Minimal",     true,  "Very short plus.",                         plus: true, gap: 2, length: 5, thickness: 1, size: 32, outline: false),
-        P("micro-plus",      "Micro Plus",      "Minimal",     true,  "Micro plus with a center dot.",             plus: true, gap: 2, length: 6, thickness: 1, dot: 2, centerDot: true, outline: true, size: 34),
+        Entry("micro",           "Micro",           "Minimal",     true,  "Very short plus.",                         plus: true, gap: 2, length: 5, thickness: 1, size: 32, outline: false),
+        Entry("micro-plus",      "Micro Plus",      "Minimal",     true,  "Micro plus with a center dot.",             plus: true, gap: 2, length: 6, thickness: 1, dot: 2, centerDot: true, outline: true, size: 34),
 
-        P("cross-dot",       "Cross Dot",       "Tactical",    true,  "Diagonal cross with a center dot.",        diagonals: true, dot: 3, gap: 3, length: 12, thickness: 2, centerDot: true, size: 52),
-        P("center-dot",      "Center Dot",      "Classic",     true,  "Wide gap plus with a larger center.",      plus: true, centerDot: true, dot: 7, gap: 10, length: 12, size: 60, outline: true),
+        Entry("cross-dot",       "Cross Dot",       "Tactical",    true,  "Diagonal cross with a center dot.",        diagonals: true, dot: 3, gap: 3, length: 12, thickness: 2, centerDot: true, size: 52),
+        Entry("center-dot",      "Center Dot",      "Classic",     true,  "Wide gap plus with a larger center.",      plus: true, centerDot: true, dot: 7, gap: 10, length: 12, size: 60, outline: true),
 
-        P("extended-plus",   "Extended Plus",   "Tactical",    true,  "Long arms for tracking.",                  plus: true, length: 28, gap: 4, thickness: 2, size: 70, outline: true),
-        P("compact",         "Compact",         "Minimal",     true,  "Thick plus with no gap.",                  plus: true, gap: 0, length: 8, thickness: 3, color: "#FFFFFF", size: 38),
+        Entry("extended-plus",   "Extended Plus",   "Tactical",    true,  "Long arms for tracking.",                  plus: true, length: 28, gap: 4, thickness: 2, size: 70, outline: true),
+        Entry("compact",         "Compact",         "Minimal",     true,  "Thick plus with no gap.",                  plus: true, gap: 0, length: 8, thickness: 3, color: "#FFFFFF", size: 38),
 
-        P("wide-plus",       "Wide Plus",       "Competitive", true,  "Large inner gap.",                         plus: true, gap: 12, length: 14, thickness: 2, size: 62),
-        P("thin-plus",       "Thin Plus",       "Minimal",     true,  "Long thin arms.",                          plus: true, gap: 6, length: 20, thickness: 1, color: "#E5E7EB", size: 58),
+        Entry("wide-plus",       "Wide Plus",       "Competitive", true,  "Large inner gap.",                         plus: true, gap: 12, length: 14, thickness: 2, size: 62),
+        Entry("thin-plus",       "Thin Plus",       "Minimal",     true,  "Long thin arms.",                          plus: true, gap: 6, length: 20, thickness: 1, color: "#E5E7EB", size: 58),
 
-        P("heavy-plus",      "Heavy Plus",      "Tactical",    true,  "Thick outlined plus.",                     plus: true, gap: 3, length: 12, thickness: 4, outline: true, outlineT: 2, color: "#FFFFFF", size: 54),
-        P("sniper",          "Sniper",          "Precision",   true,  "Large ring and a fine center dot.",        circle: true, radius: 18, dot: 3, centerDot: true, gap: 0, length: 0, outline: true, size: 72),
+        Entry("heavy-plus",      "Heavy Plus",      "Tactical",    true,  "Thick outlined plus.",                     plus: true, gap: 3, length: 12, thickness: 4, outline: true, outlineT: 2, color: "#FFFFFF", size: 54),
+        Entry("sniper",          "Sniper",          "Precision",   true,  "Large ring and a fine center dot.",        circle: true, radius: 18, dot: 3, centerDot: true, gap: 0, length: 0, outline: true, size: 72),
 
-        P("precision-dot",   "Precision Dot",   "Precision",   true,  "Tiny plus far from a small dot.",          plus: true, gap: 8, length: 7, thickness: 1, centerDot: true, dot: 2, size: 46),
-        P("four-line",       "Four Line",       "Competitive", true,  "Four separated lines, no center.",         plus: true, gap: 8, length: 10, thickness: 2, color: "#FFFFFF", size: 55),
+        Entry("precision-dot",   "Precision Dot",   "Precision",   true,  "Tiny plus far from a small dot.",          plus: true, gap: 8, length: 7, thickness: 1, centerDot: true, dot: 2, size: 46),
+        Entry("four-line",       "Four Line",       "Competitive", true,  "Four separated lines, no center.",         plus: true, gap: 8, length: 10, thickness: 2, color: "#FFFFFF", size: 55),
 
-        P("four-line-dot",   "Four Line Dot",   "Competitive", true,  "Four lines plus a center dot.",            plus: true, gap: 8, length: 10, thickness: 2, centerDot: true, outline: true, size: 55),
-        P("dynamic",         "Dynamic",         "Advanced",    true,  "Plus rotated 45 degrees.",                  plus: true, rotation: 45, gap: 4, length: 13, dynamic: true, thickness: 2, outline: true),
+        Entry("four-line-dot",   "Four Line Dot",   "Competitive", true,  "Four lines plus a center dot.",            plus: true, gap: 8, length: 10, thickness: 2, centerDot: true, outline: true, size: 55),
+        Entry("dynamic",         "Dynamic",         "Advanced",    true,  "Plus rotated 45 degrees.",                  plus: true, rotation: 45, gap: 4, length: 13, dynamic: true, thickness: 2, outline: true),
 
-        P("advanced-plus",   "Advanced Plus",   "Advanced",    true,  "Plus, ring, and outline.",                  plus: true, circle: true, gap: 5, length: 11, radius: 16, outline: true, outlineT: 2, size: 64),
-        P("elite",           "Elite",           "Advanced",    true,  "Diamond frame with a center dot.",         diamond: true, centerDot: true, dot: 3, gap: 0, length: 14, outline: true, size: 58),
+        Entry("advanced-plus",   "Advanced Plus",   "Advanced",    true,  "Plus, ring, and outline.",                  plus: true, circle: true, gap: 5, length: 11, radius: 16, outline: true, outlineT: 2, size: 64),
+        Entry("elite",           "Elite",           "Advanced",    true,  "Diamond frame with a center dot.",         diamond: true, centerDot: true, dot: 3, gap: 0, length: 14, outline: true, size: 58),
 
-        P("elite-dot",       "Elite Dot",       "Advanced",    true,  "Larger diamond and a bigger center.",       diamond: true, centerDot: true, dot: 6, gap: 0, length: 16, radius: 15, outline: true, color: "#22D3EE", size: 66),
-        P("master",          "Master",          "Signature",   true,  "Chevron with a small plus.",               chevron: true, plus: true, gap: 3, length: 8, thickness: 2, outline: true, size: 60),
+        Entry("elite-dot",       "Elite Dot",       "Advanced",    true,  "Larger diamond and a bigger center.",       diamond: true, centerDot: true, dot: 6, gap: 0, length: 16, radius: 15, outline: true, color: "#22D3EE", size: 66),
+        Entry("master",          "Master",          "Signature",   true,  "Chevron with a small plus.",               chevron: true, plus: true, gap: 3, length: 8, thickness: 2, outline: true, size: 60),
 
-        P("master-plus",     "Master Plus",     "Signature",   true,  "Plus with end caps.",                      plus: true, endCaps: true, gap: 4, length: 14, thickness: 2, outline: true, size: 58),
-        P("brivolin-signature", "Brivolin Signature", "Signature",   true,  "Ring, plus, and outer ticks in brivolin blue.", plus: true, circle: true, outerDots: true, centerDot: true, gap: 5, length: 10, radius: 17, dot: 3, outline: true, size: 68),
+        Entry("master-plus",     "Master Plus",     "Signature",   true,  "Plus with end caps.",                      plus: true, endCaps: true, gap: 4, length: 14, thickness: 2, outline: true, size: 58),
+        Entry("brivolin-signature", "Brivolin Signature", "Signature",   true,  "Ring, plus, and outer ticks in brivolin blue.", plus: true, circle: true, outerDots: true, centerDot: true, gap: 5, length: 10, radius: 17, dot: 3, outline: true, size: 68),
     ];
 
     /// <summary>
