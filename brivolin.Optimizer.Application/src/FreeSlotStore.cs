@@ -10,7 +10,7 @@ namespace brivolin.Optimizer.Application;
 public static class FreeSlotStore
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
-    private static string PathFile => Path.Combine(ApplicationPaths.Config, "free-slots.json");
+    private static string FreeSlotsFile => Path.Combine(ApplicationPaths.Config, "free-slots.json");
     private static string UiFile => Path.Combine(ApplicationPaths.Config, "ui-settings.json");
 
     public static HashSet<string> LoadCachedAssignments()
@@ -18,10 +18,10 @@ public static class FreeSlotStore
         ApplicationPaths.EnsureCreated();
         // A missing file and a corrupt or empty array both yield an empty set, so callers cannot
         // tell them apart.
-        if (!File.Exists(PathFile)) return [];
+        if (!File.Exists(FreeSlotsFile)) return [];
         try
         {
-            var list = JsonSerializer.Deserialize<string[]>(File.ReadAllText(PathFile), Json);
+            var list = JsonSerializer.Deserialize<string[]>(File.ReadAllText(FreeSlotsFile), Json);
             return list is { Length: > 0 } ? [.. list] : [];
         }
         catch
@@ -35,7 +35,7 @@ public static class FreeSlotStore
         ApplicationPaths.EnsureCreated();
         // Only the first 10 ids are kept; duplicates are not removed, unlike favorites.
         var picked = ids.Take(10).ToArray();
-        File.WriteAllText(PathFile, JsonSerializer.Serialize(picked, Json));
+        File.WriteAllText(FreeSlotsFile, JsonSerializer.Serialize(picked, Json));
     }
 
     public static bool AmbientEnabled()
