@@ -59,20 +59,20 @@ public sealed class DiscordPkceClient
     {
         if (!IsConfigured) throw new InvalidOperationException("Discord sign-in is not configured.");
 
-        // The state value sent in the URL is the probe, which the callback must echo back.
-        var (verifier, challenge, probe) = LoopbackOAuth.CreatePkce();
+        // The state value sent in the URL must be echoed back by the callback.
+        var (verifier, challenge, state) = LoopbackOAuth.CreatePkce();
         // Scopes are escaped as one value, so the space becomes %20.
         var url = "https://discord.com/oauth2/authorize?client_id=" + Uri.EscapeDataString(ClientId)
                   + "&redirect_uri=" + Uri.EscapeDataString(RedirectUri)
                   + "&response_type=code&scope=" + Uri.EscapeDataString("identify email")
                   + "&code_challenge=" + challenge + "&code_challenge_method=S256"
-                  + "&state=" + Uri.EscapeDataString(probe) + "&prompt=consent";
+                  + "&state=" + Uri.EscapeDataString(state) + "&prompt=consent";
 
         try
         {
             // Waits up to three minutes for the browser to call back on the loopback port.
             var grant = await LoopbackOAuth.AuthorizeAsync(
-                url, LoopbackPort, probe, verifier, "Discord sign-in was cancelled.", TimeSpan.FromMinutes(3), cancellationToken).ConfigureAwait(false);
+                url, LoopbackPort, state, verifier, "Discord sign-in was cancelled.", TimeSpan.FromMinutes(3), cancellationToken).ConfigureAwait(false);
             return new GoogleAuthorizationCode(grant.Code, grant.Verifier, grant.RedirectUri);
         }
         catch (TimeoutException)
