@@ -71,9 +71,8 @@ public sealed class DiscordPkceClient
         try
         {
             // Waits up to three minutes for the browser to call back on the loopback port.
-            var grant = await LoopbackOAuth.AuthorizeAsync(
+            return await LoopbackOAuth.AuthorizeAsync(
                 url, LoopbackPort, state, verifier, "Discord sign-in was cancelled.", TimeSpan.FromMinutes(3), cancellationToken).ConfigureAwait(false);
-            return new GoogleAuthorizationCode(grant.Code, grant.Verifier, grant.RedirectUri);
         }
         catch (TimeoutException)
         {

@@ -97,10 +97,9 @@ public sealed class GooglePkceClient
         {
             // Waits up to 3 minutes for the browser callback; a timeout becomes an
             // InvalidOperationException with a user-facing message.
-            var grant = await LoopbackOAuth.AuthorizeAsync(
+            return await LoopbackOAuth.AuthorizeAsync(
                 authUri, LoopbackPort, state, verifier,
                 "Google sign-in was cancelled.", TimeSpan.FromMinutes(3), cancellationToken).ConfigureAwait(false);
-            return new GoogleAuthorizationCode(grant.Code, grant.Verifier, grant.RedirectUri);
         }
         catch (TimeoutException)
         {
