@@ -23,14 +23,14 @@ public sealed class AmbientLayer : Canvas
             new PropertyMetadata(true, OnEnabled));
 
     private readonly DispatcherTimer _timer;
-    private readonly Ellipse _a = Glow(720, Color.FromRgb(34, 50, 120));
-    private readonly Ellipse _b = Glow(560, Color.FromRgb(8, 72, 88));
-    private readonly Ellipse _c = Glow(460, Color.FromRgb(56, 24, 88));
+    private readonly Ellipse _blue = Glow(720, Color.FromRgb(34, 50, 120));
+    private readonly Ellipse _teal = Glow(560, Color.FromRgb(8, 72, 88));
+    private readonly Ellipse _violet = Glow(460, Color.FromRgb(56, 24, 88));
     private readonly Ellipse _gold = Glow(380, Color.FromRgb(90, 58, 18));
-    private readonly TranslateTransform _ta = new();
-    private readonly TranslateTransform _tb = new();
-    private readonly TranslateTransform _tc = new();
-    private readonly TranslateTransform _tg = new();
+    private readonly TranslateTransform _blueShift = new();
+    private readonly TranslateTransform _tealShift = new();
+    private readonly TranslateTransform _violetShift = new();
+    private readonly TranslateTransform _goldShift = new();
     private Window? _host;
     /// <summary>
     /// Starts true so the layer can animate before a host window is found; AttachHost replaces it
@@ -50,13 +50,13 @@ public sealed class AmbientLayer : Canvas
     {
         IsHitTestVisible = false;
         ClipToBounds = true;
-        _a.RenderTransform = _ta;
-        _b.RenderTransform = _tb;
-        _c.RenderTransform = _tc;
-        _gold.RenderTransform = _tg;
-        Children.Add(_a);
-        Children.Add(_b);
-        Children.Add(_c);
+        _blue.RenderTransform = _blueShift;
+        _teal.RenderTransform = _tealShift;
+        _violet.RenderTransform = _violetShift;
+        _gold.RenderTransform = _goldShift;
+        Children.Add(_blue);
+        Children.Add(_teal);
+        Children.Add(_violet);
         Children.Add(_gold);
 
         // The slow 800 ms tick keeps the cost low. Each tick moves the glows only a little.
@@ -148,16 +148,16 @@ public sealed class AmbientLayer : Canvas
         var scale = Math.Clamp(Math.Max(ActualWidth / 1920.0, ActualHeight / 1080.0), 1.0, 1.6);
         if (!_laidOut)
         {
-            _a.Width = _a.Height = 560 * scale;
-            _b.Width = _b.Height = 440 * scale;
-            _c.Width = _c.Height = 360 * scale;
+            _blue.Width = _blue.Height = 560 * scale;
+            _teal.Width = _teal.Height = 440 * scale;
+            _violet.Width = _violet.Height = 360 * scale;
             _gold.Width = _gold.Height = 300 * scale;
-            Canvas.SetLeft(_a, 8);
-            Canvas.SetTop(_a, -110);
-            Canvas.SetLeft(_b, Math.Max(0, ActualWidth - 440));
-            Canvas.SetTop(_b, Math.Max(0, ActualHeight - 360));
-            Canvas.SetLeft(_c, ActualWidth * 0.44);
-            Canvas.SetTop(_c, -50);
+            Canvas.SetLeft(_blue, 8);
+            Canvas.SetTop(_blue, -110);
+            Canvas.SetLeft(_teal, Math.Max(0, ActualWidth - 440));
+            Canvas.SetTop(_teal, Math.Max(0, ActualHeight - 360));
+            Canvas.SetLeft(_violet, ActualWidth * 0.44);
+            Canvas.SetTop(_violet, -50);
             Canvas.SetLeft(_gold, ActualWidth * 0.62);
             Canvas.SetTop(_gold, ActualHeight * 0.12);
             _laidOut = true;
@@ -180,14 +180,14 @@ public sealed class AmbientLayer : Canvas
         // Each glow uses its own incommensurate frequencies and offsets of at most 40 px, so the
         // motion never visibly repeats in lockstep.
         _t += 0.04;
-        _ta.X = Math.Sin(_t * 0.55) * 36;
-        _ta.Y = Math.Cos(_t * 0.42) * 22;
-        _tb.X = Math.Cos(_t * 0.38) * 28;
-        _tb.Y = Math.Sin(_t * 0.31) * 18;
-        _tc.X = Math.Sin(_t * 0.24) * 40;
-        _tc.Y = Math.Cos(_t * 0.33) * 16;
-        _tg.X = Math.Sin(_t * 0.21) * 22;
-        _tg.Y = Math.Cos(_t * 0.27) * 14;
+        _blueShift.X = Math.Sin(_t * 0.55) * 36;
+        _blueShift.Y = Math.Cos(_t * 0.42) * 22;
+        _tealShift.X = Math.Cos(_t * 0.38) * 28;
+        _tealShift.Y = Math.Sin(_t * 0.31) * 18;
+        _violetShift.X = Math.Sin(_t * 0.24) * 40;
+        _violetShift.Y = Math.Cos(_t * 0.33) * 16;
+        _goldShift.X = Math.Sin(_t * 0.21) * 22;
+        _goldShift.Y = Math.Cos(_t * 0.27) * 14;
     }
 
     private static void OnEnabled(DependencyObject d, DependencyPropertyChangedEventArgs e)
