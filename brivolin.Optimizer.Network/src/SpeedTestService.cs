@@ -21,20 +21,20 @@ public sealed class SpeedTestService
 
     private static HttpClient CreateClient()
     {
-        var h = new HttpClient(new SocketsHttpHandler
+        var httpClient = new HttpClient(new SocketsHttpHandler
         {
             AutomaticDecompression = DecompressionMethods.None,
             PooledConnectionLifetime = TimeSpan.FromMinutes(2)
         });
         // The 45 s client timeout is a backstop; each phase sets its own shorter linked
         // cancellation.
-        h.Timeout = TimeSpan.FromSeconds(45);
+        httpClient.Timeout = TimeSpan.FromSeconds(45);
         // No-cache headers keep proxies from serving test payloads from a cache, which would
         // inflate the speeds.
-        h.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
-        h.DefaultRequestHeaders.Pragma.ParseAdd("no-cache");
-        h.DefaultRequestHeaders.UserAgent.ParseAdd("brivolin-Optimizer-SpeedTest/1.1.8");
-        return h;
+        httpClient.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
+        httpClient.DefaultRequestHeaders.Pragma.ParseAdd("no-cache");
+        httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("brivolin-Optimizer-SpeedTest/1.1.8");
+        return httpClient;
     }
 
     public async Task<SpeedTestResult> RunAsync(
@@ -70,8 +70,7 @@ public sealed class SpeedTestService
         var sw = Stopwatch.StartNew();
         Report(progress, "Checking Network", "Checking adapter diagnostics...", 2);
         var adapter = SnapshotAdapter();
-        var wifiTask = Task.Run(() => NetworkDiagnostics.QueryWifi(), cancellationToken);
-        var wifi = await wifiTask.ConfigureAwait(false);
+        var wifi = await Task.Run(() => NetworkDiagnostics.QueryWifi(), cancellationToken).ConfigureAwait(false);
 
         SpeedTestServer server;
         try
@@ -101,10 +100,10 @@ public sealed class SpeedTestService
         Report(progress, "Checking Latency", "Measuring latency...", 8);
         var ping = await MeasurePingAsync(server, cancellationToken).ConfigureAwait(false);
 
-        var dlA = server.DownloadPrefix is null
+        var downloadResult = server.DownloadPrefix is null
             ? (null, 0L, "No download server")
             : await TransferAsync(server, true, progress, cancellationToken).ConfigureAwait(false);
-        var ulA = server.UploadUrl is null
+        var uploadResult = server.UploadUrl is null
             ? (null, 0L, "No upload server")
             : await TransferAsync(server, false, progress, cancellationToken).ConfigureAwait(false);
         // The IP lookup asks the chosen server's own IpUrl; a server without one skips it.
@@ -114,7 +113,7 @@ public sealed class SpeedTestService
         cancellationToken.ThrowIfCancellationRequested();
 
         // The headline speed is the download rate only; upload is reported separately.
-        var show = dlA.Mbps;
+        var headlineMbps = downloadResult.Mbps;
         var wifiText = !string.IsNullOrWhiteSpace(wifi.Ssid)
             ? wifi.Ssid!
             : wifi.SignalPercent.HasValue
@@ -122,10 +121,10 @@ public sealed class SpeedTestService
                 : wifi.PhyMbps.HasValue
                     ? $"Wi-Fi {wifi.PhyMbps} Mbps"
                     : "Not available";
-        var hasSpeed = show.HasValue;
+        var hasSpeed = headlineMbps.HasValue;
 
         if (hasSpeed)
-            Report(progress, "Complete", $"Measured ~{show!.Value.ToString("0.0")} Mbps.", 100);
+            Report(progress, "Complete", $"Measured ~{headlineMbps!.Value.ToString("0.0")} Mbps.", 100);
         else if (ping.avg is null)
             Report(progress, "Failed", "Unable to reach the test server.", 100);
         else
@@ -141,9 +140,9 @@ public sealed class SpeedTestService
             JitterMs = ping.jitter,
             PacketLossPercent = ping.loss,
             PacketLossAvailable = ping.loss.HasValue,
-            DownloadMbps = dlA.Mbps,
-            UploadMbps = ulA.Mbps,
-            BytesUsed = dlA.Bytes + ulA.Bytes,
+            DownloadMbps = downloadResult.Mbps,
+            UploadMbps = uploadResult.Mbps,
+            BytesUsed = downloadResult.Bytes + uploadResult.Bytes,
             DurationSeconds = sw.ElapsedMilliseconds / 1000.0,
             ServerName = server.Name,
             ServerLocation = server.Location,
@@ -259,11 +258,11 @@ public sealed class SpeedTestService
         var min = samples.Count > 0 ? (double?)samples.Min() : null;
         var max = samples.Count > 0 ? (double?)samples.Max() : null;
         var jitter = SpeedTestMath.MeanSuccessiveJitter(samples);
-        var raw = await brivolin.Optimizer.Windows.NetworkDiagnostics.PingAsync(server.PingUrl.Host, PingSamples, ct).ConfigureAwait(false);
-        var ok = raw.Count(s => s.Success);
-        var has = raw.Count > 0 && ok > 0;
+        var icmpSamples = await NetworkDiagnostics.PingAsync(server.PingUrl.Host, PingSamples, ct).ConfigureAwait(false);
+        var replied = icmpSamples.Count(s => s.Success);
+        var has = icmpSamples.Count > 0 && replied > 0;
         // For example, 6 of 8 replies gives 25% loss.
-        var loss = !has ? (double?)null : 100d * (raw.Count - ok) / raw.Count;
+        var loss = !has ? (double?)null : 100d * (icmpSamples.Count - replied) / icmpSamples.Count;
         return (avg, min, max, jitter, loss, has);
     }
 
@@ -451,11 +450,11 @@ public sealed class SpeedTestService
         {
             // Reports the first adapter whose status is "Up". Any exception yields placeholders so
             // diagnostics never abort the test.
-            var a = NetworkDiagnostics.Adapters().FirstOrDefault(x => x.Status == "Up");
-            if (a is null) return ("Not available", "Not available", "Not available");
+            var firstUp = NetworkDiagnostics.Adapters().FirstOrDefault(x => x.Status == "Up");
+            if (firstUp is null) return ("Not available", "Not available", "Not available");
             // Adapter speed is in bit/s and is converted to Mbps, so 1 000 000 000 becomes 1000.
-            var speed = a.Speed > 0 ? SpeedTestMath.FormatMbps(a.Speed / 1_000_000d) : "Not available";
-            return (a.Name, a.Type, speed);
+            var speed = firstUp.Speed > 0 ? SpeedTestMath.FormatMbps(firstUp.Speed / 1_000_000d) : "Not available";
+            return (firstUp.Name, firstUp.Type, speed);
         }
         catch { return ("Not available", "Not available", "Not available"); }
     }
