@@ -25,7 +25,7 @@ public sealed class FortniteRegistryOptimization : OptimizationBase
         return Task.FromResult(Detected(state.Supported, state.Applied, state.Supported && !state.Applied, state.Current, FortniteRegistryService.Target.ToString(), state.Message));
     }
 
-    public override Task<OptimizationResult> ApplyAsync(CancellationToken cancellationToken) => Task.FromResult(ToResult(_registry.Apply26()));
+    public override Task<OptimizationResult> ApplyAsync(CancellationToken cancellationToken) => Task.FromResult(ToResult(_registry.ApplyTarget()));
 
     public override Task<OptimizationVerificationResult> VerifyAsync(CancellationToken cancellationToken)
     {

@@ -42,7 +42,7 @@ public sealed class FortniteRegistryService(BackupService backups)
             var value = RegistryAccess.Read(Spec);
             if (value is null)
                 return new FortniteRegistryState { Present = false, Supported = false, Message = "The Windows PriorityControl key did not expose Win32PrioritySeparation on this PC." };
-            // Non-DWORD data is reported but never rewritten, so Apply26 refuses it through
+            // Non-DWORD data is reported but never rewritten, so ApplyTarget refuses it through
             // Supported being false.
             if (value is not int and not uint)
                 return new FortniteRegistryState { Present = true, Supported = false, Current = RegistryAccess.Format(value), Message = "Win32PrioritySeparation exists but is not a DWORD. brivolin will not rewrite it." };
@@ -65,7 +65,7 @@ public sealed class FortniteRegistryService(BackupService backups)
         }
     }
 
-    public DisplayApplyResult Apply26()
+    public DisplayApplyResult ApplyTarget()
     {
         var before = Read();
         if (!before.Supported) return Fail(before.Current, "This registry value cannot be changed on this PC.");
