@@ -368,7 +368,7 @@ public sealed class FortniteIniOptimization : OptimizationBase
             return text[..idx] + key + "=" + value + text[end..];
         }
 
-        // Дописываем ключ в конец файла; если секции [/Script/FortniteGame.FortGameUserSettings] нет, сначала создаём её.
+        // Дописываем ключ в конец секции [/Script/FortniteGame.FortGameUserSettings]; если её нет, сначала создаём её.
         if (!text.Contains("[/Script/FortniteGame.FortGameUserSettings]", StringComparison.OrdinalIgnoreCase))
         {
             // A section header is added only once. The second key is appended after it, because
